@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using NormeTix.Adapter;
+using Nordelin.Core.Adapters;
+using Nordelin.Core.Config.Models;
+
+namespace CloudCmd.Commands
+{
+    [Command("Pool", "Adapter management for the global storage pool", new[] { "pool" })]
+    abstract class StoragePoolCommand : CommandTreeNode
+    {
+        // Returns the first adapter with a matching config Id, or null when none matches.
+        protected INordelinAdapter FindAdapterById(int id)
+        {
+            INordelinAdapter foundAdapter = null;
+            foreach (var adapter in VolumeRuntime.StoragePool.GetAdapters())
+            {
+                if (adapter.GetConfig().Id == id)
+                {
+                    foundAdapter = adapter;
+                    break;
+                }
+            }
+            return foundAdapter;
+        }
+
+        // Fixed 12-character label column; adapter-specific properties follow, indented by a tab.
+        protected static void DescribeAdapter(INordelinAdapter adapter)
+        {
+            var config = adapter.GetConfig();
+            Console.WriteLine(String.Format("{0,-12}{1}", "Id", config.Id)); 
+            Console.WriteLine(String.Format("{0,-12}{1}", "Name", config.Name)); 
+            Console.WriteLine(String.Format("{0,-12}{1}", "Type", config.TypeId));
+            Console.WriteLine(String.Format("{0,-12}{1}", "Tier", config.Tier));
+            Console.WriteLine(String.Format("{0,-12}{1}", "Properties:", ""));
+            var properties = adapter.DescribeAdapter();
+            foreach (var pair in properties)
+            {
+                Console.WriteLine(String.Format("\t{0, -12}{1}", pair.Key, pair.Value));
+            }
+            Console.WriteLine();
+        }
+
+        
+    }
+
+    /// <summary>
+    /// Abstract branch, so "pool add" only groups the concrete adapter commands and is never run
+    /// itself.
+    /// </summary>
+    [Command("Add", "Add an adapter to the global storage pool", new[] { "add" })]
+    abstract class AddAdapterConfig : StoragePoolCommand
+    {
+        // Connect, then Describe against this volume; either failure aborts before the pool or
+        // config is touched. On success the adapter is added, the config saved, and its atom
+        // descriptions are loaded into the repository under its config Id and tier.
+        protected void AddAdapter(INordelinAdapter adapter)
+        {
+            Console.Write("Connecting adapter...");
+            var status = adapter.Connect();
+            if (status != Nordelin.Core.Adapters.Models.AdapterStatus.Success)
+            {
+                Console.WriteLine("Cannot connect adapter.  Aborting.");
+                return;
+            }
+            Console.WriteLine("Success");
+
+            Console.Write("Initializing adapter...");
+            Nordelin.Core.Adapters.Models.AtomDescription[] atomDescriptions;
+            // The atom descriptions returned here are the ones handed to the repository at the end
+            // of this method.
+            status = adapter.Describe(VolumeRuntime.VolumeId, out atomDescriptions);
+            if (status != Nordelin.Core.Adapters.Models.AdapterStatus.Success)
+            {
+                Console.WriteLine("Credentials are invalid.  Aborting.");
+                return;
+            }
+            Console.WriteLine("Success");
+
+            Console.WriteLine("Adding adapter:");
+            DescribeAdapter(adapter);
+            VolumeRuntime.StoragePool.AddAdapter(adapter);
+            VolumeRuntime.SaveConfig();
+            VolumeRuntime.AtomRepository.ReloadAdapterAtomDescriptions(adapter.GetConfig().Id, adapter.GetTier(), atomDescriptions);
+        }
+    }
+    [Command("S3", "Add an Amazon S3 adapter to the global storage pool", new[] { "s3" }, VolumeRequired = true)]
+    class AddS3AdapterCommand : AddAdapterConfig
+    {
+        [CommandOption("AccessKey", "Amazon S3 Access Id", new[] { "access-id" }, Required=true)]
+        public String AccessKey { get; set; }
+        [CommandOption("SecretKey", "Amazon S3 Secret Key", new[] { "secret-key" }, Required = true)]
+        public String SecretKey { get; set; }
+        [CommandOption("Name", "Adapter name", new[] { "name" })]
+        public String Name { get; set; }
+
+        protected override void Execute()
+        {
+            // Final argument is the tier: the S3 and Nebula adapters use 2, the file system
+            // adapter uses 1. A missing or empty name falls back to a default label.
+            AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Amazon AWS Adapter" : Name, typeof(Amazon.S3.S3Adapter), new Dictionary<string, string>{
+                {"access_id",  AccessKey},
+                {"access_secret", SecretKey}
+                }, 2);
+            var iAdapter = Amazon.S3.S3Adapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            this.AddAdapter(iAdapter);
+        }
+    }
+    [Command("Nebula", "Add a Nebula adapter to the global storage pool", new[] { "nebula" }, VolumeRequired = true)]
+    class AddNebulaAdapterCommand : AddAdapterConfig
+    {
+        [CommandOption("ServerUrl", "Server URL", new[] { "server-url", "url" }, Required = true)]
+        public String ServerUrl { get; set; }
+
+        [CommandOption("Name", "Adapter name", new[] { "name" })]
+        public String Name { get; set; }
+
+        protected override void Execute()
+        {
+            AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Nebula Adapter" : Name, typeof(NebulaAdapter), new Dictionary<string, string>{
+                {"server_url",  ServerUrl},
+                }, 2);
+            var iAdapter = NebulaAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            this.AddAdapter(iAdapter);
+        }
+    }
+    [Command("File System", "Add a file sysetm adapter to the global storage pool", new[] { "fs" }, VolumeRequired = true)]
+    class AddFileSystemAdapterCommand : AddAdapterConfig
+    {
+        [CommandOption("Path", "Path to storage root directory", new[] { "path" }, Required = true)]
+        public String TargetPath { get; set; }
+
+        [CommandOption("Name", "Adapter name", new[] { "name" })]
+        public String Name { get; set; }
+
+        protected override void Execute()
+        {
+            AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "File System Adapter" : Name, typeof(Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter), new Dictionary<string, string>{
+                {"path",  TargetPath},
+                }, 1);
+            var iAdapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            this.AddAdapter(iAdapter);
+        }
+    }
+
+    [Command("Remove", "Remove adapter from the global storage pool", new[] { "remove" }, VolumeRequired = true)]
+    class RemoveAdapterConfigCommand : StoragePoolCommand
+    {
+        // An int option, so a non-numeric value fails parsing with MalformedIntegerParamException.
+        [CommandOption("Id", "Adapter Id to be removed", new[] { "id" }, Required = true)]
+        public int Id { get; set; }
+
+        protected override void Execute()
+        {
+            INordelinAdapter foundAdapter = FindAdapterById(Id);
+
+            if (foundAdapter != null)
+            {
+                Console.WriteLine("Removing adapter:");
+                DescribeAdapter(foundAdapter);
+                // Saved right after removal so the stored config matches the pool.
+                VolumeRuntime.StoragePool.RemoveAdapter(foundAdapter);
+                VolumeRuntime.SaveConfig();
+            }
+            else
+            {
+                Console.WriteLine(String.Format("Adapter with id = {0} was not found.", this.Id));
+            }
+        }
+    }
+
+    [Command("List", "List adapters in global storage pool", new[] { "list" }, VolumeRequired = true)]
+    class ListAdapterConfigsCommand : StoragePoolCommand
+    {
+        protected override void Execute()
+        {
+            Console.WriteLine("Storage adapters:"); 
+            Console.WriteLine(); 
+            foreach (var adapter in VolumeRuntime.StoragePool.GetAdapters())
+            {
+                Console.WriteLine("Adapter:"); 
+                DescribeAdapter(adapter); 
+                Console.WriteLine();
+            }
+        }
+    }
+
+    [Command("Describe", "Describe adapter", new[] { "describe" }, VolumeRequired = true)]
+    class DescribeAdaptersCommand : StoragePoolCommand
+    {
+        [CommandOption("Id", "Adapter Id to be described", new[] { "id" }, Required = true)]
+        public int Id { get; set; }
+        protected override void Execute()
+        {
+            Console.WriteLine("Storage adapter:");
+            Console.WriteLine();
+            INordelinAdapter foundAdapter = FindAdapterById(Id);
+            if (foundAdapter != null)
+            {
+                DescribeAdapter(foundAdapter);
+            }
+            else
+            {
+                Console.WriteLine(String.Format("Adapter with id = {0} was not found.", this.Id));
+            }
+            Console.WriteLine();
+        }
+    }
+
+    /// <summary>
+    /// Declared without a base attribute, so it sits at the top level next to "pool", not under it.
+    /// </summary>
+    [Command("Health", "Scan the online adapters and determine the volume health", new[] { "health", "scan" }, VolumeRequired = true)]
+    class HealthCommand : CommandTreeNode
+    {
+        protected override void Execute()
+        {
+            Console.WriteLine("Scanning the online adapters and determine the volume health...");
+            // The atom map is rebuilt first so the health counts reflect the adapters' current
+            // contents.
+            VolumeRuntime.AtomRepository.RebuildAtomMap();
+            var volHealthComplete = true;
+            bool allVersionsScanned;
+            var volHealth = VolumeRuntime.AtomRepository.DetermineVolumeHealth(out allVersionsScanned);
+            if (!allVersionsScanned)
+            {
+                Console.WriteLine("Not able to scan all versions.  Results are not conclusive.");
+            }
+            foreach (var kv in volHealth.AdapterHealth)
+            {
+                Console.Write(String.Format("Adapter: {0} ", kv.Key));
+                var value = kv.Value;
+                // Complete only when counts match and nothing is missing or surplus; any other
+                // outcome marks the whole volume incomplete.
+                if (value.ExpectedCount == value.PresentCount && value.Missing.Count == 0 && value.Surplus.Count == 0)
+                {
+                    Console.WriteLine("is complete");
+                }
+                else
+                {
+                    volHealthComplete = false;
+                    // When both surplus and missing atoms exist, only the surplus is reported.
+                    if (value.Surplus.Count > 0)
+                    {
+                        Console.WriteLine(String.Format("has {0} atoms more than expected.", value.Surplus.Count)); 
+                        // Individual atoms are listed only when fewer than 10, to keep output
+                        // short.
+                        if (value.Surplus.Count < 10)
+                        {
+                            foreach (var surp in value.Surplus)
+                            {
+                                Console.WriteLine("Extra: {0}", surp); 
+                            }
+                        }
+                    }
+                    else
+                    {
+                        Console.WriteLine(String.Format("has {0} missing atoms.", value.Missing.Count));
+                        if (value.Missing.Count < 10)
+                        {
+                            foreach (var miss in value.Missing)
+                            {
+                                Console.WriteLine("Missing: {0}", miss); 
+                            }
+                        }
+                    }
+                }
+            }
+            if (volHealthComplete)
+            {
+                Console.WriteLine("All online adapters are fully synced.");
+            }
+            else
+            {
+                Console.WriteLine("The volume requires syncing..."); 
+                Console.WriteLine();
+            }
+            
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using Microsoft.Win32;
+using System.Reflection;
+using System.IO;
+
+namespace Nordelin.Controls.Utils
+{
+	public static class AutoStartUtil
+	{
+		private const String RUN_LOCATION = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+		private static string GetAutoStartValue()
+		{
+			// Stored command is the assembly path plus the flag; a path with spaces is not quoted.
+			return Assembly.GetExecutingAssembly().Location + " /autostart";
+		}
+
+		public static void SetAutoStart()
+		{
+			string execName = Assembly.GetExecutingAssembly().Location;
+			// Entry is named by the file name only, so copies with one name share an entry.
+			SetAutoStart( Path.GetFileName(execName), GetAutoStartValue());
+		}
+
+		public static void UnSetAutoStart()
+		{
+			string execName = Assembly.GetExecutingAssembly().Location;
+			UnSetAutoStart(Path.GetFileName(execName));
+		}
+
+		public static bool IsAutoStartEnabled()
+		{
+			string execName = Assembly.GetExecutingAssembly().Location;
+
+			return IsAutoStartEnabled(Path.GetFileName(execName), GetAutoStartValue());
+		}
+
+		public static void SetAutoStart(String keyName, String assemblyLocation)
+		{
+			RegistryKey key =
+				Registry.CurrentUser.CreateSubKey(RUN_LOCATION);
+			if (key == null)
+				throw new Exception("registry key not found: " + RUN_LOCATION);
+			key.SetValue(keyName, assemblyLocation);
+		}
+
+		public static bool IsAutoStartEnabled(String keyName, String assemblyLocation)
+		{
+			RegistryKey key = Registry.CurrentUser.OpenSubKey(RUN_LOCATION);
+			if (key == null)
+				return false;
+
+			string value = (string)key.GetValue(keyName);
+			if (value == null)
+				return false;
+
+			// Enabled only if the stored command matches exactly, so an entry pointing at another
+			// path or lacking the flag reads as off.
+			return value == assemblyLocation;
+		}
+
+		public static void UnSetAutoStart(String keyName)
+		{
+			RegistryKey key =
+				Registry.CurrentUser.CreateSubKey(RUN_LOCATION);
+			if (key == null)
+				throw new Exception("registry key not found: " + RUN_LOCATION);
+			// DeleteValue throws if the entry is absent, so unsetting twice fails.
+			key.DeleteValue(keyName);
+		}
+	}
+}
