@@ -5,7 +5,7 @@ using Nordelin.Core.Adapters;
 using Nordelin.Core.Adapters.Models;
 using Nordelin.Core.Config;
 using Nordelin.Core.Config.Models;
-using Nordelin.Core.Engine.Storage.StoragePool;
+using static Nordelin.Core.Engine.Storage.StoragePool;
 using Nordelin.Core.EventLog;
 using Nordelin.Core.Util;
 using Nordelin.Core.Web.RestClient;

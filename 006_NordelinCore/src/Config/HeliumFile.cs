@@ -199,6 +199,7 @@ namespace Nordelin.Core.Config
 			configDb.SetValue( "a", "volumeId", volumeConfig.VolumeId );
 			configDb.SetValue( "a", "volumeName", volumeConfig.VolumeName );
 			configDb.SetValue( "a", "currentRevisionOID", volumeConfig.CurrentRevisionOID );
+			configDb.SetValue( "a", "compressionEnabled", volumeConfig.CompressionEnabled.ToString() );
 
 			// Write the adapters
 			SQLiteBase configDbDb = configDb.BeginTransaction();

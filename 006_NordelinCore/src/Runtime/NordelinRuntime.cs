@@ -204,7 +204,7 @@ namespace Nordelin.Core.Runtime
             try
             {
                 var status = rt.StoragePool.DestroyVolume(volumeConfig.VolumeId);
-                if (status != Adapters.Models.AdapterStatus.Ok) return false;     // something bad happened, don't proceed
+                if (status != Adapters.Models.AdapterStatus.Success) return false;     // something bad happened, don't proceed
 
                 result = rt.StoragePool.VerifyDestroyVolume(volumeConfig.VolumeId);
                 if (!result) return false;   // something bad happened, don't proceed

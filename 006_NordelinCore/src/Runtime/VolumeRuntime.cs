@@ -7,7 +7,6 @@ using Nordelin.Core.Adapters;
 using Nordelin.Core.Config.Models;
 using Nordelin.Core.Util;
 using Nordelin.Core.EventLog;
-using Nordelin.Core.Utils;
 
 using Nordelin.Core.SQLite;
 using Nordelin.Core.Engine.Storage;
@@ -15,8 +14,6 @@ using Nordelin.Core.Engine.Processors;
 using Nordelin.Core.Engine.AtomRepository;
 using Nordelin.Core.Engine.FileSystem;
 using Nordelin.Core.Engine.ObjectStore;
-using Nordelin.Core.Engine.Index;
-using Nordelin.Core.Engine.Mount;
 using Nordelin.Core.Engine.DataEnvelopes;
 using Nordelin.Core.Engine.DataEnvelopes.Models;
 

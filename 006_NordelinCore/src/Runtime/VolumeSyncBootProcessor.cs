@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Nordelin.Core.Adapters;
-using Nordelin.Core.Engine.ObjectStore.ObjectStore;
-using Nordelin.Core.Engine.AtomRepository.AtomRepository;
 using Nordelin.Core.Engine.Storage;
 using Nordelin.Core.Engine.AtomRepository.Models;
 using Nordelin.Core.Util;

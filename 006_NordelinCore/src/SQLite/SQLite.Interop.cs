@@ -227,7 +227,8 @@ namespace Nordelin.Core.SQLite
         {
             byte[] baseNamePointer = null;
             ReadOnly = readOnly;
-            int flags = SQLITE_OPEN_CREATE | (readOnly ? SQLITE_OPEN_READONLY : SQLITE_OPEN_READWRITE);
+            // SQLite refuses CREATE together with READONLY, so only a read-write open may create.
+            int flags = readOnly ? SQLITE_OPEN_READONLY : (SQLITE_OPEN_CREATE | SQLITE_OPEN_READWRITE);
             baseNamePointer = StringToPointer(baseName);
             if (sqlite3_open_v2(baseNamePointer, out _databasePtr, flags, IntPtr.Zero) != SQLITE_OK)
             {

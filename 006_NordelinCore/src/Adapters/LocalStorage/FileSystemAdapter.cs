@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using Nordelin.Core.Adapters.Models;
 using Nordelin.Core.Config.Models;
-using Nordelin.Core.Engine.Storage.StoragePool;
+using static Nordelin.Core.Engine.Storage.StoragePool;
 using Nordelin.Core.EventLog;
 using Nordelin.Core.Util;
 

@@ -289,7 +289,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
                 // A null table means no row matched and yields AtomNotFound; a table with rows is
                 // read from its first row only.
                 atomData = (table == null) ? null : GetData(table.Rows[0]);
-                result = (atomData == null) ? AdapterStatus.AtomNotFound : AdapterStatus.Success;
+                result = (atomData == null) ? AdapterStatus.NotFound : AdapterStatus.Success;
             }
             catch (Exception ex)
             {

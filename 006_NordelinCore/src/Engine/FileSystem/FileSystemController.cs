@@ -463,7 +463,7 @@ namespace Nordelin.Core.Engine.FileSystem
                 newFileNodeInfo.CloudHealth = DetermineNodeCloudHealth(newFileNodeInfo);
                 newFileNodeInfo.LocalState = FileNodeLocalState.Moved;
                 _serializer.UpdateNode(newFileNodeInfo);
-                _objectStore.WriteNode(fileNode);
+                _objectStore.WriteNode(fileNode, 1);
                 OnNodeChangeEvent(newFileNodeInfo, Path.Combine(Path.GetDirectoryName(path), newName));
             }
             else if (info is DirectoryNodeInfo)
@@ -489,7 +489,7 @@ namespace Nordelin.Core.Engine.FileSystem
                 // Children are moved to the new directory id in the index before the old node is
                 // marked deleted.
                 _serializer.MoveChildren(info.ObjectId, newDirInfo.ObjectId);
-                _objectStore.WriteNode(dirNode);
+                _objectStore.WriteNode(dirNode, 1);
                 OnNodeChangeEvent(newDirInfo, Path.Combine(Path.GetDirectoryName(path), newName));
             }
             // The old node is marked Deleted after the new one is written, so both coexist briefly

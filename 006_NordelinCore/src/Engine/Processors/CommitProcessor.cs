@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
+using Nordelin.Core.Adapters;
 using Nordelin.Core.Config;
 using Nordelin.Core.Engine.AtomRepository;
 using Nordelin.Core.Engine.AtomRepository.Models;
@@ -393,7 +394,7 @@ namespace Nordelin.Core.Engine.Processors
                         }
 
                         success = _atomRepository.DistributeAtom(atomInfo, compressedData,
-                            DistributionPolicy.Primary, DistributionPolicy.One);
+                            StorageTier.Tier0, StorageTier.Tier1);
                         if (!success)
                         {
                             OnFailure(request);
@@ -662,7 +663,7 @@ namespace Nordelin.Core.Engine.Processors
                     // valid prefix of a short last block.
                     envelopeWriter.WriteAtom(atomData, atom, _atomRepository.CompressionEnabled, out compressedData);
                     success = _atomRepository.DistributeAtom(atom, compressedData,
-                        DistributionPolicy.One, DistributionPolicy.One);
+                        StorageTier.Tier1, StorageTier.Tier1);
 
                     if (!success)
                     {

@@ -12,10 +12,10 @@ namespace Nordelin.Core.Engine.FileSystem.Models {
 		public bool IsRetrieving { get; set; }
 		public bool IsCommitting { get; set; }
 		/// <summary>
-		/// Any local state other than None or Cloud, including Deleted and Moved, counts as needing
+		/// Any local state other than Unmodified or Cloud, including Deleted and Moved, counts as needing
 		/// a commit.
 		/// </summary>
-		public bool NeedsCommit { get { return LocalState != FileNodeLocalState.None && LocalState != FileNodeLocalState.Cloud; } }
+		public bool NeedsCommit { get { return LocalState != FileNodeLocalState.Unmodified && LocalState != FileNodeLocalState.Cloud; } }
 		public bool IsDeleted { get { return LocalState == FileNodeLocalState.Deleted; } }
 		public bool IsMoved { get { return LocalState == FileNodeLocalState.Moved; } }
 	}
