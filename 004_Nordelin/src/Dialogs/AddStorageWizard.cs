@@ -367,7 +367,7 @@ namespace Nordelin.Dialogs {
 
             // Local folders go in tier T1, while S3 accounts use T2.
             var config = new AdapterConfig("File System Adapter", 
-                typeof(FileSystemAdapter), new Dictionary<string, string> { { "path", textBoxStorageFolder.Text } }, Tier.T1);
+                typeof(FileSystemAdapter), new Dictionary<string, string> { { "path", textBoxStorageFolder.Text } }, StorageTier.Tier1);
             
             FileSystemAdapter adapter = FileSystemAdapter.Create(_volumeRuntime.StoragePool.AdapterConnectivtyEvent, 
                 config);
@@ -464,7 +464,7 @@ namespace Nordelin.Dialogs {
             config["data_reliability"] = checkBoxRRS.Checked ? "REDUCED_REDUNDANCY" : null;
 
             var adapterConfig = new AdapterConfig(string.IsNullOrEmpty(Name) ? "Amazon S3 Adapter" : Name, 
-                typeof(S3Adapter), config, Tier.T2);
+                typeof(S3Adapter), config, StorageTier.Tier2);
 
             INordelinAdapter adapter = S3Adapter.Create(_volumeRuntime.StoragePool.AdapterConnectivtyEvent,
                 adapterConfig);

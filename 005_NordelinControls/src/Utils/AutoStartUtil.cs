@@ -12,25 +12,25 @@ namespace Nordelin.Controls.Utils
 		private static string GetAutoStartValue()
 		{
 			// Stored command is the assembly path plus the flag; a path with spaces is not quoted.
-			return Assembly.GetExecutingAssembly().Location + " /autostart";
+			return Assembly.GetEntryAssembly().Location + " /autostart";
 		}
 
 		public static void SetAutoStart()
 		{
-			string execName = Assembly.GetExecutingAssembly().Location;
+			string execName = Assembly.GetEntryAssembly().Location;
 			// Entry is named by the file name only, so copies with one name share an entry.
 			SetAutoStart( Path.GetFileName(execName), GetAutoStartValue());
 		}
 
 		public static void UnSetAutoStart()
 		{
-			string execName = Assembly.GetExecutingAssembly().Location;
+			string execName = Assembly.GetEntryAssembly().Location;
 			UnSetAutoStart(Path.GetFileName(execName));
 		}
 
 		public static bool IsAutoStartEnabled()
 		{
-			string execName = Assembly.GetExecutingAssembly().Location;
+			string execName = Assembly.GetEntryAssembly().Location;
 
 			return IsAutoStartEnabled(Path.GetFileName(execName), GetAutoStartValue());
 		}
