@@ -60,7 +60,7 @@ namespace NormeTix.Adapter
         {
             if (_isConnected)
             {
-                return AdapterStatus.STATUS_SUCCESS;
+                return AdapterStatus.Success;
             }
 
             // The client is created before the state is set, so every operation that passes the
@@ -79,7 +79,7 @@ namespace NormeTix.Adapter
                 SetConnectedState(isOk);
             }
 
-            return AdapterStatus.STATUS_SUCCESS;
+            return AdapterStatus.Success;
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace NormeTix.Adapter
         public AdapterStatus Disconnect()
         {
             SetConnectedState(false);
-            return AdapterStatus.STATUS_SUCCESS;
+            return AdapterStatus.Success;
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace NormeTix.Adapter
         {
             if (!_isConnected)
             {
-                return AdapterStatus.STATUS_NOT_CONNECTED;
+                return AdapterStatus.Disconnected;
             }
 
             AdapterStatus result;
@@ -108,24 +108,24 @@ namespace NormeTix.Adapter
             {
                 string path = string.Format("/volume/{0}/{1}", volumeId, atomId);
                 _client.InvokeDelete<NebulaStatusResponse>("deleteAtom", path);
-                result = AdapterStatus.STATUS_SUCCESS;
+                result = AdapterStatus.Success;
             }
             catch (WebException ex)
             {
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
                 if (ex.Response is HttpWebResponse)
                 {
                     HttpWebResponse httpResp = ex.Response as HttpWebResponse;
                     if (httpResp.StatusCode == HttpStatusCode.NotFound)
                     {
-                        result = AdapterStatus.STATUS_SUCCESS;
+                        result = AdapterStatus.Success;
                     }
                 }
             }
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.ToString());
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
             }
             return result;
         }
@@ -138,7 +138,7 @@ namespace NormeTix.Adapter
         {
             if (!_isConnected)
             {
-                return AdapterStatus.STATUS_NOT_CONNECTED;
+                return AdapterStatus.Disconnected;
             }
 
             AdapterStatus result;
@@ -146,24 +146,24 @@ namespace NormeTix.Adapter
             {
                 string path = string.Format("/manage/volume/{0}", volumeId);
                 _client.InvokeDelete<NebulaStatusResponse>("destroyVolume", path);
-                result = AdapterStatus.STATUS_SUCCESS;
+                result = AdapterStatus.Success;
             }
             catch (WebException ex)
             {
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
                 if (ex.Response is HttpWebResponse)
                 {
                     HttpWebResponse httpResp = ex.Response as HttpWebResponse;
                     if (httpResp.StatusCode == HttpStatusCode.NotFound)
                     {
-                        result = AdapterStatus.STATUS_SUCCESS;
+                        result = AdapterStatus.Success;
                     }
                 }
             }
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.ToString());
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
             }
             return result;
         }
@@ -177,10 +177,10 @@ namespace NormeTix.Adapter
             if (!_isConnected)
             {
                 volumeIds = new string[0];
-                return AdapterStatus.STATUS_NOT_CONNECTED;
+                return AdapterStatus.Disconnected;
             }
 
-            AdapterStatus result = AdapterStatus.STATUS_SUCCESS;
+            AdapterStatus result = AdapterStatus.Success;
             try
             {
                 String path = string.Format("/manage/volumes");
@@ -189,13 +189,13 @@ namespace NormeTix.Adapter
             }
             catch (HeliumWebConnectFailureException)
             {
-                result = AdapterStatus.STATUS_NOT_CONNECTED;
+                result = AdapterStatus.Disconnected;
                 volumeIds = new string[0];
             }
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.ToString());
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
                 volumeIds = new string[0];
             }
             return result;
@@ -209,10 +209,10 @@ namespace NormeTix.Adapter
             if (!_isConnected)
             {
                 descriptions = new AtomDescription[0];
-                return AdapterStatus.STATUS_NOT_CONNECTED;
+                return AdapterStatus.Disconnected;
             }
 
-            AdapterStatus result = AdapterStatus.STATUS_SUCCESS;
+            AdapterStatus result = AdapterStatus.Success;
             try
             {
                 String path = string.Format("/volume/{0}", volumeId);
@@ -221,21 +221,29 @@ namespace NormeTix.Adapter
             }
             catch (HeliumWebConnectFailureException)
             {
-                result = AdapterStatus.STATUS_NOT_CONNECTED;
+                result = AdapterStatus.Disconnected;
                 descriptions = new AtomDescription[0];
             }
             catch (HeliumNotFoundException)
             {
-                result = AdapterStatus.STATUS_SUCCESS;
+                result = AdapterStatus.Success;
                 descriptions = new AtomDescription[0];
             }
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.ToString());
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
                 descriptions = new AtomDescription[0];
             }
             return result;
+        }
+
+        /// <summary>
+        /// The server has no route that moves atoms between volumes.
+        /// </summary>
+        public AdapterStatus MoveAtoms(string srcVolumeId, string destVolumeId)
+        {
+            return AdapterStatus.NotSupported;
         }
 
         /// <summary>
@@ -246,10 +254,10 @@ namespace NormeTix.Adapter
             if (!_isConnected)
             {
                 atomData = null;
-                return AdapterStatus.STATUS_NOT_CONNECTED;
+                return AdapterStatus.Disconnected;
             }
 
-            AdapterStatus result = AdapterStatus.STATUS_SUCCESS;
+            AdapterStatus result = AdapterStatus.Success;
             try
             {
                 string path = string.Format("/volume/{0}/{1}", volumeId, atomId);
@@ -257,13 +265,13 @@ namespace NormeTix.Adapter
             }
             catch (HeliumWebConnectFailureException)
             {
-                result = AdapterStatus.STATUS_NOT_CONNECTED;
+                result = AdapterStatus.Disconnected;
                 atomData = null;
             }
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.ToString());
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
                 atomData = null;
             }
             return result;
@@ -276,10 +284,10 @@ namespace NormeTix.Adapter
         {
             if (!_isConnected)
             {
-                return AdapterStatus.STATUS_NOT_CONNECTED;
+                return AdapterStatus.Disconnected;
             }
 
-            AdapterStatus result = AdapterStatus.STATUS_SUCCESS;
+            AdapterStatus result = AdapterStatus.Success;
             try
             {
                 string path = string.Format("/volume/{0}/{1}", volumeId, atomId);
@@ -287,16 +295,16 @@ namespace NormeTix.Adapter
             }
             catch (HeliumWebConnectFailureException)
             {
-                result = AdapterStatus.STATUS_NOT_CONNECTED;
+                result = AdapterStatus.Disconnected;
             }
             catch (HeliumAccessDeniedException)
             {
-                result = AdapterStatus.STATUS_NO_SPACE;
+                result = AdapterStatus.DeviceFull;
             }
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.ToString());
-                result = AdapterStatus.STATUS_ERROR;
+                result = AdapterStatus.OperationFailed;
             }
             return result;
         }

@@ -99,7 +99,7 @@ namespace NordelinServer.Adapter
 			// A second call keeps the existing client and raises no connectivity event.
 			if (_isConnected)
 			{
-				return AdapterStatus.SUCCESS;
+				return AdapterStatus.Success;
 			}
 
 			GetClient();
@@ -108,7 +108,7 @@ namespace NordelinServer.Adapter
 
 			SetConnectedState(success);
 
-			return AdapterStatus.SUCCESS;
+			return AdapterStatus.Success;
 		}
 
 		/// <summary>
@@ -118,7 +118,7 @@ namespace NordelinServer.Adapter
 		public AdapterStatus Disconnect()
 		{
 			SetConnectedState(false);
-			return AdapterStatus.SUCCESS;
+			return AdapterStatus.Success;
 		}
 
 		/// <summary>
@@ -134,10 +134,24 @@ namespace NordelinServer.Adapter
 			// from the unsupported operation.
 			if (!_isConnected)
 			{
-				return AdapterStatus.IO_ERROR;
+				return AdapterStatus.Disconnected;
 			}
 
-			return AdapterStatus.METHOD_NOT_SUPPORTED;
+			return AdapterStatus.NotSupported;
+		}
+
+		/// <summary>
+		/// Moving atoms between volumes is not supported by this adapter; the service has no route
+		/// for it. An I/O error is reported if the adapter is not connected.
+		/// </summary>
+		public AdapterStatus MoveAtoms(string srcVolumeId, string destVolumeId)
+		{
+			if (!_isConnected)
+			{
+				return AdapterStatus.Disconnected;
+			}
+
+			return AdapterStatus.NotSupported;
 		}
 
 		/// <summary>
@@ -150,10 +164,10 @@ namespace NordelinServer.Adapter
 		{
 			if (!_isConnected)
 			{
-				return AdapterStatus.IO_ERROR;
+				return AdapterStatus.Disconnected;
 			}
 
-			return AdapterStatus.METHOD_NOT_SUPPORTED;
+			return AdapterStatus.NotSupported;
 		}
 
 		/// <summary>
@@ -172,10 +186,10 @@ namespace NordelinServer.Adapter
 			if (!_isConnected)
 			{
 				volumeIds = new string[] { };
-				return AdapterStatus.IO_ERROR;
+				return AdapterStatus.Disconnected;
 			}
 
-			AdapterStatus adapterStatus = AdapterStatus.SUCCESS;
+			AdapterStatus adapterStatus = AdapterStatus.Success;
 			try
 			{
 				var resource = string.Format("/storage/describe/volumes.xml");
@@ -186,13 +200,13 @@ namespace NordelinServer.Adapter
 			}
 			catch (HeliumWebConnectFailureException)
 			{
-				adapterStatus = AdapterStatus.IO_ERROR;
+				adapterStatus = AdapterStatus.Disconnected;
 				volumeIds = new string[] { };
 			}
 			catch (Exception ex)
 			{
 				HeliumEventLog.Instance.Error(ex.ToString());
-				adapterStatus = AdapterStatus.GENERAL_ERROR;
+				adapterStatus = AdapterStatus.OperationFailed;
 				volumeIds = new string[] { };
 			}
 
@@ -214,10 +228,10 @@ namespace NordelinServer.Adapter
 			if (!_isConnected)
 			{
 				descriptions = new AtomDescription[] { };
-				return AdapterStatus.IO_ERROR;
+				return AdapterStatus.Disconnected;
 			}
 
-			AdapterStatus adapterStatus = AdapterStatus.SUCCESS;
+			AdapterStatus adapterStatus = AdapterStatus.Success;
 			try
 			{
 				// The volume ID goes into the path as is, e.g. "v1" gives
@@ -230,18 +244,18 @@ namespace NordelinServer.Adapter
 			}
 			catch (HeliumWebConnectFailureException)
 			{
-				adapterStatus = AdapterStatus.IO_ERROR;
+				adapterStatus = AdapterStatus.Disconnected;
 				descriptions = new AtomDescription[] { };
 			}
 			catch (HeliumNotFoundException)
 			{
-				adapterStatus = AdapterStatus.SUCCESS;
+				adapterStatus = AdapterStatus.Success;
 				descriptions = new AtomDescription[] { };
 			}
 			catch (Exception ex)
 			{
 				HeliumEventLog.Instance.Error(ex.ToString());
-				adapterStatus = AdapterStatus.GENERAL_ERROR;
+				adapterStatus = AdapterStatus.OperationFailed;
 				descriptions = new AtomDescription[] { };
 			}
 
@@ -267,10 +281,10 @@ namespace NordelinServer.Adapter
 				// Unlike the listing methods, a failed read returns null data rather than an empty
 				// array.
 				atomData = null;
-				return AdapterStatus.IO_ERROR;
+				return AdapterStatus.Disconnected;
 			}
 
-			AdapterStatus adapterStatus = AdapterStatus.SUCCESS;
+			AdapterStatus adapterStatus = AdapterStatus.Success;
 			try
 			{
 				var resource = string.Format("/storage/read/{0}/{1}.xml", volumeId, atomId);
@@ -278,13 +292,13 @@ namespace NordelinServer.Adapter
 			}
 			catch (HeliumWebConnectFailureException)
 			{
-				adapterStatus = AdapterStatus.IO_ERROR;
+				adapterStatus = AdapterStatus.Disconnected;
 				atomData = null;
 			}
 			catch (Exception ex)
 			{
 				HeliumEventLog.Instance.Error(ex.ToString());
-				adapterStatus = AdapterStatus.GENERAL_ERROR;
+				adapterStatus = AdapterStatus.OperationFailed;
 				atomData = null;
 			}
 
@@ -306,10 +320,10 @@ namespace NordelinServer.Adapter
 		{
 			if (!_isConnected)
 			{
-				return AdapterStatus.IO_ERROR;
+				return AdapterStatus.Disconnected;
 			}
 
-			AdapterStatus adapterStatus = AdapterStatus.SUCCESS;
+			AdapterStatus adapterStatus = AdapterStatus.Success;
 			try
 			{
 				var resource = string.Format("/storage/write/{0}/{1}.xml", volumeId, atomId);
@@ -319,16 +333,16 @@ namespace NordelinServer.Adapter
 			}
 			catch (HeliumWebConnectFailureException)
 			{
-				adapterStatus = AdapterStatus.IO_ERROR;
+				adapterStatus = AdapterStatus.Disconnected;
 			}
 			catch (HeliumAccessDeniedException)
 			{
-				adapterStatus = AdapterStatus.DENIED;
+				adapterStatus = AdapterStatus.AccessDenied;
 			}
 			catch (Exception ex)
 			{
 				HeliumEventLog.Instance.Error(ex.ToString());
-				adapterStatus = AdapterStatus.GENERAL_ERROR;
+				adapterStatus = AdapterStatus.OperationFailed;
 			}
 
 			return adapterStatus;

@@ -7,8 +7,6 @@ using Nordelin.Core.Config;
 
 using System.Diagnostics;
 using Nordelin.Core.EventLog;
-using Nordelin.Core.Cache;
-using Nordelin.Core.Interop.Aws;
 using Nordelin.Core.Engine;
 using Nordelin.Core.Engine.FileSystem;
 using Nordelin.Core.Engine.AtomRepository;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Nordelin.Core.Adapters;
 using Nordelin.Core.Adapters.Models;
-using Nordelin.Core.Adapters.Serialization;
 using Nordelin.Core.Config.Models;
-using Nordelin.Core.DataSource;
 using Nordelin.Core.Engine.AtomRepository.Models;
 using Nordelin.Core.Engine.DataEnvelopes;
 using Nordelin.Core.Engine.ObjectStore;
@@ -43,7 +41,7 @@ namespace CloudCmd.Commands
             string[] volumeIdList;
             var status = adapter.Connect();
 
-            if (status != AdapterStatus.Ok)
+            if (status != AdapterStatus.Success)
             {
                 Console.WriteLine("Unable to connect adapter.");
                 return;
@@ -51,7 +49,7 @@ namespace CloudCmd.Commands
 
             status = adapter.DescribeVolumes(out volumeIdList);
 
-            if (status != AdapterStatus.Ok)
+            if (status != AdapterStatus.Success)
             {
                 Console.WriteLine("Failed to scan adapter.");
                 return;
@@ -93,7 +91,7 @@ namespace CloudCmd.Commands
             AtomDescription[] atomDescriptions;
             var status = adapter.Describe(volumeId, out atomDescriptions);
 
-            if (status != AdapterStatus.Ok)
+            if (status != AdapterStatus.Success)
             {
                 Console.WriteLine(string.Format("Failed to scan adapter volume: {0}", volumeId));
             }
@@ -123,7 +121,7 @@ namespace CloudCmd.Commands
                 byte[] buffer;
                 var status = adapter.ReadAtom(volumeId, oid, out buffer);
 
-                if (status != AdapterStatus.Ok)
+                if (status != AdapterStatus.Success)
                 {
                     Console.WriteLine(string.Format("Failed to read commit object: {0}", oid));
                     continue;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using Nordelin.Core.Engine.FileSystem.Actions;
 using Nordelin.Core.Engine.FileSystem.Models;
 using Nordelin.Core.Runtime;
 
@@ -69,7 +68,7 @@ namespace CloudCmd.Commands
                                                     string.Format(c_datetime, item.LastWriteTime),
                                                     "<DIR>",
                                                     string.Format("{0}{1}", GetLocalStateIndicator(item.LocalState),
-                                                                  item.LocalState != FileNodeLocalState.Ghosted
+                                                                  item.LocalState != FileNodeLocalState.Cloud
                                                                       ? GetCloudHealthIndicator(item.CloudHealth)
                                                                       : string.Empty),
                                                     item.Name));
@@ -122,7 +121,7 @@ namespace CloudCmd.Commands
             Console.WriteLine(string.Format("{2,-3}{1,9}  {0,-18} {3}",
                                      string.Format(c_datetime, lastWriteTime),
                                      FileSizeToString(fileSize),
-                                     string.Format("{0}{1}", GetLocalStateIndicator(item.LocalState), item.LocalState != FileNodeLocalState.Ghosted ? GetCloudHealthIndicator(item.CloudHealth) : string.Empty),
+                                     string.Format("{0}{1}", GetLocalStateIndicator(item.LocalState), item.LocalState != FileNodeLocalState.Cloud ? GetCloudHealthIndicator(item.CloudHealth) : string.Empty),
                                      item.Name));
         }
 
@@ -152,20 +151,18 @@ namespace CloudCmd.Commands
             return string.Format("{0} GB", (fileSize / c_gb).ToString("N", _nfi));
         }
 
-        // Ghosted, Hydrated and Inserted all share "+", so the column cannot tell them apart.
+        // Cloud and Added share "+", so the column cannot tell them apart.
         private static string GetLocalStateIndicator(FileNodeLocalState state)
         {
             switch (state)
             {
-                case FileNodeLocalState.Ghosted:
+                case FileNodeLocalState.Cloud:
                     return "+";
                 case FileNodeLocalState.Unmodified:
                     return " ";
                 case FileNodeLocalState.Deleted:
                     return "X";
-                case FileNodeLocalState.Hydrated:
-                    return "+";
-                case FileNodeLocalState.Inserted:
+                case FileNodeLocalState.Added:
                     return "+";
                 case FileNodeLocalState.Modified:
                     return "@";
@@ -179,11 +176,9 @@ namespace CloudCmd.Commands
         {
             switch (health)
             {
-                case FileNodeCloudHealth.Ok:
+                case FileNodeCloudHealth.Available:
                     return "^";
-                case FileNodeCloudHealth.Conflict:
-                    return "!";
-                case FileNodeCloudHealth.PartialData:
+                case FileNodeCloudHealth.SyncRequired:
                     return "*";
                 default:
                     return string.Empty;

@@ -16,9 +16,8 @@ namespace CloudCmd.Commands
                 return;
             }
 
-            // Index 0 is treated as the latest, relying on the store returning the newest revision
-            // first.
-            Nordelin.Core.Engine.AtomRepository.Models.RevisionDescription revision = revisions[0];
+            // The store returns the revisions oldest first, so the last one is the latest.
+            Nordelin.Core.Engine.AtomRepository.Models.RevisionDescription revision = revisions[revisions.Count - 1];
 
             Console.WriteLine("Revision:");
 

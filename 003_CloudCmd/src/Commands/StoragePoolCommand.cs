@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using NormeTix.Adapter;
+using NordelinServer.Adapter;
+using Nordelin.Core.Adapters.LocalStorage;
 using Nordelin.Core.Adapters;
 using Nordelin.Core.Config.Models;
 
@@ -139,6 +141,45 @@ namespace CloudCmd.Commands
                 {"path",  TargetPath},
                 }, 1);
             var iAdapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            this.AddAdapter(iAdapter);
+        }
+    }
+
+    [Command("Nordelin", "Add a Nordelin storage service adapter to the global storage pool", new[] { "nordelin" }, VolumeRequired = true)]
+    class AddNordelinServerAdapterCommand : AddAdapterConfig
+    {
+        [CommandOption("AccessId", "Nordelin storage service access id", new[] { "access-id" }, Required = true)]
+        public String AccessId { get; set; }
+        [CommandOption("AccessSecret", "Nordelin storage service access secret", new[] { "access-secret" }, Required = true)]
+        public String AccessSecret { get; set; }
+        [CommandOption("Name", "Adapter name", new[] { "name" })]
+        public String Name { get; set; }
+
+        protected override void Execute()
+        {
+            AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Nordelin Storage Adapter" : Name, typeof(NordelinServerAdapter), new Dictionary<string, string>{
+                {NordelinServerAdapter.KEY_ACCESS_ID, AccessId},
+                {NordelinServerAdapter.KEY_ACCESS_SECRET, AccessSecret}
+                }, 2);
+            var iAdapter = NordelinServerAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            this.AddAdapter(iAdapter);
+        }
+    }
+    [Command("SQLite", "Add a SQLite database adapter to the global storage pool", new[] { "sqlite" }, VolumeRequired = true)]
+    class AddSQLiteAdapterCommand : AddAdapterConfig
+    {
+        [CommandOption("Path", "Path to the database file", new[] { "path" }, Required = true)]
+        public String TargetPath { get; set; }
+
+        [CommandOption("Name", "Adapter name", new[] { "name" })]
+        public String Name { get; set; }
+
+        protected override void Execute()
+        {
+            AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "SQLite Adapter" : Name, typeof(SQLiteAdapter), new Dictionary<string, string>{
+                {SQLiteAdapter.KEY_PATH, TargetPath},
+                }, 1);
+            var iAdapter = SQLiteAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
             this.AddAdapter(iAdapter);
         }
     }

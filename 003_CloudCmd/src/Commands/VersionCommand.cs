@@ -32,7 +32,7 @@ namespace CloudCmd.Commands
                 }
 
                 // A version equal to or newer than the published one counts as up to date.
-                var comp = asmName.Version.CompareTo(versionInfo);
+                var comp = asmName.Version.CompareTo(versionInfo.AppVersion);
                 if (comp >= 0)
                 {
                     // Already at latest version
@@ -40,7 +40,7 @@ namespace CloudCmd.Commands
                     return;
                 }
 
-                System.Console.WriteLine("New version available: " + versionInfo);
+                System.Console.WriteLine("New version available: " + versionInfo.AppVersion);
             }
         }
     }

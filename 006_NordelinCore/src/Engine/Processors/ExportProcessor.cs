@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Nordelin.Core.Engine.AtomRepository;
 using Nordelin.Core.Engine.AtomRepository.Models;
@@ -220,8 +221,27 @@ namespace Nordelin.Core.Engine.Processors
                 }
             }
 
-            File.SetLastWriteTimeUtc(request.Path, fileNode.LastWriteTime);
+            SetLastWriteTimeUtc(request.Path, fileNode.LastWriteTime);
             return true;
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int utimensat(int dirfd, string path, long[] times, int flags);
+
+        /// <summary>
+        /// Mono sets write times in whole microseconds, which would make the file read as modified,
+        /// so on Unix the time is set to the 100 ns tick through utimensat.
+        /// </summary>
+        private static void SetLastWriteTimeUtc(string path, DateTime time)
+        {
+            File.SetLastWriteTimeUtc(path, time);
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                const int AT_FDCWD = -100;
+                const long UTIME_OMIT = (1L << 30) - 2L;
+                long ticks = time.Ticks - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks;
+                utimensat(AT_FDCWD, path, new[] { 0, UTIME_OMIT, ticks / TimeSpan.TicksPerSecond, ticks % TimeSpan.TicksPerSecond * 100 }, 0);
+            }
         }
     }
 }
