@@ -12,7 +12,7 @@ namespace Nordelin.Controls
 		public AboutDialog(string productName) : base("About " + productName)
 		{
 			AddText(productName, true);
-			AddText("Version " + Assembly.GetEntryAssembly().GetName().Version, false);
+			AddText("Version " + (Assembly.GetEntryAssembly() ?? typeof(AboutDialog).Assembly).GetName().Version, false);
 			AddButtons(CreateButton("OK", DialogResult.OK));
 		}
 	}

@@ -9,28 +9,36 @@ namespace Nordelin.Controls.Utils
 	{
 		private const String RUN_LOCATION = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
+		/// <summary>
+		/// The program that was started; a host without one (a test runner) names this library.
+		/// </summary>
+		private static string ProgramPath
+		{
+			get { return (Assembly.GetEntryAssembly() ?? typeof(AutoStartUtil).Assembly).Location; }
+		}
+
 		private static string GetAutoStartValue()
 		{
 			// Stored command is the assembly path plus the flag; a path with spaces is not quoted.
-			return Assembly.GetEntryAssembly().Location + " /autostart";
+			return ProgramPath + " /autostart";
 		}
 
 		public static void SetAutoStart()
 		{
-			string execName = Assembly.GetEntryAssembly().Location;
+			string execName = ProgramPath;
 			// Entry is named by the file name only, so copies with one name share an entry.
 			SetAutoStart( Path.GetFileName(execName), GetAutoStartValue());
 		}
 
 		public static void UnSetAutoStart()
 		{
-			string execName = Assembly.GetEntryAssembly().Location;
+			string execName = ProgramPath;
 			UnSetAutoStart(Path.GetFileName(execName));
 		}
 
 		public static bool IsAutoStartEnabled()
 		{
-			string execName = Assembly.GetEntryAssembly().Location;
+			string execName = ProgramPath;
 
 			return IsAutoStartEnabled(Path.GetFileName(execName), GetAutoStartValue());
 		}

@@ -209,18 +209,21 @@ namespace Nordelin.Core.Config
                 return null;
             }
 
-            SaveVolumeConfigs (new List<VolumeConfig>{ config });
+            var configs = LoadVolumeConfigs ();
+            configs.Add (config);
+            SaveVolumeConfigs (configs);
 
 			return config; 
         }
 
         public void SaveVolumeConfigs (List<VolumeConfig> volumeConfigs)
         {
-            // All inserts share one transaction: any failure rolls back every row of the batch and
-            // rethrows.
+            // The list replaces the stored one, so removed volumes leave the library. All rows
+            // share one transaction: any failure rolls back every row of the batch and rethrows.
             var db = BeginTransaction ();
 
             try {
+                db.ExecuteNonQuery ("delete from volume_info");
                 IntPtr insertStmt = db.PrepareStatement ("insert into volume_info (helium_file_path) values (?)");
 
                 foreach (var c in volumeConfigs) {
