@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using Nordelin.Core.Config;
 using Nordelin.Core.SQLite;
 
 namespace Nordelin.Tests.Cli
@@ -64,13 +63,21 @@ namespace Nordelin.Tests.Cli
 
         /// <summary>
         /// Stores a setting of group "a" in CloudCmd's core settings, where it wins over App.config.
+        /// The file is written directly, so CloudCmd makes its own keys when it first opens it.
         /// </summary>
         public void SetCoreSetting(string key, string value)
         {
             var folder = Path.Combine(ConfigHome, "CloudCmd");
-            CoreSettings.Load(folder);
-            CoreSettings.Instance.SetValue("a", key, value);
-            DatabaseConnectionPool.Remove(Path.Combine(folder, "core-settings.db"));
+            Directory.CreateDirectory(folder);
+            using (var db = new SQLiteBase(Path.Combine(folder, "core-settings.db")))
+            {
+                db.ExecuteNonQuery("CREATE TABLE IF NOT EXISTS settings (group_id TEXT, setting_key TEXT, setting_value TEXT, PRIMARY KEY(group_id, setting_key) ON CONFLICT REPLACE)");
+                var insert = db.PrepareStatement("insert into settings values (?, ?, ?)");
+                SQLiteBase.BindText(insert, 1, "a");
+                SQLiteBase.BindText(insert, 2, key);
+                SQLiteBase.BindText(insert, 3, value);
+                db.ExecuteNonQueryPreparedStatement(insert);
+            }
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Threading;
 using Nordelin.Core.Adapters.LocalStorage;
+using Nordelin.Core.Config;
 using Nordelin.Core.Config.Models;
 using Nordelin.Core.Engine.FileSystem.Models;
 using Nordelin.Core.Engine.ObjectStore.Models;
@@ -88,6 +89,53 @@ namespace Nordelin.Tests.Core
 
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(volumeRoot, "big.bin")));
             Assert.Equal("hello volume", File.ReadAllText(Path.Combine(volumeRoot, "sub", "note.txt")));
+            List<FileNodeInfo> files;
+            List<DirectoryNodeInfo> dirs;
+            runtime.FileSystem.FindFiles(runtime.FileSystem.GetRootDirectoryNodeInfo(), volumeRoot, true, out files, out dirs);
+            Assert.Equal(FileNodeLocalState.Unmodified, files.Find(f => f.Name == "big.bin").LocalState);
+        }
+
+        [Fact]
+        public void CorruptedAtomIsRefused()
+        {
+            var volumeRoot = Path.Combine(_root, "vol");
+            var runtime = CreateVolumeWithStorage(volumeRoot);
+            var path = Path.Combine(volumeRoot, "a.txt");
+            File.WriteAllText(path, "original content");
+            Assert.True(Commit(runtime, "first").Success);
+
+            var info = runtime.FileSystem.GetFileNodeInfoFromPath(volumeRoot, path);
+            var atomId = info.FileNode.Catalog.Atoms[0].AtomId;
+            var atomFile = Path.Combine(_root, "storage", runtime.VolumeId, atomId.Substring(0, 2), atomId);
+            var bytes = File.ReadAllBytes(atomFile);
+            bytes[bytes.Length - 1] ^= 0xFF;
+            File.WriteAllBytes(atomFile, bytes);
+            File.Delete(path);
+
+            Assert.True(runtime.ExportProcessor.PrepareExport(info, path, true));
+            runtime.ExportProcessor.WaitForCompletion();
+            Assert.False(File.Exists(path));
+        }
+
+        [Fact]
+        public void VolumeRootIsFoundFromInsideOnly()
+        {
+            var volumeRoot = Path.Combine(_root, "vol");
+            var runtime = CreateVolumeWithStorage(volumeRoot);
+            var inner = Directory.CreateDirectory(Path.Combine(volumeRoot, "a", "b")).FullName;
+            Assert.Equal(volumeRoot, VolumeUtil.FindVolumeRootPath(inner));
+            Assert.Null(VolumeUtil.FindVolumeRootPath(_root));
+            Assert.Throws<ArgumentException>(() => VolumeUtil.CreateVolumeCacheFolder(Path.Combine(_root, "missing"), "x"));
+        }
+
+        [Fact]
+        public void CompressionStaysSetAfterReload()
+        {
+            var volumeRoot = Path.Combine(_root, "vol");
+            var runtime = CreateVolumeWithStorage(volumeRoot);
+            runtime.Config.CompressionEnabled = true;
+            runtime.SaveConfig();
+            Assert.True(HeliumFile.LoadVolumeConfig(VolumeUtil.GetVolumeCacheHeliumFile(volumeRoot)).CompressionEnabled);
         }
     }
 }
