@@ -80,18 +80,22 @@ namespace Nordelin.Tests.Gui
             timer.Tick += (s, e) =>
             {
                 var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
-                var target = dialog == null ? null : Find<Button>(dialog, b => b.Text.Replace("&", "") == button);
-                if (target == null) return;
+                if (dialog == null || Find<Button>(dialog, b => true) == null) return;
                 timer.Stop();
                 seen = Describe(dialog);
                 if (prepare != null) prepare(dialog);
-                target.PerformClick();
+                Press(dialog, button);
             };
             timer.Start();
             open();
             timer.Dispose();
-            Assert.True(seen != null, "no dialog with a " + button + " button");
+            Assert.True(seen != null, "no dialog opened");
             return seen;
+        }
+
+        public static void Press(Control dialog, string button)
+        {
+            Find<Button>(dialog, b => b.Visible && b.Text.Replace("&", "") == button).PerformClick();
         }
 
         public static T Find<T>(Control parent, Func<T, bool> match) where T : Control
