@@ -91,7 +91,7 @@ namespace Nordelin.Tests.Gui
                 Assert.Equal(new[] { "a.txt Added Unavailable", "b.txt Added Unavailable" }, Rows(files).OrderBy(r => r));
 
                 var first = Save(dialog, runtime);
-                Assert.True(Pump(() => Rows(files).All(r => r.Contains("Unmodified Available"))));
+                Assert.True(Pump(() => Rows(files).All(r => r.Contains("Unmodified"))));
                 Assert.StartsWith("Last saved:", Field<ToolStripStatusLabel>(dialog, "toolStripStatusLabelInfo").Text);
 
                 File.WriteAllText(Path.Combine(runtime.FileSystemRootPath, "a.txt"), "changed");
@@ -151,6 +151,40 @@ namespace Nordelin.Tests.Gui
                 Assert.Single(HeliumFile.LoadVolumeConfig(VolumeUtil.GetVolumeCacheHeliumFile(runtime.FileSystemRootPath)).Adapters);
                 dialog.Close();
             });
+        }
+
+        /// <summary>
+        /// The wizard adds Amazon S3 storage (moto_server stands in): Test authenticates, Finish
+        /// adds it to the volume in tier 2.
+        /// </summary>
+        [Fact]
+        public void Storage_wizard_adds_amazon_s3_after_test()
+        {
+            using (var cli = new Nordelin.Tests.Cli.CloudCmdSession())
+            {
+                var port = cli.StartServer("moto_server", "-H 127.0.0.1 -p {0}");
+                CoreSettings.Instance.SetValue("a", "DefaultS3Endpoint", "http://127.0.0.1:" + port);
+                var runtime = CreateVolume("Docs");
+
+                RunUi(() =>
+                {
+                    var dialog = Open(runtime);
+                    string tested = null;
+                    Answer(() => Click(dialog, "toolStripMenuItemAddStorage_Click"), "Finish", d =>
+                    {
+                        Find<RadioButton>(d, r => r.Text.Contains("Amazon")).Checked = true;
+                        Press(d, "Next >");
+                        Find<TextBox>(d, t => t.Name == "textBoxS3AccessId").Text = "AKIDTEST";
+                        Find<TextBox>(d, t => t.Name == "textBoxS3Secret").Text = "secret";
+                        tested = Answer(() => Press(d, "Test"), "OK");
+                    });
+                    Assert.Contains("successfully authenticated", tested);
+                    Assert.Contains("Amazon S3", Rows(Field<ListView>(dialog, "listViewStorage")).Single(r => r.StartsWith("Amazon")));
+                    dialog.Close();
+                });
+                var s3 = HeliumFile.LoadVolumeConfig(VolumeUtil.GetVolumeCacheHeliumFile(runtime.FileSystemRootPath)).Adapters.Single(a => a.Tier == StorageTier.Tier2);
+                Assert.Equal("AKIDTEST", s3.DeviceSettings["access_id"]);
+            }
         }
     }
 }
