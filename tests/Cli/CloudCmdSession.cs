@@ -68,9 +68,25 @@ namespace Nordelin.Tests.Cli
         public void SetCoreSetting(string key, string value)
         {
             var folder = Path.Combine(ConfigHome, "CloudCmd");
+            var file = Path.Combine(folder, "core-settings.db");
+            if (File.Exists(file)) DropAppKey(file);
             CoreSettings.Load(folder);
             CoreSettings.Instance.SetValue("a", key, value);
-            DatabaseConnectionPool.Remove(Path.Combine(folder, "core-settings.db"));
+            DropAppKey(file);
+            DatabaseConnectionPool.Remove(file);
+        }
+
+        /// <summary>
+        /// The settings' app key is protected with the Mono key store of the process that made it,
+        /// which this process and CloudCmd (under ConfigHome) do not share: without it, each makes
+        /// its own. Group "a" values are plain text and stay readable.
+        /// </summary>
+        private static void DropAppKey(string file)
+        {
+            var db = DatabaseConnectionPool.GetConnection(file);
+            var statement = db.PrepareStatement("delete from settings where group_id = ?");
+            SQLiteBase.BindText(statement, 1, "p");
+            db.ExecuteNonQueryPreparedStatement(statement);
         }
 
         /// <summary>
