@@ -106,6 +106,8 @@ namespace Nordelin
 
 			_notifyIcon.Visible = false;
 
+			// The designer disables this hidden form, and Mono ignores Close on a disabled form.
+			Enabled = true;
 			Close();
 		}
 

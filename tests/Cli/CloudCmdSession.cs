@@ -16,7 +16,7 @@ namespace Nordelin.Tests.Cli
         public readonly string Root;
         public readonly string ConfigHome;
         public static readonly string BinPath = Path.Combine(FindRepositoryRoot(), "bin");
-        private Process _server;
+        private readonly System.Collections.Generic.List<Process> _servers = new System.Collections.Generic.List<Process>();
 
         public CloudCmdSession()
         {
@@ -39,16 +39,7 @@ namespace Nordelin.Tests.Cli
 
         public string RunProgram(string program, string workDir, string arguments)
         {
-            var info = new ProcessStartInfo(program, arguments)
-            {
-                WorkingDirectory = workDir,
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            info.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigHome;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var process = Process.Start(info))
+            using (var process = Start(program, workDir, arguments))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd();
@@ -62,12 +53,30 @@ namespace Nordelin.Tests.Cli
         }
 
         /// <summary>
-        /// Stores a setting of group "a" in CloudCmd's core settings, where it wins over App.config.
-        /// The file is written directly, so CloudCmd makes its own keys when it first opens it.
+        /// Starts a program with this session's settings folder and temporary folder.
         /// </summary>
-        public void SetCoreSetting(string key, string value)
+        public Process Start(string program, string workDir, string arguments)
         {
-            var folder = Path.Combine(ConfigHome, "CloudCmd");
+            var info = new ProcessStartInfo(program, arguments)
+            {
+                WorkingDirectory = workDir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigHome;
+            info.EnvironmentVariables["TMPDIR"] = Folder("tmp");
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        /// <summary>
+        /// Stores a setting of group "a" in a program's core settings, where it wins over App.config.
+        /// The file is written directly, so the program makes its own keys when it first opens it.
+        /// </summary>
+        public void SetCoreSetting(string key, string value, string program = "CloudCmd")
+        {
+            var folder = Path.Combine(ConfigHome, program);
             Directory.CreateDirectory(folder);
             using (var db = new SQLiteBase(Path.Combine(folder, "core-settings.db")))
             {
@@ -86,18 +95,7 @@ namespace Nordelin.Tests.Cli
         public int StartServer(string program, string argumentsWithPort)
         {
             var port = FreePort();
-            var info = new ProcessStartInfo(program, string.Format(argumentsWithPort, port))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                WorkingDirectory = Root
-            };
-            _server = Process.Start(info);
-            _server.OutputDataReceived += (s, e) => { };
-            _server.ErrorDataReceived += (s, e) => { };
-            _server.BeginOutputReadLine();
-            _server.BeginErrorReadLine();
+            StartInBackground(program, Root, string.Format(argumentsWithPort, port));
             var deadline = DateTime.UtcNow.AddSeconds(60);
             while (DateTime.UtcNow < deadline)
             {
@@ -111,6 +109,20 @@ namespace Nordelin.Tests.Cli
                 }
             }
             throw new TimeoutException(program + " did not start");
+        }
+
+        /// <summary>
+        /// Starts a program that runs until the session ends; its output is read and dropped.
+        /// </summary>
+        public Process StartInBackground(string program, string workDir, string arguments)
+        {
+            var process = Start(program, workDir, arguments);
+            _servers.Add(process);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
         }
 
         public static int FreePort()
@@ -131,10 +143,11 @@ namespace Nordelin.Tests.Cli
 
         public void Dispose()
         {
-            if (_server != null && !_server.HasExited)
+            foreach (var server in _servers)
             {
-                _server.Kill();
-                _server.WaitForExit(5000);
+                if (server.HasExited) continue;
+                server.Kill();
+                server.WaitForExit(5000);
             }
             try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }

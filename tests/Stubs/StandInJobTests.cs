@@ -10,15 +10,15 @@ namespace Nordelin.Tests.Stubs
     /// </summary>
     public class StandInJobTests
     {
-        private static readonly string Stubs = Path.Combine(Path.GetDirectoryName(CloudCmdSession.BinPath), "stubs");
+        internal static readonly string Stubs = Path.Combine(Path.GetDirectoryName(CloudCmdSession.BinPath), "stubs");
 
-        private static void StartNordelinService(CloudCmdSession session, string version)
+        internal static void StartNordelinService(CloudCmdSession session, string version, string program = "CloudCmd")
         {
             var installer = Path.Combine(session.Folder("installer"), "NordelinSetup.msi");
             File.WriteAllText(installer, "installer");
             var port = session.StartServer("python3", "\"" + Path.Combine(Stubs, "nordelin_service.py") + "\" --port {0} --access-id id1"
                 + " --secret s3cr3t --version " + version + " --filename NordelinSetup.msi --installer-file \"" + installer + "\"");
-            session.SetCoreSetting("NordelinServiceURI", "http://127.0.0.1:" + port);
+            session.SetCoreSetting("NordelinServiceURI", "http://127.0.0.1:" + port, program);
         }
 
         /// <summary>

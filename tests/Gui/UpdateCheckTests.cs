@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using Nordelin.Tests.Cli;
+using Nordelin.Tests.Stubs;
+using Xunit;
+
+namespace Nordelin.Tests.Gui
+{
+    /// <summary>
+    /// The update check compares with the version of the program that was started, so these run
+    /// Nordelin.exe itself under the X display and answer its windows with xdotool.
+    /// </summary>
+    public class UpdateCheckTests : IDisposable
+    {
+        private readonly CloudCmdSession _session = new CloudCmdSession();
+        private readonly string _installer;
+
+        public UpdateCheckTests()
+        {
+            _installer = Path.Combine(_session.Folder("tmp"), "NordelinSetup.msi");
+        }
+
+        public void Dispose()
+        {
+            _session.Dispose();
+        }
+
+        private static string Version(int majorStep)
+        {
+            var version = AssemblyName.GetAssemblyName(Path.Combine(CloudCmdSession.BinPath, "Nordelin.exe")).Version;
+            return new Version(version.Major + majorStep, version.Minor, version.Build, version.Revision).ToString();
+        }
+
+        private Process StartNordelin(string arguments)
+        {
+            return _session.StartInBackground("mono", _session.Root, "\"" + Path.Combine(CloudCmdSession.BinPath, "Nordelin.exe") + "\" " + arguments);
+        }
+
+        /// <summary>
+        /// Waits for a window with the title and returns its id.
+        /// </summary>
+        private string WaitForWindow(string title)
+        {
+            var id = _session.RunProgram("timeout", _session.Root, "60 xdotool search --sync --onlyvisible --name \"" + title + "\"").Trim();
+            Assert.Matches(@"^\d+", id);
+            return id.Split('\n')[0];
+        }
+
+        private void Xdotool(string arguments)
+        {
+            _session.RunProgram("xdotool", _session.Root, arguments);
+        }
+
+        private static bool WaitFor(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline) return false;
+                Thread.Sleep(200);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Nordelin.exe /autostart checks silently: at the latest version nothing shows and the
+        /// installer left from an earlier update goes; a newer one is offered and downloaded.
+        /// </summary>
+        [Fact]
+        public void Autostart_checks_for_updates_silently()
+        {
+            StandInJobTests.StartNordelinService(_session, Version(0), "Nordelin");
+            File.WriteAllText(_installer, "left from an earlier update");
+            var process = StartNordelin("/autostart");
+            Assert.True(WaitFor(() => !File.Exists(_installer)));
+            Assert.Equal("", _session.RunProgram("xdotool", _session.Root, "search --onlyvisible --name \"Check for update\"").Trim());
+            process.Kill();
+
+            StandInJobTests.StartNordelinService(_session, Version(1), "Nordelin");
+            StartNordelin("/autostart");
+            Xdotool("key --window " + WaitForWindow("Check for update") + " Return");
+            Assert.True(WaitFor(() => File.Exists(_installer) && new FileInfo(_installer).Length == "installer".Length));
+            Assert.Equal("installer", File.ReadAllText(_installer));
+        }
+
+        /// <summary>
+        /// The library's Help, Check for updates, tells that there is nothing newer.
+        /// </summary>
+        [Fact]
+        public void Library_check_for_updates_reports_the_latest()
+        {
+            StandInJobTests.StartNordelinService(_session, Version(0), "Nordelin");
+            StartNordelin("");
+            var library = WaitForWindow("Nordelin Volume Library");
+            Thread.Sleep(2000);
+            Xdotool("mousemove --window " + library + " 70 13 click 1");
+            Thread.Sleep(1000);
+            Xdotool("mousemove --window " + library + " 160 60 click 1");
+            var message = WaitForWindow("Check for update");
+            Xdotool("key --window " + message + " Return");
+            Assert.True(WaitFor(() => _session.RunProgram("xdotool", _session.Root, "search --onlyvisible --name \"Check for update\"").Trim() == ""));
+            Assert.False(File.Exists(_installer));
+        }
+    }
+}
