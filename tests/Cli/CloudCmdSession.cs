@@ -16,7 +16,6 @@ namespace Nordelin.Tests.Cli
         public readonly string Root;
         public readonly string ConfigHome;
         public static readonly string BinPath = Path.Combine(FindRepositoryRoot(), "bin");
-        private readonly System.Collections.Generic.List<Process> _servers = new System.Collections.Generic.List<Process>();
 
         public CloudCmdSession()
         {
@@ -117,7 +116,6 @@ namespace Nordelin.Tests.Cli
         public Process StartInBackground(string program, string workDir, string arguments)
         {
             var process = Start(program, workDir, arguments);
-            _servers.Add(process);
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
@@ -143,13 +141,27 @@ namespace Nordelin.Tests.Cli
 
         public void Dispose()
         {
-            foreach (var server in _servers)
-            {
-                if (server.HasExited) continue;
-                server.Kill();
-                server.WaitForExit(5000);
-            }
+            KillProcessesOf(ConfigHome);
             try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        /// <summary>
+        /// Ends every process started with this settings folder, and what those started in turn:
+        /// they all carry it in their environment.
+        /// </summary>
+        public static void KillProcessesOf(string configHome)
+        {
+            foreach (var dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid) || pid == Process.GetCurrentProcess().Id) continue;
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(dir, "environ")).Contains("XDG_CONFIG_HOME=" + configHome + "\0"))
+                        Process.GetProcessById(pid).Kill();
+                }
+                catch (Exception) { }
+            }
         }
     }
 }

@@ -135,6 +135,7 @@ namespace Nordelin.Tests.Gui
 
         public void Dispose()
         {
+            Nordelin.Tests.Cli.CloudCmdSession.KillProcessesOf(Path.Combine(Root, "config"));
             NordelinRuntime.Instance.Shutdown();
             try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }

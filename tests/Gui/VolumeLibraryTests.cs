@@ -64,5 +64,33 @@ namespace Nordelin.Tests.Gui
                 Assert.Contains("Nordelin", Answer(() => Click(dialog, "toolStripMenuItemAbout_Click"), "OK"));
             });
         }
+
+        /// <summary>
+        /// Open on the selected volume starts a second Nordelin process for that volume.
+        /// </summary>
+        [Fact]
+        public void Open_selected_starts_a_process_for_the_volume()
+        {
+            var root = _session.Folder("Photos");
+            NordelinAppSettings.Instance.AddVolumeConfig(VolumeUtil.CreateVolumeCacheFolder(root, "Photos").HeliumFilePath);
+
+            RunUi(() =>
+            {
+                var dialog = new VolumeLibraryDialog();
+                dialog.Show();
+                Field<ListView>(dialog, "listViewVolumes").Items[0].Selected = true;
+                Click(dialog, "openToolStripMenuItem_Click");
+                dialog.Close();
+            });
+            Assert.True(Pump(() => Directory.GetDirectories("/proc").Any(dir =>
+            {
+                try
+                {
+                    var commandLine = File.ReadAllText(Path.Combine(dir, "cmdline"));
+                    return commandLine.Contains("Nordelin.exe\0") && commandLine.Contains(root);
+                }
+                catch (IOException) { return false; }
+            })));
+        }
     }
 }

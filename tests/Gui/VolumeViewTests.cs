@@ -186,5 +186,30 @@ namespace Nordelin.Tests.Gui
                 Assert.Equal("AKIDTEST", s3.DeviceSettings["access_id"]);
             }
         }
+
+        /// <summary>
+        /// Cancel saving changes during a commit stops it, and the volume keeps its revision.
+        /// </summary>
+        [Fact]
+        public void Cancel_stops_a_running_commit()
+        {
+            var runtime = CreateVolume("Docs");
+            var path = Path.Combine(runtime.FileSystemRootPath, "big.bin");
+            var data = new byte[32 * 1024 * 1024];
+            new Random(5).NextBytes(data);
+            File.WriteAllBytes(path, data);
+
+            RunUi(() =>
+            {
+                var dialog = Open(runtime);
+                Click(dialog, "toolStripMenuItemCommit_Click");
+                Assert.True(Pump(() => { var request = runtime.CommitQueue.GetRequestByPath(path); return request != null && request.Progress > 0; }));
+                Field<ToolStripMenuItem>(dialog, "toolStripMenuItemCommitCancel").PerformClick();
+                Assert.True(Pump(() => !runtime.CommitProcessor.IsBusy, 60));
+                Assert.True(string.IsNullOrEmpty(runtime.Config.CurrentRevisionOID));
+                Assert.Empty(runtime.AtomRepository.GetRevisionHistory());
+                dialog.Close();
+            });
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Nordelin.Tests.Cli;
 using Nordelin.Tests.Stubs;
@@ -10,15 +11,16 @@ using Xunit;
 namespace Nordelin.Tests.Gui
 {
     /// <summary>
-    /// The update check compares with the version of the program that was started, so these run
-    /// Nordelin.exe itself under the X display and answer its windows with xdotool.
+    /// Jobs that need Nordelin.exe itself: the update check compares with the version of the
+    /// program that was started, and the new-version prompt runs off the UI thread. They run under
+    /// the X display, answered through it with xdotool.
     /// </summary>
-    public class UpdateCheckTests : IDisposable
+    public class ProgramTests : IDisposable
     {
         private readonly CloudCmdSession _session = new CloudCmdSession();
         private readonly string _installer;
 
-        public UpdateCheckTests()
+        public ProgramTests()
         {
             _installer = Path.Combine(_session.Folder("tmp"), "NordelinSetup.msi");
         }
@@ -103,6 +105,29 @@ namespace Nordelin.Tests.Gui
             Xdotool("key --window " + message + " Return");
             Assert.True(WaitFor(() => _session.RunProgram("xdotool", _session.Root, "search --onlyvisible --name \"Check for update\"").Trim() == ""));
             Assert.False(File.Exists(_installer));
+        }
+
+        /// <summary>
+        /// A clone of the volume in another folder commits; opening this one offers the new
+        /// version, and Yes switches to it.
+        /// </summary>
+        [Fact]
+        public void New_version_from_another_clone_is_offered()
+        {
+            var other = _session.Folder("other");
+            _session.Run(other, "volume create --name docs");
+            _session.Run(other, "pool add fs --path " + _session.Folder("storage"));
+            File.WriteAllText(Path.Combine(other, "a.txt"), "from the other clone");
+            _session.Run(other, "commit -d first");
+            var revision = Regex.Match(_session.Run(other, "dir"), @"Revision Id:\s+(\S+)").Groups[1].Value;
+            var id = Regex.Match(_session.Run(other, "dir"), @"Volume Id:\s+(\S+)").Groups[1].Value;
+
+            var docs = _session.Folder("docs");
+            _session.Run(docs, "volume clone --name docs --id " + id);
+            _session.Run(docs, "pool add fs --path " + _session.Folder("storage"));
+            StartNordelin("\"" + docs + "\"");
+            Xdotool("key --window " + WaitForWindow("Nordelin Synchronization") + " Return");
+            Assert.True(WaitFor(() => _session.Run(docs, "dir").Contains("Revision Id:  " + revision)));
         }
     }
 }
