@@ -42,13 +42,19 @@ namespace Nordelin.Tests.Gui
         }
 
         /// <summary>
-        /// Waits for a window with the title and returns its id.
+        /// Waits for a window with the title and returns its id; null after the timeout.
         /// </summary>
+        private string FindWindow(string title, int seconds)
+        {
+            var id = _session.RunProgram("timeout", _session.Root, seconds + " xdotool search --sync --onlyvisible --name \"" + title + "\"").Trim();
+            return id.Length == 0 ? null : id.Split('\n')[0];
+        }
+
         private string WaitForWindow(string title)
         {
-            var id = _session.RunProgram("timeout", _session.Root, "60 xdotool search --sync --onlyvisible --name \"" + title + "\"").Trim();
-            Assert.Matches(@"^\d+", id);
-            return id.Split('\n')[0];
+            var id = FindWindow(title, 60);
+            Assert.NotNull(id);
+            return id;
         }
 
         private void Xdotool(string arguments)
@@ -97,11 +103,17 @@ namespace Nordelin.Tests.Gui
             StandInJobTests.StartNordelinService(_session, Version(0), "Nordelin");
             StartNordelin("");
             var library = WaitForWindow("Nordelin Volume Library");
-            Thread.Sleep(2000);
-            Xdotool("mousemove --window " + library + " 70 13 click 1");
-            Thread.Sleep(1000);
-            Xdotool("mousemove --window " + library + " 160 60 click 1");
-            var message = WaitForWindow("Check for update");
+            // Help, then Check for updates; clicked again while the menu was not ready yet.
+            string message = null;
+            for (var attempt = 0; attempt < 5 && message == null; attempt++)
+            {
+                Thread.Sleep(1000);
+                Xdotool("mousemove --window " + library + " 70 13 click 1");
+                Thread.Sleep(1000);
+                Xdotool("mousemove --window " + library + " 160 60 click 1");
+                message = FindWindow("Check for update", 10);
+            }
+            Assert.NotNull(message);
             Xdotool("key --window " + message + " Return");
             Assert.True(WaitFor(() => _session.RunProgram("xdotool", _session.Root, "search --onlyvisible --name \"Check for update\"").Trim() == ""));
             Assert.False(File.Exists(_installer));
