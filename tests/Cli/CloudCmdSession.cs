@@ -16,6 +16,10 @@ namespace Nordelin.Tests.Cli
         public readonly string Root;
         public readonly string ConfigHome;
         public static readonly string BinPath = Path.Combine(FindRepositoryRoot(), "bin");
+        /// <summary>
+        /// The X display the programs started here use; null keeps this process's display.
+        /// </summary>
+        public string Display;
 
         public CloudCmdSession()
         {
@@ -66,6 +70,7 @@ namespace Nordelin.Tests.Cli
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigHome;
             info.EnvironmentVariables["TMPDIR"] = Folder("tmp");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (Display != null) info.EnvironmentVariables["DISPLAY"] = Display;
             return Process.Start(info);
         }
 

@@ -136,6 +136,16 @@ namespace Nordelin.Tests.Gui
         public void Dispose()
         {
             Nordelin.Tests.Cli.CloudCmdSession.KillProcessesOf(Path.Combine(Root, "config"));
+            // Work the forms started in the background (a commit, its cancel, a sync, a retrieval)
+            // still reads the settings files; shutting down under it would close them in use.
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            foreach (var volume in NordelinRuntime.Instance.GetVolumes())
+            {
+                while ((volume.CommitProcessor.IsBusy || volume.SyncProcessor.IsBusy || volume.ExportQueue.GetIncompletedRequestCount() > 0)
+                    && DateTime.UtcNow < deadline)
+                    Thread.Sleep(100);
+            }
+            Thread.Sleep(1000);
             NordelinRuntime.Instance.Shutdown();
             try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }

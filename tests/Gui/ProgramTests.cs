@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -23,6 +24,12 @@ namespace Nordelin.Tests.Gui
         public ProgramTests()
         {
             _installer = Path.Combine(_session.Folder("tmp"), "NordelinSetup.msi");
+            // A display of their own, so that no window or pointer grab of another test is in
+            // the way of the clicks and keys sent here.
+            var display = 100 + CloudCmdSession.FreePort() % 400;
+            _session.StartInBackground("Xvfb", _session.Root, ":" + display + " -screen 0 1024x768x24 -nolisten tcp");
+            Assert.True(WaitFor(() => File.Exists("/tmp/.X11-unix/X" + display)));
+            _session.Display = ":" + display;
         }
 
         public void Dispose()
@@ -57,14 +64,30 @@ namespace Nordelin.Tests.Gui
             return id;
         }
 
+        /// <summary>
+        /// Presses Enter, the default button, on the window with the title until that window is
+        /// gone.
+        /// </summary>
+        private void PressEnter(string title)
+        {
+            var window = WaitForWindow(title);
+            Func<bool> shown = () => _session.RunProgram("xdotool", _session.Root, "search --onlyvisible --name \"" + title + "\"").Split('\n').Contains(window);
+            for (var attempt = 0; attempt < 6 && shown(); attempt++)
+            {
+                Xdotool("key --window " + window + " Return");
+                WaitFor(() => !shown(), 5);
+            }
+            Assert.False(shown());
+        }
+
         private void Xdotool(string arguments)
         {
             _session.RunProgram("xdotool", _session.Root, arguments);
         }
 
-        private static bool WaitFor(Func<bool> condition)
+        private static bool WaitFor(Func<bool> condition, int seconds = 60)
         {
-            var deadline = DateTime.UtcNow.AddSeconds(60);
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition())
             {
                 if (DateTime.UtcNow > deadline) return false;
@@ -89,7 +112,7 @@ namespace Nordelin.Tests.Gui
 
             StandInJobTests.StartNordelinService(_session, Version(1), "Nordelin");
             StartNordelin("/autostart");
-            Xdotool("key --window " + WaitForWindow("Check for update") + " Return");
+            PressEnter("Check for update");
             Assert.True(WaitFor(() => File.Exists(_installer) && new FileInfo(_installer).Length == "installer".Length));
             Assert.Equal("installer", File.ReadAllText(_installer));
         }
@@ -138,7 +161,7 @@ namespace Nordelin.Tests.Gui
             _session.Run(docs, "volume clone --name docs --id " + id);
             _session.Run(docs, "pool add fs --path " + _session.Folder("storage"));
             StartNordelin("\"" + docs + "\"");
-            Xdotool("key --window " + WaitForWindow("Nordelin Synchronization") + " Return");
+            PressEnter("Nordelin Synchronization");
             Assert.True(WaitFor(() => _session.Run(docs, "dir").Contains("Revision Id:  " + revision)));
         }
     }

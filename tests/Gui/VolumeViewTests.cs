@@ -92,7 +92,7 @@ namespace Nordelin.Tests.Gui
 
                 var first = Save(dialog, runtime);
                 Assert.True(Pump(() => Rows(files).All(r => r.Contains("Unmodified"))));
-                Assert.StartsWith("Last saved:", Field<ToolStripStatusLabel>(dialog, "toolStripStatusLabelInfo").Text);
+                Assert.True(Pump(() => Field<ToolStripStatusLabel>(dialog, "toolStripStatusLabelInfo").Text.StartsWith("Last saved:")));
 
                 File.WriteAllText(Path.Combine(runtime.FileSystemRootPath, "a.txt"), "changed");
                 var second = Save(dialog, runtime);
@@ -105,8 +105,8 @@ namespace Nordelin.Tests.Gui
                 Answer(() => Click(dialog, "toolStripMenuItemSyncPrevious_Click"), "Sync",
                     d => Find<ListView>(d, l => true).Items[1].Selected = true);
                 Assert.Equal(first, runtime.Config.CurrentRevisionOID);
+                Assert.True(Pump(() => Rows(files).Any(r => r.StartsWith("a.txt Modified"))));
                 var a = files.Items.Cast<ListViewItem>().Single(i => i.Text == "a.txt");
-                Assert.Equal("Modified", a.SubItems[1].Text);
                 a.Selected = true;
                 Click(dialog, "toolStripMenuItemRetrieveSelectedFiles_Click");
                 Assert.True(Pump(() => Read(Path.Combine(runtime.FileSystemRootPath, "a.txt")) == "first"));

@@ -38,11 +38,6 @@ namespace Nordelin.Core.Engine.Processors
             _queue = exportQueue;
         }
 
-        public bool IsBusy
-        {
-            get { return _queue.GetIncompletedRequestCount() > 0; }
-        }
-
         public void Start(int workerThreads)
         {
             _threads = new Thread[workerThreads];
