@@ -25,7 +25,7 @@ namespace Nordelin.Tests.Gui
         /// The service is down here, so the silent update check ends without a word.
         /// </summary>
         [Fact]
-        public void Tray_menu_opens_the_library_and_exits()
+        public void TrayMenuOpensTheLibraryAndExits()
         {
             CoreSettings.Instance.SetValue("a", "NordelinServiceURI", "http://127.0.0.1:" + CloudCmdSession.FreePort());
             RunUi(() =>
@@ -41,6 +41,7 @@ namespace Nordelin.Tests.Gui
                     {
                         timer.Stop();
                         Assert.Empty(Application.OpenForms.OfType<VolumeLibraryDialog>());
+                        Assert.NotNull(Field<NotifyIcon>(tray, "_notifyIcon").Icon);
                         var menu = Field<NotifyIcon>(tray, "_notifyIcon").ContextMenu.MenuItems;
                         Assert.Equal(new[] { "&Open Library", "-", "Exit" }, menu.Cast<MenuItem>().Select(m => m.Text));
                         menu[0].PerformClick();
