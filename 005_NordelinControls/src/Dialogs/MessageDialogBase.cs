@@ -26,10 +26,10 @@ namespace Nordelin.Controls
 
 		protected void AddText(string text, bool bold)
 		{
-			var label = new Label { Text = text, MaximumSize = new Size(WIDTH - 32, 0), AutoSize = true };
+			var label = new Label { Text = text };
 			if (bold)
 				label.Font = new Font(Font, FontStyle.Bold);
-			AddControl(label, label.PreferredHeight);
+			AddControl(label, label.GetPreferredSize(new Size(WIDTH - 32, 0)).Height);
 		}
 
 		/// <summary>
