@@ -268,11 +268,13 @@ namespace Nordelin.Dialogs
 			if (adapter == null)
 			{
 				MessageBox.Show("Failed to add local storage @ path " + NordelinAppSettings.Instance.DefaultLocalStorageFolder);
+				volumeRuntime.Shutdown();
 				return;
 			}
 
 			volumeRuntime.StoragePool.AddAdapter(adapter);
 			volumeRuntime.SaveConfig();
+			volumeRuntime.Shutdown();
 		}
 		#region Event Handlers
 
