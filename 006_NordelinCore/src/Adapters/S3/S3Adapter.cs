@@ -262,36 +262,9 @@ namespace Amazon.S3
 			}
 		}
 
-		/// <summary>
-		/// S3 cannot rename, so each atom is copied under the destination volume and then deleted
-		/// from the source; a failure part way leaves the atoms split across both volumes.
-		/// </summary>
 		public AdapterStatus MoveAtoms(string srcVolumeId, string destVolumeId)
 		{
-			if (!_isConnected)
-				return AdapterStatus.Disconnected;
-
-			try
-			{
-				var prefix = GetVolumePrefix(srcVolumeId);
-				foreach (var key in ListPages(prefix, null).SelectMany(p => p.S3Objects).Select(o => o.Key).ToList())
-				{
-					_client.CopyObject(new CopyObjectRequest
-					{
-						SourceBucket = _bucketName,
-						SourceKey = key,
-						DestinationBucket = _bucketName,
-						DestinationKey = GetAtomKey(destVolumeId, key.Substring(prefix.Length)),
-						StorageClass = _storageClass
-					});
-					_client.DeleteObject(_bucketName, key);
-				}
-				return AdapterStatus.Success;
-			}
-			catch (Exception ex)
-			{
-				return Failed(ex);
-			}
+			return AdapterStatus.NotSupported;
 		}
 
 		private void SetConnectedState(bool isConnected)
