@@ -101,7 +101,7 @@ namespace Nordelin.Tests.Gui
         /// installer left from an earlier update goes; a newer one is offered and downloaded.
         /// </summary>
         [Fact]
-        public void Autostart_checks_for_updates_silently()
+        public void AutostartChecksForUpdatesSilently()
         {
             StandInJobTests.StartNordelinService(_session, Version(0), "Nordelin");
             File.WriteAllText(_installer, "left from an earlier update");
@@ -121,7 +121,7 @@ namespace Nordelin.Tests.Gui
         /// The library's Help, Check for updates, tells that there is nothing newer.
         /// </summary>
         [Fact]
-        public void Library_check_for_updates_reports_the_latest()
+        public void LibraryCheckForUpdatesReportsTheLatest()
         {
             StandInJobTests.StartNordelinService(_session, Version(0), "Nordelin");
             StartNordelin("");
@@ -147,7 +147,7 @@ namespace Nordelin.Tests.Gui
         /// version, and Yes switches to it.
         /// </summary>
         [Fact]
-        public void New_version_from_another_clone_is_offered()
+        public void NewVersionFromAnotherCloneIsOffered()
         {
             var other = _session.Folder("other");
             _session.Run(other, "volume create --name docs");

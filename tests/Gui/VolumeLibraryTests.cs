@@ -26,7 +26,7 @@ namespace Nordelin.Tests.Gui
         /// renamed; Delete asks first, Cancel keeps it; Options switches start at login; About.
         /// </summary>
         [Fact]
-        public void Library_lists_creates_renames_removes_and_shows_options()
+        public void LibraryListsCreatesRenamesRemovesAndShowsOptions()
         {
             var existing = VolumeUtil.CreateVolumeCacheFolder(_session.Folder("Photos"), "Photos");
             NordelinAppSettings.Instance.AddVolumeConfig(existing.HeliumFilePath);
@@ -69,7 +69,7 @@ namespace Nordelin.Tests.Gui
         /// Open on the selected volume starts a second Nordelin process for that volume.
         /// </summary>
         [Fact]
-        public void Open_selected_starts_a_process_for_the_volume()
+        public void OpenSelectedStartsAProcessForTheVolume()
         {
             var root = _session.Folder("Photos");
             NordelinAppSettings.Instance.AddVolumeConfig(VolumeUtil.CreateVolumeCacheFolder(root, "Photos").HeliumFilePath);

@@ -73,7 +73,7 @@ namespace Nordelin.Tests.Gui
         /// brings back; Options sets compression; About.
         /// </summary>
         [Fact]
-        public void Volume_view_adds_saves_retrieves_syncs_and_sets_options()
+        public void VolumeViewAddsSavesRetrievesSyncsAndSetsOptions()
         {
             var runtime = CreateVolume("Docs");
             File.WriteAllText(Path.Combine(runtime.FileSystemRootPath, "a.txt"), "first");
@@ -124,7 +124,7 @@ namespace Nordelin.Tests.Gui
         /// confirm dialog (Cancel keeps it).
         /// </summary>
         [Fact]
-        public void Storage_panel_adds_local_folder_and_deletes_storage()
+        public void StoragePanelAddsLocalFolderAndDeletesStorage()
         {
             var runtime = CreateVolume("Docs");
             var folder = Path.Combine(_session.Root, "second-storage");
@@ -158,7 +158,7 @@ namespace Nordelin.Tests.Gui
         /// adds it to the volume in tier 2.
         /// </summary>
         [Fact]
-        public void Storage_wizard_adds_amazon_s3_after_test()
+        public void StorageWizardAddsAmazonS3AfterTest()
         {
             using (var cli = new Nordelin.Tests.Cli.CloudCmdSession())
             {
@@ -191,7 +191,7 @@ namespace Nordelin.Tests.Gui
         /// Cancel saving changes during a commit stops it, and the volume keeps its revision.
         /// </summary>
         [Fact]
-        public void Cancel_stops_a_running_commit()
+        public void CancelStopsARunningCommit()
         {
             var runtime = CreateVolume("Docs");
             var path = Path.Combine(runtime.FileSystemRootPath, "big.bin");
