@@ -52,12 +52,6 @@ namespace Nordelin.Tests.Gui
             return list.Items.Cast<ListViewItem>().Select(i => string.Join(" ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text)).Trim()).ToArray();
         }
 
-        private static string Read(string path)
-        {
-            try { return File.ReadAllText(path); }
-            catch (IOException) { return null; }
-        }
-
         private static string Save(CloudViewDialog dialog, VolumeRuntime runtime)
         {
             var before = runtime.Config.CurrentRevisionOID;
@@ -109,7 +103,8 @@ namespace Nordelin.Tests.Gui
                 var a = files.Items.Cast<ListViewItem>().Single(i => i.Text == "a.txt");
                 a.Selected = true;
                 Click(dialog, "toolStripMenuItemRetrieveSelectedFiles_Click");
-                Assert.True(Pump(() => Read(Path.Combine(runtime.FileSystemRootPath, "a.txt")) == "first"));
+                Assert.True(Pump(() => Rows(files).Any(r => r.StartsWith("a.txt Unmodified"))));
+                Assert.Equal("first", File.ReadAllText(Path.Combine(runtime.FileSystemRootPath, "a.txt")));
 
                 Answer(() => Click(dialog, "toolStripMenuItemOptions_Click"), "OK", d => Find<CheckBox>(d, c => true).Checked = true);
                 Assert.True(HeliumFile.LoadVolumeConfig(VolumeUtil.GetVolumeCacheHeliumFile(runtime.FileSystemRootPath)).CompressionEnabled);
