@@ -2,13 +2,18 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Nordelin.Core.Adapters.LocalStorage;
 using Nordelin.Core.Config;
 using Nordelin.Core.Config.Models;
+using Nordelin.Core.Engine;
 using Nordelin.Core.Engine.FileSystem.Models;
+using Nordelin.Core.Engine.ObjectStore;
 using Nordelin.Core.Engine.ObjectStore.Models;
 using Nordelin.Core.Engine.Processors;
+using Nordelin.Core.Engine.Processors.Models;
 using Nordelin.Core.Runtime;
+using Nordelin.Core.SQLite;
 using Xunit;
 
 namespace Nordelin.Tests.Core
@@ -72,10 +77,15 @@ namespace Nordelin.Tests.Core
             Directory.CreateDirectory(Path.Combine(volumeRoot, "sub"));
             File.WriteAllBytes(Path.Combine(volumeRoot, "big.bin"), big);
             File.WriteAllText(Path.Combine(volumeRoot, "sub", "note.txt"), "hello volume");
+            File.WriteAllBytes(Path.Combine(volumeRoot, "photo.jpg"), new byte[100000]);
 
             var result = Commit(runtime, "first");
             Assert.True(result.Success);
-            Assert.Equal(4, result.Count);
+            Assert.Equal(5, result.Count);
+            // A media file up to 4 MiB is one atom; directory times are UTC like the file times.
+            Assert.Single(runtime.FileSystem.GetFileNodeInfoFromPath(volumeRoot, Path.Combine(volumeRoot, "photo.jpg")).FileNode.Catalog.Atoms);
+            var rootDirOid = runtime.ObjectStore.LoadCommitNode(result.CommmitOID).RootDirectoryOID;
+            Assert.Equal(DateTimeKind.Utc, runtime.ObjectStore.LoadDirectoryNode(rootDirOid).LastWriteTime.Kind);
 
             var history = runtime.AtomRepository.GetRevisionHistory();
             Assert.Single(history);
@@ -115,6 +125,122 @@ namespace Nordelin.Tests.Core
             Assert.True(runtime.ExportProcessor.PrepareExport(info, path, true));
             runtime.ExportProcessor.WaitForCompletion();
             Assert.False(File.Exists(path));
+        }
+
+        /// <summary>
+        /// A damaged tier 0 copy is read from storage instead; an atom missing from storage leaves
+        /// the map, so the next commit writes it again; a node held in tier 0 alone exists.
+        /// </summary>
+        [Fact]
+        public void CopiesAreReadElsewhereAndWrittenAgain()
+        {
+            var volumeRoot = Path.Combine(_root, "vol");
+            var runtime = CreateVolumeWithStorage(volumeRoot);
+            var path = Path.Combine(volumeRoot, "a.txt");
+            File.WriteAllText(path, "kept twice");
+            var commitOid = Commit(runtime, "first").CommmitOID;
+
+            using (var db = new SQLiteBase(VolumeUtil.GetVolumeCacheHeliumFile(volumeRoot)))
+            {
+                var update = db.PrepareStatement("update atoms set data = ? where atom_id = ?");
+                SQLiteBase.BindBlob(update, 1, new byte[] { 1, 2, 3 });
+                SQLiteBase.BindText(update, 2, commitOid);
+                db.ExecuteNonQueryPreparedStatement(update);
+            }
+            Assert.Single(runtime.AtomRepository.GetRevisionHistory());
+
+            var info = runtime.FileSystem.GetFileNodeInfoFromPath(volumeRoot, path);
+            var atomId = info.FileNode.Catalog.Atoms[0].AtomId;
+            File.Delete(Path.Combine(_root, "storage", runtime.VolumeId, atomId.Substring(0, 2), atomId));
+            File.Delete(path);
+            runtime.ExportProcessor.PrepareExport(info, path, true);
+            runtime.ExportProcessor.WaitForCompletion();
+            Assert.False(File.Exists(path));
+            File.WriteAllText(path, "kept twice");
+            Assert.True(Commit(runtime, "second").Success);
+            File.Delete(path);
+            runtime.ExportProcessor.PrepareExport(runtime.FileSystem.GetFileNodeInfoFromPath(volumeRoot, path), path, true);
+            runtime.ExportProcessor.WaitForCompletion();
+            Assert.Equal("kept twice", File.ReadAllText(path));
+
+            var node = ObjectFactory.CreateDirectoryNode("local", new List<string>(), new List<string>(), DateTime.UtcNow, DateTime.UtcNow, DateTime.UtcNow);
+            runtime.AtomRepository.WriteNode(node, 0);
+            Assert.True(runtime.ObjectStore.ObjectExists(node.ObjectId));
+        }
+
+        /// <summary>
+        /// A revision that cannot be loaded fails with its own error and leaves the index readable
+        /// from other threads.
+        /// </summary>
+        [Fact]
+        public void FailedRevisionSyncReleasesTheIndex()
+        {
+            var volumeRoot = Path.Combine(_root, "vol");
+            var runtime = CreateVolumeWithStorage(volumeRoot);
+            File.WriteAllText(Path.Combine(volumeRoot, "a.txt"), "a");
+            Assert.True(Commit(runtime, "first").Success);
+
+            Assert.Throws<HeliumException>(() => runtime.FileSystem.SyncToRevision("commit-missing"));
+            var read = Task.Run(() => runtime.FileSystem.GetRootDirectoryNodeInfo());
+            Assert.True(read.Wait(10000));
+            Assert.NotNull(read.Result);
+        }
+
+        /// <summary>
+        /// A shutdown while a sync or a commit waits for its queued requests ends the wait.
+        /// </summary>
+        [Fact]
+        public void ShutdownEndsAWaitingSyncAndCommit()
+        {
+            var volumeRoot = Path.Combine(_root, "vol");
+            var runtime = CreateVolumeWithStorage(volumeRoot);
+            File.WriteAllText(Path.Combine(volumeRoot, "a.txt"), "a");
+            Assert.True(Commit(runtime, "first").Success);
+
+            Action<EventArgs> stopSync = x => { if (x is SyncStartEventArgs) runtime.SyncProcessor.Shutdown(); };
+            runtime.SyncProcessor.SyncEvent.Event += stopSync;
+            var sync = Task.Run(() => runtime.SyncProcessor.SyncAllRevisions(volumeRoot));
+            Assert.True(sync.Wait(20000));
+            Assert.False(sync.Result);
+
+            File.WriteAllText(Path.Combine(volumeRoot, "b.txt"), "b");
+            Action<EventArgs> stopCommit = x => runtime.CommitProcessor.Shutdown();
+            runtime.FileSystem.NodeChangeEvents.Event += stopCommit;
+            Assert.False(Commit(runtime, "second").Success);
+        }
+
+        [Fact]
+        public void SyncQueueHoldsAnObjectOnce()
+        {
+            var queue = new SyncQueue();
+            queue.AddRequest(new SyncRequest("a", null, "oid", false, 0, 1, 1, 1, true, null));
+            queue.AddRequest(new SyncRequest("b", null, "oid", false, 0, 1, 1, 1, true, null));
+            Assert.Equal(1, queue.GetPendingRequestCount());
+        }
+
+        /// <summary>
+        /// A NULL after a value in a column keeps the query working, and REAL values keep their
+        /// double precision.
+        /// </summary>
+        [Fact]
+        public void QueryReadsNullAfterValueAndFullDouble()
+        {
+            using (var db = new SQLiteBase(Path.Combine(_root, "values.db")))
+            {
+                db.ExecuteNonQuery("create table t (n INTEGER, r REAL)");
+                var insert = db.PrepareStatement("insert into t values (?, ?)");
+                SQLiteBase.BindLong(insert, 1, 1);
+                SQLiteBase.BindDouble(insert, 2, 0.1);
+                db.ExecuteNonQueryPreparedStatement(insert);
+                insert = db.PrepareStatement("insert into t values (?, ?)");
+                SQLiteBase.BindNull(insert, 1);
+                SQLiteBase.BindNull(insert, 2);
+                db.ExecuteNonQueryPreparedStatement(insert);
+
+                var table = SQLiteBase.ExecuteQueryPreparedStatement(db.PrepareStatement("select * from t order by rowid"));
+                Assert.Equal(0.1, table.Rows[0]["r"]);
+                Assert.Equal(DBNull.Value, table.Rows[1]["n"]);
+            }
         }
 
         [Fact]

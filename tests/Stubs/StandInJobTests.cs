@@ -1,4 +1,7 @@
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using Nordelin.Tests.Cli;
 using Xunit;
 
@@ -101,6 +104,42 @@ namespace Nordelin.Tests.Stubs
             {
                 StartNordelinService(session, published);
                 Assert.Contains(expected, session.Run(session.Root, "version", "--check"));
+            }
+        }
+
+        /// <summary>
+        /// The version check is retried with a new request after the service answers 503.
+        /// </summary>
+        [Fact]
+        public void VersionCheckRetriesAfterAServerError()
+        {
+            using (var session = new CloudCmdSession())
+            {
+                var port = CloudCmdSession.FreePort();
+                var listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                listener.Start();
+                var answers = Task.Run(() =>
+                {
+                    var first = listener.GetContext();
+                    first.Response.StatusCode = 503;
+                    first.Response.Close();
+                    var second = listener.GetContext();
+                    var body = Encoding.UTF8.GetBytes("<AppVersionInfo><AppVersion>2.0.0.0</AppVersion><Filename>s.msi</Filename><DownloadUrl>u</DownloadUrl></AppVersionInfo>");
+                    second.Response.ContentType = "application/xml";
+                    second.Response.OutputStream.Write(body, 0, body.Length);
+                    second.Response.Close();
+                });
+                try
+                {
+                    session.SetCoreSetting("NordelinServiceURI", "http://127.0.0.1:" + port);
+                    Assert.Contains("New version available: 2.0.0.0", session.Run(session.Root, "version", "--check"));
+                    Assert.True(answers.Wait(10000));
+                }
+                finally
+                {
+                    listener.Close();
+                }
             }
         }
 

@@ -20,18 +20,19 @@ namespace Nordelin.Core.Config
         protected const string PASSWORD_GROUP = "p";
         protected readonly string _databaseName;
 
-        protected AppSettings(string databaseName)
+        protected AppSettings(string databaseName) : this(databaseName, null)
+        {
+        }
+
+        protected AppSettings(string databaseName, ProtectedMemoryWrapper keyBytes)
         {
             _databaseName = databaseName;
+            // Set before the app key is made, so a new key is stored with the password's entropy.
+            KeyBytes = keyBytes;
 
             // generate a random app key
             if (AppMachineKey == null)
                 AppMachineKey = CryptoUtil.CryptGenRandom(16);
-        }
-
-        protected AppSettings(string databaseName, ProtectedMemoryWrapper keyBytes) : this(databaseName)
-        {
-            KeyBytes = keyBytes;
         }
 
         protected ProtectedMemoryWrapper KeyBytes { get; set; }

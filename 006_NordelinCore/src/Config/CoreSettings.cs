@@ -28,8 +28,8 @@ namespace Nordelin.Core.Config
 
 		private static readonly string[] mediaExt = new string[] { ".3g2", ".3gp", ".asf", ".asx", ".avi",
 			".flv", ".mov", ".mp4", ".mpg", ".rm", ".rmvb", ".swf", ".vob", ".wmv",
-			"wav", "wma", "mp3", "aac", "aif", "mpa", "iff", "ra",
-			"jpg", "bmp", "png", "gif", "tiff", "tif",
+			".wav", ".wma", ".mp3", ".aac", ".aif", ".mpa", ".iff", ".ra",
+			".jpg", ".bmp", ".png", ".gif", ".tiff", ".tif",
 			".pdf", ".djvu", ".djv", ".lit", ".chm" ,
 			".rar", ".zip", ".7z",
 			".exe", ".msi", ".drv", ".sys", ".dll", ".pdb", ".com"};

@@ -288,7 +288,7 @@ namespace Nordelin.Core.Config
 		/// </summary>
 		public static void Create( string heliumFile, VolumeConfig volumeConfig )
 		{
-			HeliumFile.Create( heliumFile );
+			if( HeliumFile.Create( heliumFile ) == false ) throw new Nordelin.Core.Engine.HeliumException( "Unable to create volume file: " + heliumFile );
 			HeliumFile.SaveConfig( volumeConfig );
 		}
 

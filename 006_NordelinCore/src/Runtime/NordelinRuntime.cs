@@ -33,7 +33,7 @@ namespace Nordelin.Core.Runtime
         private readonly IDictionary<string, VolumeRuntime> Volumes = new Dictionary<string, VolumeRuntime>();
         public readonly AsyncEvent VolumeLoadEvent = new AsyncEvent();
 
-        private class VolumeLoadedEventArgs : EventArgs
+        public class VolumeLoadedEventArgs : EventArgs
         {
             public VolumeLoadedEventArgs(string volumeId)
             {
@@ -42,7 +42,7 @@ namespace Nordelin.Core.Runtime
             public string VolumeId { get; private set; }
         }
 
-        private class VolumeUnloadLoadedEventArgs : EventArgs
+        public class VolumeUnloadLoadedEventArgs : EventArgs
         {
             public VolumeUnloadLoadedEventArgs(string volumeId)
             {
@@ -155,10 +155,11 @@ namespace Nordelin.Core.Runtime
 
         public VolumeRuntime[] GetVolumes()
         {
-            // The array is sized before the lock is taken.
-            var ret = new VolumeRuntime[Volumes.Count];
+            VolumeRuntime[] ret;
             lock (Volumes)
             {
+                // Sized under the lock, so a volume loaded meanwhile cannot overrun it.
+                ret = new VolumeRuntime[Volumes.Count];
                 var i = 0;
                 foreach (var sv in Volumes)
                 {

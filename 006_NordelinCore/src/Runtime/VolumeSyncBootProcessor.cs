@@ -6,6 +6,7 @@ using Nordelin.Core.Engine.Storage;
 using Nordelin.Core.Engine.AtomRepository.Models;
 using Nordelin.Core.Util;
 using Nordelin.Core.Adapters.Models;
+using Nordelin.Core.EventLog;
 
 namespace Nordelin.Core.Runtime
 {
@@ -107,10 +108,15 @@ namespace Nordelin.Core.Runtime
         }
 
         /// <summary>
-        /// Boot is marked complete even if DoWork threw; e.Error is not checked.
+        /// A rebuild that threw leaves boot incomplete, so the next online transition runs it again.
         /// </summary>
         private void bgwRebuildmap_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                HeliumEventLog.Instance.Error(string.Format("Failed to rebuild the atom map: {0}", e.Error));
+                return;
+            }
             this._bootComplete = true;
             this.BootComplete.OnEvent();
         }

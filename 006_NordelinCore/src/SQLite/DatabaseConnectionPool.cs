@@ -28,9 +28,9 @@ namespace Nordelin.Core.SQLite
                 var removalKeys = new List<string>();
                 foreach (var keyValuePair in _pool)
                 {
-                    // Prefix match: every file name beginning with dbName is closed, e.g. "data"
-                    // also matches "data2.db".
-                    if (keyValuePair.Key.StartsWith(dbName))
+                    // Only the connections of that very file are closed; "data.db" does not match
+                    // "data.db2".
+                    if (keyValuePair.Key == dbName)
                     {
                         foreach (var sqLiteBase in keyValuePair.Value)
                         {

@@ -178,6 +178,7 @@ namespace Nordelin.Core.SQLite
         public SQLiteBase(string baseName, List<string> attachDatabases)
         {
             OpenDatabase(baseName, false, attachDatabases);
+            DatabaseName = baseName;
         }
 
         public SQLiteBase(string baseName, bool readOnly)
@@ -232,6 +233,8 @@ namespace Nordelin.Core.SQLite
             baseNamePointer = StringToPointer(baseName);
             if (sqlite3_open_v2(baseNamePointer, out _databasePtr, flags, IntPtr.Zero) != SQLITE_OK)
             {
+                // SQLite allocates a handle even when the open fails, and it must still be closed.
+                sqlite3_close(_databasePtr);
                 _databasePtr = IntPtr.Zero;
                 throw new Exception("Error with opening database " + baseName + "!");
             }
@@ -242,22 +245,32 @@ namespace Nordelin.Core.SQLite
                 CloseDatabase();
                 throw new Exception("SQLite is not thread safe enabled!");
             }
-            // for file databases make sure SYNC=normal and set the cache size
-            if (string.Compare(baseName, ":memory:", true) != 0)
+            // A pragma or an attach that throws closes the connection, as no object is returned to
+            // dispose it.
+            try
             {
-                // if read only skipping synchronous
-                if (!readOnly)
+                // for file databases make sure SYNC=normal and set the cache size
+                if (string.Compare(baseName, ":memory:", true) != 0)
                 {
-                    ExecuteNonQuery(string.Format("PRAGMA synchronous={0}", "Normal"));
+                    // if read only skipping synchronous
+                    if (!readOnly)
+                    {
+                        ExecuteNonQuery(string.Format("PRAGMA synchronous={0}", "Normal"));
+                    }
+                    // The value passed is 0x4000, giving cache_size=16384; a positive value counts
+                    // pages, so with 4096-byte pages this is 64 MiB per connection.
+                    ExecuteNonQuery(string.Format("PRAGMA cache_size={0}", SQLITE_OPEN_MASTER_JOURNAL));
                 }
-                // The value passed is 0x4000, giving cache_size=16384; a positive value counts
-                // pages, so with 4096-byte pages this is 64 MiB per connection.
-                ExecuteNonQuery(string.Format("PRAGMA cache_size={0}", SQLITE_OPEN_MASTER_JOURNAL));
+                // A null list means nothing to attach.
+                if(attachDatabases != null)
+                {
+                    AttachDatabase(attachDatabases);
+                }
             }
-            // A null list means nothing to attach.
-            if(attachDatabases != null)
+            catch (Exception)
             {
-                AttachDatabase(attachDatabases);
+                CloseDatabase();
+                throw;
             }
 
         }
@@ -509,28 +522,43 @@ namespace Nordelin.Core.SQLite
             DataTable datatable = null;
             int result;
 
-            do
+            try
             {
-                result = sqlite3_step(statement);
-
-                if (result == SQLITE_ROW)
+                do
                 {
-                    datatable = new DataTable("resultTable");
-                    // Column types are fixed from the first row only.
-                    ReadColumnInfo(statement, datatable);
+                    result = sqlite3_step(statement);
 
-                    while (result == SQLITE_ROW)
+                    if (result == SQLITE_ROW)
                     {
-                        ReadColumnValues(statement, datatable);
-                        result = sqlite3_step(statement);
+                        // A busy step after some rows goes on with the same table, keeping the rows
+                        // already read.
+                        if (datatable == null)
+                        {
+                            datatable = new DataTable("resultTable");
+                            // Column types are fixed from the first row only.
+                            ReadColumnInfo(statement, datatable);
+                        }
+
+                        while (result == SQLITE_ROW)
+                        {
+                            ReadColumnValues(statement, datatable);
+                            result = sqlite3_step(statement);
+                        }
                     }
-                }
-                else if ((result != SQLITE_DONE) && (result >= SQLITE_ERROR) && (result <= SQLITE_NOTADB))
-                {
-                    if (result == SQLITE_BUSY) System.Threading.Thread.Sleep(new Random().Next(1, 150));
-                    else throw new Exception(String.Format("db access error {0}", result));
-                }
-            } while (result == SQLITE_BUSY);
+                    // Also checked after rows were read, so an error there is not taken for the end.
+                    if ((result != SQLITE_DONE) && (result >= SQLITE_ERROR) && (result <= SQLITE_NOTADB))
+                    {
+                        if (result == SQLITE_BUSY) System.Threading.Thread.Sleep(new Random().Next(1, 150));
+                        else throw new Exception(String.Format("db access error {0}", result));
+                    }
+                } while (result == SQLITE_BUSY);
+            }
+            catch (Exception)
+            {
+                // The cached statement is reset so it does not keep holding the read lock.
+                ResetPreparedStatement(statement);
+                throw;
+            }
             return datatable;
         }
         /// <summary>
@@ -562,7 +590,7 @@ namespace Nordelin.Core.SQLite
                         resultsTable.Columns.Add(columnName, Type.GetType("System.Int64"));
                         break;
                     case SQLiteDataTypes.FLOAT://Float
-                        resultsTable.Columns.Add(columnName, Type.GetType("System.Single"));
+                        resultsTable.Columns.Add(columnName, Type.GetType("System.Double"));
                         break;
                     case SQLiteDataTypes.TEXT://Text
                         resultsTable.Columns.Add(columnName, Type.GetType("System.String"));
@@ -609,9 +637,9 @@ namespace Nordelin.Core.SQLite
                         values[i] = PointerToBytes(ptr, len);
                         break;
                     default:
-                        // SQL NULL is stored as an empty string, so NULL and '' cannot be told
-                        // apart in the result.
-                        values[i] = String.Empty;
+                        // SQL NULL is stored as an empty string in a text column, so NULL and ''
+                        // cannot be told apart there; other columns hold DBNull.
+                        values[i] = resultsTable.Columns[i].DataType == typeof(string) ? (object)String.Empty : DBNull.Value;
                         break;
                 }
             }

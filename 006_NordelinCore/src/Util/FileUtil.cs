@@ -92,8 +92,10 @@ namespace Nordelin.Core.Util
             {
                 if (!File.Exists(srcPath))
                     return false;
-                // The target directory is created first, so a move into a new folder works.
-                Directory.CreateDirectory(Path.GetDirectoryName(destPath));
+                // The target directory is created first, so a move into a new folder works; a plain
+                // file name has none.
+                var destDir = Path.GetDirectoryName(destPath);
+                if (!string.IsNullOrEmpty(destDir)) Directory.CreateDirectory(destDir);
                 File.Move(srcPath, destPath);
                 return true;
             }

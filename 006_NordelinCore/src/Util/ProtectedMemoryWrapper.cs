@@ -31,8 +31,10 @@ namespace Nordelin.Core.Util
         {
             get
             {
-                // Decrypts in place; the array stays plain until Dispose encrypts it again.
-                ProtectedMemory.Unprotect(_wrappedData, MemoryProtectionScope.SameProcess);
+                // Decrypts in place; the array stays plain until Dispose encrypts it again, so a
+                // second read returns it as it is.
+                if (_isProtected)
+                    ProtectedMemory.Unprotect(_wrappedData, MemoryProtectionScope.SameProcess);
                 _isProtected = false;
                 return _wrappedData;
             }
@@ -48,8 +50,9 @@ namespace Nordelin.Core.Util
 
         public void Dispose()
         {
-            // The flag keeps already protected data from being encrypted a second time.
-            if (!_isProtected)
+            // The flag keeps already protected data from being encrypted a second time. No data is
+            // there when the constructor threw.
+            if (!_isProtected && _wrappedData != null)
             {
                 ProtectedMemory.Protect(_wrappedData, MemoryProtectionScope.SameProcess);
             }

@@ -128,8 +128,7 @@ namespace Nordelin.Core.Util
         /// <returns>A string containing the object serialized as XML.</returns>
         public static string SerializeToXml<T>(T obj)
         {
-            // The writer uses a default namespace while the reader below passes none, so both must
-            // match for a round trip.
+            // The reader below uses the same default namespace, so the XML reads back.
             var s = new XmlSerializer(typeof(T), "http://www.vendor.example/doc/2010-02-17/");
             string result;
             using (var sw = new StringWriter())
@@ -148,7 +147,7 @@ namespace Nordelin.Core.Util
         /// <returns>The deserialized object.</returns>
         public static T DeserializeFromXml<T>(string xml)
         {
-            var s = new XmlSerializer(typeof(T));
+            var s = new XmlSerializer(typeof(T), "http://www.vendor.example/doc/2010-02-17/");
             return (T)s.Deserialize(new StringReader(xml));
         }
     }

@@ -13,6 +13,10 @@ namespace Nordelin.Core.Adapters.LocalStorage
 	public class FileSystemAdapter : INordelinAdapter
 	{
 		public const string KEY_PATH = "path";
+		/// <summary>
+		/// A read or write that keeps failing gives up after this many tries, 100 ms apart.
+		/// </summary>
+		private const int MAX_ATTEMPTS = 50;
 
 		private string _heliumFilePath;
 		private volatile bool _isConnected;
@@ -200,6 +204,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 			{
 				var atomPath = GetAtomPath(volumeId, atomId);
 				var keepOn = false;
+				var attempts = 0;
 
 				do
 				{
@@ -218,12 +223,13 @@ namespace Nordelin.Core.Adapters.LocalStorage
 						atomData = File.ReadAllBytes(atomPath);
 						return AdapterStatus.Success;
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
 						// The wait doubles as a 100 ms back-off and a disconnect check; once
 						// Disconnect runs, WaitOne returns true and the loop stops. A read that
-						// keeps failing while connected retries without limit.
-						keepOn = !_disconnectedEvent.WaitOne(100, false);
+						// keeps failing while connected stops after MAX_ATTEMPTS tries.
+						keepOn = ++attempts < MAX_ATTEMPTS && !_disconnectedEvent.WaitOne(100, false);
+						if (!keepOn) HeliumEventLog.Instance.Error(ex.ToString());
 						atomData = null;
 					}
 				} while (keepOn && _isConnected);
@@ -253,6 +259,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 			try
 			{
 				var keepOn = false;
+				var attempts = 0;
 
 				do
 				{
@@ -261,16 +268,18 @@ namespace Nordelin.Core.Adapters.LocalStorage
 					try
 					{
 						File.WriteAllBytes(atomPath, atomData);
+						return AdapterStatus.Success;
 					}
-					catch (Exception)
+					catch (Exception ex)
 					{
-						// Each failed write waits 100 ms and retries while connected. If the loop
-						// ends through a disconnect, the method still reports Success.
-						keepOn = !_disconnectedEvent.WaitOne(100, false);
+						// Each failed write waits 100 ms and retries while connected, at most
+						// MAX_ATTEMPTS times. A loop that ends without a write reports a failure.
+						keepOn = ++attempts < MAX_ATTEMPTS && !_disconnectedEvent.WaitOne(100, false);
+						if (!keepOn) HeliumEventLog.Instance.Error(ex.ToString());
 					}
 				} while (keepOn && _isConnected);
 
-				return AdapterStatus.Success;
+				return AdapterStatus.OperationFailed;
 			}
 			catch (Exception)
 			{

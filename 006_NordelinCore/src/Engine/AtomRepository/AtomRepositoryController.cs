@@ -147,6 +147,9 @@ namespace Nordelin.Core.Engine.AtomRepository {
                     }
                     catch (Exception)
                     {
+                        // The node's content atoms are unknown, so the inventory is incomplete.
+                        HeliumEventLog.Instance.Warning(string.Format("Failed to load file node: {0}", node.ObjectId));
+                        missingData = true;
                     }
                 }
                 return true;
@@ -559,9 +562,8 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			IntPtr prepStmt = db.PrepareStatement("select 1 from atom_map where atom_id = ?");
 			SQLiteBase.BindText (prepStmt, 1, atomId);
 			DataTable dt = SQLiteBase.ExecuteQueryPreparedStatement (prepStmt);
-			// This checks only the adapter map, not the local atoms table, so an atom held only in
-			// tier 0 is reported as absent.
-			return dt != null;
+			// The adapter map lists the copies in tiers 1 and up; the local atoms table is tier 0.
+			return dt != null || IsAtomInTier0(atomId);
 
         }
 		/// <summary>
@@ -646,7 +648,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 		/// </summary>
 		public void DestroyTier0()
 		{
-			// Errors are rolled back and not reported; the caller gets no result.
+			// Errors are rolled back and rethrown, so the caller knows tier 0 was not cleared.
 			SQLiteBase db = BeginTransaction ();
 			try
 			{
@@ -657,6 +659,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			{
 
                 RollbackTransaction(db);
+                throw;
 			}
 		}
 		/// <summary>
@@ -694,6 +697,9 @@ namespace Nordelin.Core.Engine.AtomRepository {
 					atomInfo = null;
 					wrappedData = null;
 					atomData = null;
+					// A tier 0 copy that cannot be unpacked falls back to the adapters' copies.
+					HeliumEventLog.Instance.Warning(string.Format("Exception while processing tier 0 atom: {0}", atomId));
+					RetrieveAtom(atomId, out atomInfo, out wrappedData, out atomData);
 				}
 			}
 			// Success depends on atomData alone; every failure path leaves it null.
@@ -987,6 +993,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 						HeliumEventLog.Instance.Warning(string.Format("Atom {0} not found on {1}", atomId, adapter.GetConfig().Id));
 						// remove atom from atom map.
 						adapter.RemoveAtom(this._volumeConfig.VolumeId, atomId);
+						RemoveAtomMapEntry(adapterId, atomId);
 					}
 					else if (status == AdapterStatus.Disconnected)
 					{
@@ -1001,9 +1008,10 @@ namespace Nordelin.Core.Engine.AtomRepository {
 				catch
 				{
                     HeliumEventLog.Instance.Warning(string.Format("Exception while processing retrieved atom: {0}", atomId));
-                    // A copy that cannot be unpacked is removed from that adapter, and the next
-                    // adapter in the same tier is tried.
+                    // A copy that cannot be unpacked is removed from that adapter and its map, and
+                    // the next adapter in the same tier is tried.
                     adapter.RemoveAtom(this._volumeConfig.VolumeId, atomId);
+                    RemoveAtomMapEntry(adapterId, atomId);
 					continue;
 				}
 
@@ -1014,6 +1022,26 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			}
 			return found;
 		}
+        /// <summary>
+        /// Drops the map row of an atom that the adapter no longer holds, so a later distribution
+        /// writes it there again.
+        /// </summary>
+        private void RemoveAtomMapEntry(int adapterId, string atomId)
+        {
+            SQLiteBase db = BeginTransaction();
+            try
+            {
+                IntPtr prepStmt = db.PrepareStatement("delete from atom_map where adapter_id = ? AND atom_id = ?");
+                SQLiteBase.BindInteger(prepStmt, 1, adapterId);
+                SQLiteBase.BindText(prepStmt, 2, atomId);
+                db.ExecuteNonQueryPreparedStatement(prepStmt);
+                EndTransaction(db);
+            }
+            catch (Exception)
+            {
+                RollbackTransaction(db);
+            }
+        }
         /// <summary>
         /// Distributes an atom to all (or those specified) storage adapters.
         /// </summary>

@@ -71,7 +71,8 @@ namespace Nordelin.Core.Engine.FileSystem
         #region Property access helpers
         private static string GetObjectId(DataRow row)
         {
-            return (string)row["object_id"];
+            // A NULL object id reads as null.
+            return row["object_id"] as string;
         }
 
         private static string GetParentId(DataRow row)
@@ -102,17 +103,28 @@ namespace Nordelin.Core.Engine.FileSystem
             // RollbackBatchTransaction, blocking every other reader and writer in this process.
             _rwl.AcquireWriterLock(Timeout.Infinite);
 
-            //create a temporary in-memory datbase
-            _batchDb = new SQLiteBase(":memory:");
+            try
+            {
+                //create a temporary in-memory datbase
+                _batchDb = new SQLiteBase(":memory:");
 
-            //attach the loadfrom file db to memory db instance
-            var attachHandle = _batchDb.PrepareStatement("ATTACH DATABASE ? as loadfrom");
-            // The file path is bound as a parameter, so paths containing quotes need no escaping.
-            SQLiteBase.BindText(attachHandle, 1, _databaseName);
-            _batchDb.ExecuteNonQueryPreparedStatement(attachHandle);
+                //attach the loadfrom file db to memory db instance
+                var attachHandle = _batchDb.PrepareStatement("ATTACH DATABASE ? as loadfrom");
+                // The file path is bound as a parameter, so paths containing quotes need no escaping.
+                SQLiteBase.BindText(attachHandle, 1, _databaseName);
+                _batchDb.ExecuteNonQueryPreparedStatement(attachHandle);
 
-            //load existing data into memory db
-            _batchDb.ExecuteNonQuery("CREATE TABLE fs_cache as SELECT * from loadfrom.fs_cache");
+                //load existing data into memory db
+                _batchDb.ExecuteNonQuery("CREATE TABLE fs_cache as SELECT * from loadfrom.fs_cache");
+            }
+            catch (Exception)
+            {
+                // A batch that cannot start closes its copy and releases the writer lock.
+                if (_batchDb != null) _batchDb.Dispose();
+                _batchDb = null;
+                _rwl.ReleaseWriterLock();
+                throw;
+            }
         }
 
         /// <summary>
@@ -143,7 +155,9 @@ namespace Nordelin.Core.Engine.FileSystem
         /// </summary>
         public void RollbackBatchTransaction()
         {
-            _batchDb.RollbackTransaction();
+            // Each write of the batch ends its own transaction, so usually none is open here, and
+            // a ROLLBACK without one fails.
+            if (_batchDb.RefCount > 0) _batchDb.RollbackTransaction();
             _batchDb.Dispose();
             _batchDb = null;
             _rwl.ReleaseWriterLock();
@@ -156,6 +170,10 @@ namespace Nordelin.Core.Engine.FileSystem
             // Every reader lock taken here must be paired with one EndReadonlyAccess call, which
             // the callers do in a finally block.
             _rwl.AcquireReaderLock(Timeout.Infinite);
+
+            // During a batch only its own thread gets here (it holds the writer lock), and it reads
+            // the batch copy with its changes.
+            if (_batchDb != null) return _batchDb;
 
             //note: the connection pool returns an item in a non read-only mode so that writes by this process are immediately visible to 
             // subsequent reads from this connection
@@ -174,21 +192,21 @@ namespace Nordelin.Core.Engine.FileSystem
         #region Transaction Helpers
 
         /// <summary>
-        /// During a batch no lock is taken here because the writer lock is already held; outside a
-        /// batch a reader lock is enough because the lock only separates batch work from everything
-        /// else.
+        /// The reader lock is taken first, so another thread waits while a batch holds the writer
+        /// lock; the batch's own thread gets it at once. Outside a batch a reader lock is enough
+        /// because the lock only separates batch work from everything else.
         /// </summary>
         private SQLiteBase BeginTransaction()
         {
+            // Released in EndTransaction or RollbackTransaction.
+            _rwl.AcquireReaderLock(Timeout.Infinite);
+
             //if not batch transaction then get the database from the pool
             if (_batchDb != null)
             {
                 _batchDb.BeginTransaction();
                 return _batchDb;
             }
-
-            // Released in EndTransaction or RollbackTransaction.
-            _rwl.AcquireReaderLock(Timeout.Infinite);
 
             //regular transacation, make sure read/write is set, e.g. returned when read-only request is false
             var db = DatabaseConnectionPool.GetConnection(_databaseName);
@@ -206,6 +224,7 @@ namespace Nordelin.Core.Engine.FileSystem
             if(_batchDb != null)
             {
                  _batchDb.EndTransaction();
+                _rwl.ReleaseReaderLock();
                 return;
            }
 
@@ -221,6 +240,7 @@ namespace Nordelin.Core.Engine.FileSystem
             if(_batchDb != null)
             {
                 _batchDb.RollbackTransaction();
+                _rwl.ReleaseReaderLock();
                 return;
             }
 
@@ -464,8 +484,6 @@ namespace Nordelin.Core.Engine.FileSystem
                 LastWriteTime = GetLastWriteTime(row)
             };
 
-            // A null object_id column would fail the string cast in GetObjectId before reaching
-            // here, unless the row stores it as text.
             if(!string.IsNullOrEmpty(fileInfo.ObjectId))
             {
                 fileInfo.FileNode = _objectStore.LoadFileNode(fileInfo.ObjectId);

@@ -347,9 +347,9 @@ namespace Nordelin.Core.Engine.Processors
         {
             lock (_queueLock)
             {
-                // Returns only once every queued request is completed; a worker that never
-                // completes a request would block this forever.
-                while (_queue.GetIncompletedRequestCount() > 0)
+                // Returns once every queued request is completed, or on shutdown, when the workers
+                // leave pending requests as they are.
+                while (_queue.GetIncompletedRequestCount() > 0 && !_isShutdown)
                 {
                     Monitor.Wait(_queueLock);
                 }
@@ -391,6 +391,7 @@ namespace Nordelin.Core.Engine.Processors
                         if (!success)
                         {
                             OnFailure(request);
+                            continue;
                         }
 
                         success = _atomRepository.DistributeAtom(atomInfo, compressedData,
@@ -530,7 +531,7 @@ namespace Nordelin.Core.Engine.Processors
                     fileNodes,
                     currentStackItem.SubDirOIDs,
                     dirInfo.LastAccessTimeUtc,
-                    dirInfo.LastWriteTime,
+                    dirInfo.LastWriteTimeUtc,
                     dirInfo.CreationTimeUtc);
 
                 // write the directory object

@@ -161,6 +161,8 @@ namespace Nordelin.Core.Engine.Processors {
 			ReferenceSyncEvent();
 			try {
 				WaitForCompletion();
+				// A shutdown leaves the tree unfinished.
+				if (_isShutdown) success = false;
 				// The tree is recorded as complete only if every request succeeded, so a partial
 				// sync is retried in full next time.
 				if (success) _historyCache.MarkTreeAsComplete(requests);
@@ -181,6 +183,7 @@ namespace Nordelin.Core.Engine.Processors {
 			ReferenceSyncEvent();
 			try {
 				WaitForCompletion();
+				if (_isShutdown) success = false;
 			}
 			finally {
 				DereferenceSyncEvent();
@@ -211,11 +214,12 @@ namespace Nordelin.Core.Engine.Processors {
 
 		/// <summary>
 		/// Waits for every incomplete request in the shared queue, including ones queued by other
-		/// callers, not only this caller's tree.
+		/// callers, not only this caller's tree. A shutdown ends the wait, as the workers then leave
+		/// pending requests as they are.
 		/// </summary>
 		public void WaitForCompletion() {
 			lock (_queueLock) {
-				while (_queue.GetIncompletedRequestCount() > 0) {
+				while (_queue.GetIncompletedRequestCount() > 0 && !_isShutdown) {
 					Monitor.Wait(_queueLock);
 				}
 			}
@@ -249,7 +253,9 @@ namespace Nordelin.Core.Engine.Processors {
 					// If this is a revision commit...
 					if (atomInfo.AtomType == 0) {
 						CommitNode commitNode = _objectStore.LoadCommitNode(request.ObjectId, rawData);
-						if (commitNode == null) continue;
+						// A node that fails to load fails the request, so the tree is not recorded as
+						// complete.
+						if (commitNode == null) { result = false; continue; }
 						// Child requests reuse the parent's tier ranges and callback, so every
 						// node in the tree reports to the same caller.
 						Produce(new SyncRequest(request.Path, null, commitNode.RootDirectoryOID, true, request.GraphNodeMinTier, request.GraphNodeMaxTier, request.FileDataMinTier, request.FileDataMaxTier, request.IncludeFileData, request.Callback));
@@ -258,7 +264,7 @@ namespace Nordelin.Core.Engine.Processors {
 					// If this is a directory commit...
 					else if (atomInfo.AtomType == 1) {
 						DirectoryNode dirNode = _objectStore.LoadDirectoryNode(request.ObjectId, rawData);
-						if (dirNode == null) continue;
+						if (dirNode == null) { result = false; continue; }
 						// The root directory is named by the separator itself and adds nothing to
 						// the path.
 						request.Path = Path.Combine(request.Path, dirNode.Name == Path.DirectorySeparatorChar.ToString() ? string.Empty : dirNode.Name);

@@ -12,10 +12,9 @@ namespace Nordelin.Core.Engine.Processors
     {
       // Only requests that carry an object id can be matched against the queue.
       if (request.HaveObjectId == false)
-        throw new ArgumentException("request has no path");
+        throw new ArgumentException("request has no object id");
 
-      // The lookup is keyed by the request's Path value.
-      return this.IsQueuedByObjectId(request.Path);
+      return this.IsQueuedByObjectId(request.ObjectId);
     }
   }
 }

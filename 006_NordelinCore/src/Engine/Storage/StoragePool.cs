@@ -74,11 +74,11 @@ namespace Nordelin.Core.Engine.Storage
 
         public INordelinAdapter[] GetAdapters()
         {
-            // The array is sized outside the lock, so an add or remove in between can leave it too
-            // short for CopyTo.
-            INordelinAdapter[] array = new INordelinAdapter[_adapters.Count];
+            INordelinAdapter[] array;
             lock (this._lock)
             {
+                // Sized under the lock, so an add in between cannot leave it too short for CopyTo.
+                array = new INordelinAdapter[_adapters.Count];
                 this._adapters.CopyTo(array, 0);
             }
             return array;
@@ -90,63 +90,69 @@ namespace Nordelin.Core.Engine.Storage
         /// </summary>
         private void RebuildConnectedStorageAdapters()
         {
-            INordelinAdapter[] current = this.GetAdapters();
-            List<INordelinAdapter> connectedAdapters = new List<INordelinAdapter>();
-            
-            Dictionary<int, List<INordelinAdapter>> tierPool = new Dictionary<int, List<INordelinAdapter>>();
-
-            // With no connected adapters both maxima stay at Int32.MinValue; callers must treat
-            // that as "no tier".
-            int maxConnectedtier = Int32.MinValue;
-            int maxtier = Int32.MinValue;
-
-            Dictionary<int, INordelinAdapter> adapterMap = new Dictionary<int, INordelinAdapter>();
-
-            List<int> adapterIdSet = new List<int>();
-            foreach (var adapter in current)
+            // Rebuilds run one at a time under the lock, so a rebuild that read the adapters
+            // earlier cannot publish its views after a later one.
+            lock (this._lock)
             {
+                INordelinAdapter[] current = this.GetAdapters();
+                List<INordelinAdapter> connectedAdapters = new List<INordelinAdapter>();
+            
+                Dictionary<int, List<INordelinAdapter>> tierPool = new Dictionary<int, List<INordelinAdapter>>();
 
-                int tier = adapter.GetTier();
-                maxtier = Math.Max(maxtier, tier);
-                
-                if (adapter.IsConnected())
+                // With no connected adapters both maxima stay at Int32.MinValue; callers must treat
+                // that as "no tier".
+                int maxConnectedtier = Int32.MinValue;
+                int maxtier = Int32.MinValue;
+
+                Dictionary<int, INordelinAdapter> adapterMap = new Dictionary<int, INordelinAdapter>();
+
+                List<int> adapterIdSet = new List<int>();
+                foreach (var adapter in current)
                 {
-                    connectedAdapters.Add(adapter);
-                    maxConnectedtier = Math.Max(maxConnectedtier, tier);
 
-                    if (!tierPool.ContainsKey(tier))
+                    int tier = adapter.GetTier();
+                    maxtier = Math.Max(maxtier, tier);
+                
+                    if (adapter.IsConnected())
                     {
-                        tierPool.Add(tier, new List<INordelinAdapter>());
+                        connectedAdapters.Add(adapter);
+                        maxConnectedtier = Math.Max(maxConnectedtier, tier);
+
+                        if (!tierPool.ContainsKey(tier))
+                        {
+                            tierPool.Add(tier, new List<INordelinAdapter>());
+                        }
+                        tierPool[tier].Add(adapter);
+
+                        int adapterId = adapter.GetConfig().Id;
+                        // Dictionary.Add throws if two connected adapters share a config Id, so Ids
+                        // must be unique among connected adapters.
+                        adapterMap.Add(adapterId, adapter);
+
+                        adapterIdSet.Add(adapterId);
                     }
-                    tierPool[tier].Add(adapter);
-
-                    int adapterId = adapter.GetConfig().Id;
-                    // Dictionary.Add throws if two connected adapters share a config Id, so Ids
-                    // must be unique among connected adapters.
-                    adapterMap.Add(adapterId, adapter);
-
-                    adapterIdSet.Add(adapterId);
                 }
+
+                //store state
+                this.MaxTier = maxtier;
+                this.MaxConnectedTier = maxConnectedtier;
+
+                this.ConnectedAdapters = connectedAdapters;
+
+                this.ConnectedAdaptersTierPool = tierPool;
+
+                this.ConnectedAdapterMap = adapterMap;
+
+                // Produces a comma-separated Id list, for example Ids 3 and 7 give "3,7"; it is empty
+                // when nothing is connected.
+                List<String> foo = new List<string>();
+                adapterIdSet.ForEach(x => foo.Add(x.ToString()));
+                this.ConnectedAdapterQuerySet = string.Join(",", foo.ToArray());
             }
 
-            //store state
-            this.MaxTier = maxtier;
-            this.MaxConnectedTier = maxConnectedtier;
-
-            this.ConnectedAdapters = connectedAdapters;
-
-            this.ConnectedAdaptersTierPool = tierPool;
-
-            this.ConnectedAdapterMap = adapterMap;
-
-            // Produces a comma-separated Id list, for example Ids 3 and 7 give "3,7"; it is empty
-            // when nothing is connected.
-            List<String> foo = new List<string>();
-            adapterIdSet.ForEach(x => foo.Add(x.ToString()));
-            this.ConnectedAdapterQuerySet = string.Join(",", foo.ToArray());
-           
-            // Set last so ConnectivityEvent handlers see the maps already rebuilt.
-            this.IsOnline = connectedAdapters.Count > 0;
+            // Set last, from the published views, so ConnectivityEvent handlers see the maps
+            // already rebuilt. The event is raised outside the lock.
+            this.IsOnline = this.ConnectedAdapters.Count > 0;
         }
 
 

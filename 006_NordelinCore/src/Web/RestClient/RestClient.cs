@@ -245,12 +245,12 @@ namespace Nordelin.Core.Web.RestClient
 
         public T InvokeGet<T>(string actionName, string route)
         {            
-            return Invoke<T>(actionName, CreateWebRequest(route, "GET"), null);
+            return Invoke<T>(actionName, () => CreateWebRequest(route, "GET"), null);
         }
 
         public byte[] InvokeBinaryGet(string route)
         {
-            return InvokeBinaryGet(CreateBinaryWebRequest(route, "GET", null));
+            return InvokeBinaryGet(() => CreateBinaryWebRequest(route, "GET", null));
         }
         
         public T InvokePut<T>(string actionName, string route, string requestXml)
@@ -260,42 +260,43 @@ namespace Nordelin.Core.Web.RestClient
 
         public T InvokePut<T>(string actionName, string route, byte[] requestData)
         {
-            return Invoke<T>(actionName, CreateXmlWebRequest(route, "PUT", requestData), requestData);
+            return Invoke<T>(actionName, () => CreateXmlWebRequest(route, "PUT", requestData), requestData);
         }
 
         public T InvokeFormPost<T>(string actionName, string route, string formData)
         {
-            // EscapeUriString leaves '&' and '=' alone, so the field separators survive, but a
-            // literal '&' inside a value is not escaped.
-            string escapedFormData = Uri.EscapeUriString(formData);
+            // '&' separates the fields and the first '=' of each splits name from value; each name
+            // and value is escaped on its own, so a '=' or '+' in a value reaches the server as it is.
+            string escapedFormData = string.Join("&", formData.Split('&').Select(field =>
+                string.Join("=", field.Split(new[] { '=' }, 2).Select(Uri.EscapeDataString))));
             byte[] rawBytes = new System.Text.UTF8Encoding().GetBytes(escapedFormData);
-            HttpWebRequest request = CreateApplicationFormWebRequest(route, "POST", rawBytes);
+            Func<HttpWebRequest> request = () => CreateApplicationFormWebRequest(route, "POST", rawBytes);
 
             return Invoke<T>(actionName, request, rawBytes);
         }
 
         public T InvokePost<T>(string actionName, string route, byte[] requestData)
         {
-            HttpWebRequest request = CreateBinaryWebRequest(route, "POST", requestData);
+            Func<HttpWebRequest> request = () => CreateBinaryWebRequest(route, "POST", requestData);
 
             return Invoke<T>(actionName, request, requestData);
         }
 
         public T InvokeBinaryPost<T>(string actionName, string route, byte[] requestData)
         {
-            return Invoke<T>(actionName, CreateBinaryWebRequest(route, "POST", requestData), requestData);
+            return Invoke<T>(actionName, () => CreateBinaryWebRequest(route, "POST", requestData), requestData);
         }
 
         public T InvokeDelete<T>(string actionName, string route)
         {            
-           return Invoke<T>(actionName, CreateWebRequest(route, "DELETE"), null);
+           return Invoke<T>(actionName, () => CreateWebRequest(route, "DELETE"), null);
         }
 
         /// <summary>
-        /// The same request object is reused on retry. An HttpWebRequest cannot be sent twice, so a
-        /// retried attempt is likely to fail with a non-WebException and end up wrapped.
+        /// Each attempt sends a new request from createRequest, as an HttpWebRequest cannot be sent
+        /// twice.
         /// </summary>
-        private T Invoke<T>(string actionName, WebRequest request, byte[] requestData)
+        private T Invoke<T>(string actionName, Func<WebRequest> createRequest, byte[] requestData)
         {
             T responseObj = default(T);
             bool retry;
@@ -307,6 +308,8 @@ namespace Nordelin.Core.Web.RestClient
             {
                 try
                 {
+                    WebRequest request = createRequest();
+
                     // serialize the request object -- conditionally
                     if (requestData != null)
                     {                        
@@ -350,10 +353,14 @@ namespace Nordelin.Core.Web.RestClient
             }
             while (retry && !_isShutdown);
 
+            // A shutdown during the pause before a retry leaves no response.
+            if (retry)
+                throw new HeliumWebException("shut down before the request could be retried");
+
             return responseObj;
         }
         
-        private byte[] InvokeBinaryGet(WebRequest request)
+        private byte[] InvokeBinaryGet(Func<WebRequest> createRequest)
         {
             byte[] responseData = null;
             bool retry;
@@ -365,6 +372,8 @@ namespace Nordelin.Core.Web.RestClient
             {
                 try
                 {
+                    WebRequest request = createRequest();
+
                     // get the response
                     using (HttpWebResponse httpResponse = request.GetResponse() as HttpWebResponse)
                     {

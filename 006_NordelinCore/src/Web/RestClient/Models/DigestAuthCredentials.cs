@@ -8,6 +8,13 @@ namespace Nordelin.Core.Web.RestClient.Models
     /// </summary>
     public class DigestAuthCredentials
     {
+        /// <summary>
+        /// For XmlSerializer, which needs a parameterless constructor.
+        /// </summary>
+        public DigestAuthCredentials()
+        {
+        }
+
         public DigestAuthCredentials(Uri requestUri, string username, string password)
         {
             RequestUri = requestUri;
