@@ -118,6 +118,7 @@ namespace Nordelin.Tests.Cli
 
             File.WriteAllText(Path.Combine(folder, "docs", "a.txt"), "second");
             Assert.Matches(@"@\^.* a\.txt", _cmd.Run(folder, "dir -p docs"));
+            Assert.Matches(@"6 bytes .* a\.txt", _cmd.Run(folder, "dir -p docs/a.txt"));
             Assert.Contains("Commit success: True", _cmd.Run(folder, "commit -d second"));
 
             var history = _cmd.Run(folder, "rev history");

@@ -91,14 +91,16 @@ namespace CloudCmd.Commands
             AtomDescription[] atomDescriptions;
             var status = adapter.Describe(volumeId, out atomDescriptions);
 
+            var oidList = new List<string>();
+
+            // A volume that cannot be described has no commits to list; the scan goes on with the
+            // next volume.
             if (status != AdapterStatus.Success)
             {
                 Console.WriteLine(string.Format("Failed to scan adapter volume: {0}", volumeId));
+                return oidList;
             }
 
-            var oidList = new List<string>();
-
-            // Runs even when Describe failed, using whatever atomDescriptions holds then.
             foreach (var desc in atomDescriptions)
             {
                 if (desc.AtomId.StartsWith("commit"))

@@ -82,7 +82,8 @@ namespace CloudCmd.Commands
             }
             else if (nodeInfoBase is FileNodeInfo)
             {
-                PrintFileNodeInfo(nodeInfoBase as FileNodeInfo, targetPath);
+                // The target is the file itself; its row is printed from the folder that holds it.
+                PrintFileNodeInfo(nodeInfoBase as FileNodeInfo, Path.GetDirectoryName(targetPath));
             }
 
             Console.WriteLine();

@@ -42,15 +42,21 @@ namespace CloudCmd.Commands
             VolumeRuntime.FileSystem.NodeChangeEvents.Event += updatedNodeCallback;
             VolumeRuntime.SyncProcessor.SyncEvent.Event += syncCompleteCallback;
 
-            VolumeRuntime.SyncProcessor.SyncAllRevisions(VolumeRuntime.FileSystemRootPath);
+            try
+            {
+                VolumeRuntime.SyncProcessor.SyncAllRevisions(VolumeRuntime.FileSystemRootPath);
 
-            // Blocks with no timeout: if SyncEvent never fires, the command never returns.
-            syncDoneEvent.WaitOne();
-
-            // Handlers are detached after the wait so later file system activity does not print or
-            // set the event again.
-            VolumeRuntime.SyncProcessor.SyncEvent.Event -= syncCompleteCallback;
-            VolumeRuntime.FileSystem.NodeChangeEvents.Event -= updatedNodeCallback;
+                // Blocks with no timeout: if SyncEvent never fires, the command never returns.
+                syncDoneEvent.WaitOne();
+            }
+            finally
+            {
+                // Handlers are detached after the wait, or when the sync throws, so later file
+                // system activity does not print or set the event again.
+                VolumeRuntime.SyncProcessor.SyncEvent.Event -= syncCompleteCallback;
+                VolumeRuntime.FileSystem.NodeChangeEvents.Event -= updatedNodeCallback;
+                syncDoneEvent.Close();
+            }
 
             Console.WriteLine();
 

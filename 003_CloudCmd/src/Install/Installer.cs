@@ -22,10 +22,10 @@ namespace CloudCmd.Install
                 string key = Context.Parameters["VariableName"];
                 string newValue = Context.Parameters["Value"];
 
-                string oldValue = Environment.GetEnvironmentVariable(key);
-                // The test is a plain substring match, so a value already contained inside a
-                // longer entry counts as present and nothing is added.
-                if (oldValue != null && oldValue.Contains(newValue))
+                // Read from the machine scope it is written to, so process-only entries stay out.
+                string oldValue = Environment.GetEnvironmentVariable(key, EnvironmentVariableTarget.Machine);
+                // The value counts as present only as a whole entry.
+                if (oldValue != null && oldValue.Split(';').Contains(newValue))
                 {
                     return;
                 }
@@ -33,8 +33,6 @@ namespace CloudCmd.Install
                 // Entries are separated by ';'; an unset or empty variable receives the value
                 // alone, with no leading separator.
                 string result = string.IsNullOrEmpty(oldValue) ? newValue : oldValue + ";" + newValue;
-                // The read above uses the process scope, while this write goes to the machine
-                // scope.
                 Environment.SetEnvironmentVariable(key, result, EnvironmentVariableTarget.Machine);
             }
             catch (Exception)
@@ -51,29 +49,16 @@ namespace CloudCmd.Install
                 string key = Context.Parameters["VariableName"];
                 string removeValue = Context.Parameters["Value"];
 
-                string currentValue = Environment.GetEnvironmentVariable(key);
+                string currentValue = Environment.GetEnvironmentVariable(key, EnvironmentVariableTarget.Machine);
                 if (string.IsNullOrEmpty(currentValue) || currentValue.Contains(removeValue) == false)
                 {
                     return;
                 }
 
-                string newValue;
-
-                // The value is removed together with one adjacent separator so no stray ';'
-                // remains. Example: "a;b;c" with "b" becomes "a;c".
-                if (currentValue.Contains(";" + removeValue))
-                {
-                    newValue = currentValue.Replace(";" + removeValue, string.Empty);
-                }
-                else if (currentValue.Contains(removeValue + ";"))
-                {
-                    newValue = currentValue.Replace(removeValue + ";", string.Empty);
-                }
-                else
-                {
-                    // Reached when the value is the whole string, which leaves an empty variable.
-                    newValue = currentValue.Replace(removeValue, string.Empty);
-                }
+                // Only entries equal to the value are removed, each with its separator, so other
+                // entries that begin with the same text stay whole. Example: "a;b;bc" with "b"
+                // becomes "a;bc", and "b" alone leaves an empty variable.
+                string newValue = string.Join(";", currentValue.Split(';').Where(entry => entry != removeValue));
 
                 Environment.SetEnvironmentVariable(key, newValue, EnvironmentVariableTarget.Machine);
             }
