@@ -87,6 +87,11 @@ namespace Nordelin
 
 		private void NotifyIcon_OpenLibrary(Object Sender, EventArgs e)
 		{
+			// A right click only shows the context menu.
+			var mouse = e as MouseEventArgs;
+			if (mouse != null && mouse.Button == MouseButtons.Right)
+				return;
+
 			OpenLibraryDialog();
 		}
 

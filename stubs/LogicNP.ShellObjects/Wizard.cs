@@ -1,8 +1,8 @@
 // Stands in for the wizard control of LogicNP ShellObjects (commercial, not available): a header with
 // the page caption and description, the current page, and Back, Next/Finish and Cancel buttons.
 // Next raises the page's NextButtonClick, whose NewPage picks the following page (else the next in
-// Pages). On a page that handles FinishButtonClick the forward button finishes: unless the handler
-// cancels, the form closes with OK.
+// Pages). On a page that handles FinishButtonClick and does not hide Finish, the forward button
+// finishes: unless the handler cancels, the form closes with OK.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -35,7 +35,7 @@ namespace LogicNP.ShellObjects
 		public event WizardPageCancelEventHandler NextButtonClick;
 		public event CancelEventHandler FinishButtonClick;
 
-		internal bool Finishes { get { return FinishButtonClick != null; } }
+		internal bool Finishes { get { return FinishButtonClick != null && FinishButtonVisible != AutoBoolean.False; } }
 
 		internal bool ShowsForward { get { return NextButtonVisible != AutoBoolean.False || FinishButtonVisible != AutoBoolean.False; } }
 

@@ -150,7 +150,7 @@ namespace Nordelin.Tests.Gui
 
         /// <summary>
         /// The wizard adds Amazon S3 storage (moto_server stands in): Test authenticates, Finish
-        /// adds it to the volume in tier 2.
+        /// adds it to the volume in tier 2, as set after the test (without RRS).
         /// </summary>
         [Fact]
         public void StorageWizardAddsAmazonS3AfterTest()
@@ -172,6 +172,7 @@ namespace Nordelin.Tests.Gui
                         Find<TextBox>(d, t => t.Name == "textBoxS3AccessId").Text = "AKIDTEST";
                         Find<TextBox>(d, t => t.Name == "textBoxS3Secret").Text = "secret";
                         tested = Answer(() => Press(d, "Test"), "OK");
+                        Find<CheckBox>(d, c => c.Name == "checkBoxRRS").Checked = false;
                     });
                     Assert.Contains("successfully authenticated", tested);
                     Assert.Contains("Amazon S3", Rows(Field<ListView>(dialog, "listViewStorage")).Single(r => r.StartsWith("Amazon")));
@@ -179,6 +180,7 @@ namespace Nordelin.Tests.Gui
                 });
                 var s3 = HeliumFile.LoadVolumeConfig(VolumeUtil.GetVolumeCacheHeliumFile(runtime.FileSystemRootPath)).Adapters.Single(a => a.Tier == StorageTier.Tier2);
                 Assert.Equal("AKIDTEST", s3.DeviceSettings["access_id"]);
+                Assert.Null(s3.DeviceSettings["data_reliability"]);
             }
         }
 

@@ -140,12 +140,12 @@ namespace Nordelin.Dialogs {
             this.wizardPageLocalStorage.Controls.Add(this.label1);
             this.wizardPageLocalStorage.Controls.Add(this.textBoxStorageFolder);
             this.wizardPageLocalStorage.Description = "Local storage enables a volume to increase data reliabilty and access speed.";
-            this.wizardPageLocalStorage.FinishButtonEnabled = LogicNP.ShellObjects.AutoBoolean.False;
-            this.wizardPageLocalStorage.FinishButtonVisible = LogicNP.ShellObjects.AutoBoolean.False;
+            this.wizardPageLocalStorage.FinishButtonEnabled = LogicNP.ShellObjects.AutoBoolean.True;
+            this.wizardPageLocalStorage.FinishButtonVisible = LogicNP.ShellObjects.AutoBoolean.True;
             this.wizardPageLocalStorage.Location = new System.Drawing.Point(0, 60);
             this.wizardPageLocalStorage.Name = "wizardPageLocalStorage";
-            this.wizardPageLocalStorage.NextButtonEnabled = LogicNP.ShellObjects.AutoBoolean.True;
-            this.wizardPageLocalStorage.NextButtonVisible = LogicNP.ShellObjects.AutoBoolean.True;
+            this.wizardPageLocalStorage.NextButtonEnabled = LogicNP.ShellObjects.AutoBoolean.False;
+            this.wizardPageLocalStorage.NextButtonVisible = LogicNP.ShellObjects.AutoBoolean.False;
             this.wizardPageLocalStorage.Size = new System.Drawing.Size(537, 255);
             this.wizardPageLocalStorage.TabIndex = 9;
             this.wizardPageLocalStorage.FinishButtonClick += new System.ComponentModel.CancelEventHandler(this.wizardPageLocalStorage_FinishButtonClick);
@@ -206,6 +206,7 @@ namespace Nordelin.Dialogs {
             this.checkBoxRRS.TabIndex = 7;
             this.checkBoxRRS.Text = "Use Reduced Redundancy Storage (RRS)";
             this.checkBoxRRS.UseVisualStyleBackColor = true;
+            this.checkBoxRRS.CheckedChanged += new System.EventHandler(this.textBoxS3AccessId_TextChanged);
             // 
             // label4
             // 
@@ -229,6 +230,7 @@ namespace Nordelin.Dialogs {
             this.comboBoxEndpoint.Name = "comboBoxEndpoint";
             this.comboBoxEndpoint.Size = new System.Drawing.Size(202, 21);
             this.comboBoxEndpoint.TabIndex = 5;
+            this.comboBoxEndpoint.SelectedIndexChanged += new System.EventHandler(this.textBoxS3AccessId_TextChanged);
             // 
             // buttonTestS3
             // 
@@ -463,7 +465,7 @@ namespace Nordelin.Dialogs {
             // The data_reliability key is always present and holds null when RRS is unchecked.
             config["data_reliability"] = checkBoxRRS.Checked ? "REDUCED_REDUNDANCY" : null;
 
-            var adapterConfig = new AdapterConfig(string.IsNullOrEmpty(Name) ? "Amazon S3 Adapter" : Name, 
+            var adapterConfig = new AdapterConfig("Amazon S3 Adapter", 
                 typeof(S3Adapter), config, StorageTier.Tier2);
 
             INordelinAdapter adapter = S3Adapter.Create(_volumeRuntime.StoragePool.AdapterConnectivtyEvent,
@@ -494,8 +496,8 @@ namespace Nordelin.Dialogs {
         }
 
         /// <summary>
-        /// Shared by both the access ID and secret boxes: any edit drops the tested adapter, so
-        /// Finish creates and tests a new one from the current text.
+        /// Shared by the access ID and secret boxes, the region and the RRS check box: any change
+        /// drops the tested adapter, so Finish creates and tests a new one from the current values.
         /// </summary>
         private void textBoxS3AccessId_TextChanged(object sender, EventArgs e) {
             _testedAmazonS3Adapter = null;

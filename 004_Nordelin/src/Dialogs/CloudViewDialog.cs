@@ -108,8 +108,9 @@ namespace Nordelin.Dialogs
 
                                         if (!syncSuccessful)
                                         {
-                                            StatusDialog.Show(this, "Sync to latest version",
-                                                              "Nordelin failed to sync to the latest version.");
+                                            // The dialog is shown on the form's own thread.
+                                            ThreadUtil.InvokeControlAction(this, x => StatusDialog.Show(x, "Sync to latest version",
+                                                              "Nordelin failed to sync to the latest version."));
 
                                             // if the sync is not successful, restore the old version
                                             _volumeRuntime.FileSystem.SyncToRevision(oldRevision);
@@ -143,6 +144,13 @@ namespace Nordelin.Dialogs
             // Runtime events are detached before the monitors are torn down, so no handler runs
             // against a closing form.
             UnsubscribeFromEvents();
+
+            // A boot sync still running when the form closes then starts no monitors for it.
+            if (_volumeSyncBootProcessor != null)
+            {
+                _volumeSyncBootProcessor.BootComplete.Event -= BootComplete_Event;
+                _volumeSyncBootProcessor.Uninitialize();
+            }
 
             if (_connectivityMonitor != null)
             {
@@ -301,9 +309,9 @@ namespace Nordelin.Dialogs
                 int hours = (int)measurement.TotalHours;
                 if (hours < 1)
                 {
-                    // A gap of 0 or 1 whole minute reads as "less than a minute ago". 45 seconds
-                    // gives minutes = 0.
-                    val = minutes <= 1 ? "less than a minute ago." : string.Format("{0} minutes ago", minutes);
+                    // A gap of 0 whole minutes reads as "less than a minute ago". 45 seconds gives
+                    // minutes = 0.
+                    val = minutes < 1 ? "less than a minute ago." : string.Format("{0} minutes ago", minutes);
                 }
                 else
                 {

@@ -155,7 +155,7 @@ namespace Nordelin.Dialogs
 
 		/// <summary>
 		/// The volume is added to the settings, the list and the view only when its cache file
-		/// exists. It is then launched in its own process.
+		/// exists and it is not listed yet. It is then launched in its own process.
 		/// </summary>
 		private void OpenVolume(string volumeRootPath)
 		{
@@ -166,10 +166,14 @@ namespace Nordelin.Dialogs
 				return;
 			}
 
-			VolumeConfig volumeConfig = NordelinAppSettings.Instance.AddVolumeConfig(heliumFilePath);
-			_volumeConfigList.Add(volumeConfig);
+			// A volume already in the library is only launched.
+			if (!_volumeConfigList.Exists(v => v.HeliumFilePath == heliumFilePath))
+			{
+				VolumeConfig volumeConfig = NordelinAppSettings.Instance.AddVolumeConfig(heliumFilePath);
+				_volumeConfigList.Add(volumeConfig);
 
-			AddVolume(volumeConfig);
+				AddVolume(volumeConfig);
+			}
 
 			var assemblyLocation = Assembly.GetExecutingAssembly().Location;
 			Process.Start(assemblyLocation, String.Format("\"{0}\"", volumeRootPath));

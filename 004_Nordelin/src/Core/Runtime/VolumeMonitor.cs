@@ -136,13 +136,18 @@ namespace Nordelin.Core.Runtime
         }
 
         /// <summary>
-        /// Only SuccessNotLatest raises NewVersionDetected. Failed and SuccessLatest both end
-        /// quietly.
+        /// Only SuccessNotLatest raises NewVersionDetected. Failed, SuccessLatest and a DoWork that
+        /// threw all end quietly.
         /// </summary>
         private void bgwAssemble_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // The cast depends on DoWork setting a Result on every path. If DoWork throws, reading
-            // e.Result here throws instead.
+            // Reading e.Result after DoWork threw would rethrow its exception here.
+            if (e.Error != null)
+            {
+                return;
+            }
+
+            // The cast depends on DoWork setting a Result on every path.
             var assembleResult = (AssembleResult)e.Result;
             if (assembleResult == AssembleResult.Failed)
             {
