@@ -216,6 +216,9 @@ namespace Nordelin.Controls
             catch (Exception ex)
             {
                 HeliumEventLog.Instance.Error(ex.Message);
+                // A download broken off partway counts as no download, so no truncated installer
+                // is offered.
+                bytesProcessed = 0;
             }
             finally
             {

@@ -45,36 +45,42 @@ namespace Nordelin.Controls.Utils
 
 		public static void SetAutoStart(String keyName, String assemblyLocation)
 		{
-			RegistryKey key =
-				Registry.CurrentUser.CreateSubKey(RUN_LOCATION);
-			if (key == null)
-				throw new Exception("registry key not found: " + RUN_LOCATION);
-			key.SetValue(keyName, assemblyLocation);
+			using (RegistryKey key =
+				Registry.CurrentUser.CreateSubKey(RUN_LOCATION))
+			{
+				if (key == null)
+					throw new Exception("registry key not found: " + RUN_LOCATION);
+				key.SetValue(keyName, assemblyLocation);
+			}
 		}
 
 		public static bool IsAutoStartEnabled(String keyName, String assemblyLocation)
 		{
-			RegistryKey key = Registry.CurrentUser.OpenSubKey(RUN_LOCATION);
-			if (key == null)
-				return false;
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RUN_LOCATION))
+			{
+				if (key == null)
+					return false;
 
-			string value = (string)key.GetValue(keyName);
-			if (value == null)
-				return false;
+				string value = (string)key.GetValue(keyName);
+				if (value == null)
+					return false;
 
-			// Enabled only if the stored command matches exactly, so an entry pointing at another
-			// path or lacking the flag reads as off.
-			return value == assemblyLocation;
+				// Enabled only if the stored command matches exactly, so an entry pointing at another
+				// path or lacking the flag reads as off.
+				return value == assemblyLocation;
+			}
 		}
 
 		public static void UnSetAutoStart(String keyName)
 		{
-			RegistryKey key =
-				Registry.CurrentUser.CreateSubKey(RUN_LOCATION);
-			if (key == null)
-				throw new Exception("registry key not found: " + RUN_LOCATION);
-			// DeleteValue throws if the entry is absent, so unsetting twice fails.
-			key.DeleteValue(keyName);
+			using (RegistryKey key =
+				Registry.CurrentUser.CreateSubKey(RUN_LOCATION))
+			{
+				if (key == null)
+					throw new Exception("registry key not found: " + RUN_LOCATION);
+				// An entry that is already absent is left so, and unsetting twice does nothing.
+				key.DeleteValue(keyName, false);
+			}
 		}
 	}
 }
