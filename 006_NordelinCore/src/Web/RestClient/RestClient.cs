@@ -306,10 +306,11 @@ namespace Nordelin.Core.Web.RestClient
 
             do
             {
+                // Made outside the try, so a request that cannot be made throws its own exception.
+                WebRequest request = createRequest();
+
                 try
                 {
-                    WebRequest request = createRequest();
-
                     // serialize the request object -- conditionally
                     if (requestData != null)
                     {                        
@@ -370,10 +371,11 @@ namespace Nordelin.Core.Web.RestClient
 
             do
             {
+                // Made outside the try, so a request that cannot be made throws its own exception.
+                WebRequest request = createRequest();
+
                 try
                 {
-                    WebRequest request = createRequest();
-
                     // get the response
                     using (HttpWebResponse httpResponse = request.GetResponse() as HttpWebResponse)
                     {
