@@ -36,21 +36,33 @@ namespace Nordelin.Tests.Gui
                 {
                     // Driven from the tray's own message loop, started as Program starts it.
                     VolumeLibraryDialog library = null;
+                    Exception failure = null;
                     var timer = new Timer { Interval = 500 };
                     timer.Tick += (s, e) =>
                     {
                         timer.Stop();
-                        Assert.Empty(Application.OpenForms.OfType<VolumeLibraryDialog>());
-                        Assert.NotNull(Field<NotifyIcon>(tray, "_notifyIcon").Icon);
-                        var menu = Field<NotifyIcon>(tray, "_notifyIcon").ContextMenu.MenuItems;
-                        Assert.Equal(new[] { "&Open Library", "-", "Exit" }, menu.Cast<MenuItem>().Select(m => m.Text));
-                        menu[0].PerformClick();
-                        library = Application.OpenForms.OfType<VolumeLibraryDialog>().Single();
-                        Assert.True(library.Visible);
-                        menu[2].PerformClick();
+                        // A failure here ends the loop and is thrown below, not left to the
+                        // message loop's error dialog.
+                        try
+                        {
+                            Assert.Empty(Application.OpenForms.OfType<VolumeLibraryDialog>());
+                            Assert.NotNull(Field<NotifyIcon>(tray, "_notifyIcon").Icon);
+                            var menu = Field<NotifyIcon>(tray, "_notifyIcon").ContextMenu.MenuItems;
+                            Assert.Equal(new[] { "&Open Library", "-", "Exit" }, menu.Cast<MenuItem>().Select(m => m.Text));
+                            menu[0].PerformClick();
+                            library = Application.OpenForms.OfType<VolumeLibraryDialog>().Single();
+                            Assert.True(library.Visible);
+                            menu[2].PerformClick();
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                            tray.Exit();
+                        }
                     };
                     timer.Start();
                     Application.Run(tray);
+                    if (failure != null) throw new Exception("tray menu failed", failure);
                     Assert.True(library.IsDisposed);
                     Assert.False(Field<NotifyIcon>(tray, "_notifyIcon").Visible);
                 }

@@ -13,6 +13,7 @@ namespace Nordelin.Core.Runtime
     public class ConnectivityMonitor
     {
         private readonly VolumeRuntime _volumeRuntime;
+        private readonly System.Windows.Forms.Timer _connectTimer;
 
         private ConnectivityMonitor(VolumeRuntime volumeRuntime)
         {
@@ -29,12 +30,20 @@ namespace Nordelin.Core.Runtime
             }
 
             // Connecting can wait on remote storage, so it runs off the UI thread. The local
-            // tiers go first so that a failing cloud adapter cannot keep them offline.
-            AsyncUtil.CallAsync(() =>
-                                    {
-                                        _volumeRuntime.StoragePool.ConnectLocalAdapters();
-                                        _volumeRuntime.StoragePool.ConnectCloudAdapters();
-                                    });
+            // tiers go first so that a failing cloud adapter cannot keep them offline. It starts
+            // on the timer's first tick, after the view's Load has also created its boot
+            // processor, so that processor sees the pool come online.
+            _connectTimer = new System.Windows.Forms.Timer { Interval = 1 };
+            _connectTimer.Tick += (sender, e) =>
+            {
+                _connectTimer.Stop();
+                AsyncUtil.CallAsync(() =>
+                                        {
+                                            _volumeRuntime.StoragePool.ConnectLocalAdapters();
+                                            _volumeRuntime.StoragePool.ConnectCloudAdapters();
+                                        });
+            };
+            _connectTimer.Start();
         }
 
         public static ConnectivityMonitor Create(VolumeRuntime volumeRuntime)
@@ -47,6 +56,7 @@ namespace Nordelin.Core.Runtime
         /// </summary>
         public void Uninitialize()
         {
+            _connectTimer.Dispose();
             NetworkChange.NetworkAvailabilityChanged -= NetworkAvailabilityChanged;
             _volumeRuntime.StoragePool.DisconnectAll();
         }
