@@ -1,9 +1,9 @@
 #!/usr/bin/env python3
-"""Stands in for the Nebula storage server that 001_NormeTixAdapter's NebulaAdapter talks to.
+"""Stands in for the Nebula storage server that NormeTix.Adapter's NebulaAdapter talks to.
 
     python3 stubs/nebula_server.py --port PORT
 
-Routes (XML as 001_NormeTixAdapter/src/Models reads it), volumes held in memory:
+Routes (XML as NormeTix.Adapter/src/Models reads it), volumes held in memory:
   GET    /manage/volumes          <volumes><volume><volume-id>..</volume-id></volume>..</volumes>
   DELETE /manage/volume/{v}       drops the volume; 404 when absent
   GET    /volume/{v}              <atoms><atom><atom-id>..</atom-id></atom>..</atoms>; 404 when absent

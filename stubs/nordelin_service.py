@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stands in for the Nordelin service (CoreSettings NordelinServiceURI): the storage routes that
-002_NordelinServerAdapter calls, and the version information NordelinAppVersionProvider reads.
+NordelinServer.Adapter calls, and the version information NordelinAppVersionProvider reads.
 
     python3 stubs/nordelin_service.py --port PORT --access-id ID --secret SECRET \
         --version 2.0.0.0 --filename NordelinSetup.msi --installer-file PATH
