@@ -67,17 +67,8 @@ namespace NormeTix.Adapter
             // connected check has a client to use.
             GetClient();
 
-            // No request reaches the server here; the flag is set to true unconditionally and the
-            // finally block records it and raises the event.
-            bool isOk = false;
-            try
-            {
-                isOk = true;
-            }
-            finally
-            {
-                SetConnectedState(isOk);
-            }
+            // No request reaches the server here.
+            SetConnectedState(true);
 
             return AdapterStatus.Success;
         }
@@ -183,7 +174,7 @@ namespace NormeTix.Adapter
             AdapterStatus result = AdapterStatus.Success;
             try
             {
-                String path = string.Format("/manage/volumes");
+                string path = "/manage/volumes";
                 NebulaVolumesListResponse response = _client.InvokeGet<NebulaVolumesListResponse>("describeVolumes", path);
                 volumeIds = response.VolumeIds;
             }

@@ -49,9 +49,8 @@ namespace NormeTix.Adapter.Models
                 {
                     return;
                 }
-                NebulaAtom[] newAtoms = value;
                 _atoms.Clear();
-                foreach (NebulaAtom atom in newAtoms)
+                foreach (NebulaAtom atom in value)
                 {
                     _atoms.Add(atom);
                 }

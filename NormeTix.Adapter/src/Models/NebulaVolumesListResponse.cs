@@ -49,9 +49,8 @@ namespace NormeTix.Adapter.Models
                 {
                     return;
                 }
-                NebulaVolume[] newVolumes = value;
                 _volumes.Clear();
-                foreach (NebulaVolume volume in newVolumes)
+                foreach (NebulaVolume volume in value)
                 {
                     _volumes.Add(volume);
                 }
