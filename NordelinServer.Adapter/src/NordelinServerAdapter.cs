@@ -104,9 +104,7 @@ namespace NordelinServer.Adapter
 
 			GetClient();
 
-			bool success = true;
-
-			SetConnectedState(success);
+			SetConnectedState(true);
 
 			return AdapterStatus.Success;
 		}
@@ -192,7 +190,7 @@ namespace NordelinServer.Adapter
 			AdapterStatus adapterStatus = AdapterStatus.Success;
 			try
 			{
-				var resource = string.Format("/storage/describe/volumes.xml");
+				var resource = "/storage/describe/volumes.xml";
 				NordelinVolumesListResponse response = _client.InvokeGet<NordelinVolumesListResponse>(
 					"describeVolumes",
 					resource);
