@@ -88,7 +88,7 @@ namespace Nordelin.Controls
                               var result = (CommitProcessor.CommitStopEventArgs)x;
                               if (result.Success)
                               {
-                                  volumeRuntime.SetRevision(result.CommmitOID);
+                                  volumeRuntime.SetRevision(result.CommitOID);
                               }
                           };
             volumeRuntime.CommitProcessor.CommitEvent.Event += handler;

@@ -43,7 +43,7 @@ namespace Nordelin.Tests.Core
             var runtime = NordelinRuntime.Instance.LoadVolume(config.HeliumFilePath);
             var adapterConfig = new AdapterConfig("fs", typeof(FileSystemAdapter),
                 new Dictionary<string, string> { { "path", Path.Combine(_root, "storage") } }, 1);
-            var adapter = FileSystemAdapter.Create(runtime.StoragePool.AdapterConnectivtyEvent, adapterConfig);
+            var adapter = FileSystemAdapter.Create(runtime.StoragePool.AdapterConnectivityEvent, adapterConfig);
             runtime.StoragePool.AddAdapter(adapter);
             runtime.SaveConfig();
             runtime.StoragePool.ConnectAll();
@@ -62,7 +62,7 @@ namespace Nordelin.Tests.Core
                 Assert.True(done.WaitOne(60000));
                 runtime.CommitProcessor.CommitEvent.Event -= handler;
             }
-            if (result.Success) runtime.SetRevision(result.CommmitOID);
+            if (result.Success) runtime.SetRevision(result.CommitOID);
             return result;
         }
 
@@ -84,12 +84,12 @@ namespace Nordelin.Tests.Core
             Assert.Equal(5, result.Count);
             // A media file up to 4 MiB is one atom; directory times are UTC like the file times.
             Assert.Single(runtime.FileSystem.GetFileNodeInfoFromPath(volumeRoot, Path.Combine(volumeRoot, "photo.jpg")).FileNode.Catalog.Atoms);
-            var rootDirOid = runtime.ObjectStore.LoadCommitNode(result.CommmitOID).RootDirectoryOID;
+            var rootDirOid = runtime.ObjectStore.LoadCommitNode(result.CommitOID).RootDirectoryOID;
             Assert.Equal(DateTimeKind.Utc, runtime.ObjectStore.LoadDirectoryNode(rootDirOid).LastWriteTime.Kind);
 
             var history = runtime.AtomRepository.GetRevisionHistory();
             Assert.Single(history);
-            Assert.Equal(result.CommmitOID, history[0].CommitOID);
+            Assert.Equal(result.CommitOID, history[0].CommitOID);
 
             File.Delete(Path.Combine(volumeRoot, "big.bin"));
             Directory.Delete(Path.Combine(volumeRoot, "sub"), true);
@@ -138,7 +138,7 @@ namespace Nordelin.Tests.Core
             var runtime = CreateVolumeWithStorage(volumeRoot);
             var path = Path.Combine(volumeRoot, "a.txt");
             File.WriteAllText(path, "kept twice");
-            var commitOid = Commit(runtime, "first").CommmitOID;
+            var commitOid = Commit(runtime, "first").CommitOID;
 
             using (var db = new SQLiteBase(VolumeUtil.GetVolumeCacheHeliumFile(volumeRoot)))
             {

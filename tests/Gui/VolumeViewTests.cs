@@ -34,7 +34,7 @@ namespace Nordelin.Tests.Gui
             var runtime = NordelinRuntime.Instance.LoadVolume(config.HeliumFilePath);
             var adapterConfig = new AdapterConfig("Local Storage Adapter", typeof(FileSystemAdapter),
                 new Dictionary<string, string> { { "path", Path.Combine(_session.Root, "storage") } }, StorageTier.Tier1);
-            runtime.StoragePool.AddAdapter(FileSystemAdapter.Create(runtime.StoragePool.AdapterConnectivtyEvent, adapterConfig));
+            runtime.StoragePool.AddAdapter(FileSystemAdapter.Create(runtime.StoragePool.AdapterConnectivityEvent, adapterConfig));
             runtime.SaveConfig();
             return runtime;
         }

@@ -106,7 +106,7 @@ namespace CloudCmd.Commands
                 // files.
                 if (result.Success)
                 {
-                    VolumeRuntime.SetRevision(result.CommmitOID);
+                    VolumeRuntime.SetRevision(result.CommitOID);
                 }
             }
         }

@@ -104,7 +104,7 @@ namespace CloudCmd.Commands
                 {"access_id",  AccessKey},
                 {"access_secret", SecretKey}
                 }, 2);
-            var iAdapter = Amazon.S3.S3Adapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            var iAdapter = Amazon.S3.S3Adapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
             this.AddAdapter(iAdapter);
         }
     }
@@ -122,7 +122,7 @@ namespace CloudCmd.Commands
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Nebula Adapter" : Name, typeof(NebulaAdapter), new Dictionary<string, string>{
                 {"server_url",  ServerUrl},
                 }, 2);
-            var iAdapter = NebulaAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            var iAdapter = NebulaAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
             this.AddAdapter(iAdapter);
         }
     }
@@ -140,7 +140,7 @@ namespace CloudCmd.Commands
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "File System Adapter" : Name, typeof(Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter), new Dictionary<string, string>{
                 {"path",  TargetPath},
                 }, 1);
-            var iAdapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            var iAdapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
             this.AddAdapter(iAdapter);
         }
     }
@@ -161,7 +161,7 @@ namespace CloudCmd.Commands
                 {NordelinServerAdapter.KEY_ACCESS_ID, AccessId},
                 {NordelinServerAdapter.KEY_ACCESS_SECRET, AccessSecret}
                 }, 2);
-            var iAdapter = NordelinServerAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            var iAdapter = NordelinServerAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
             this.AddAdapter(iAdapter);
         }
     }
@@ -179,7 +179,7 @@ namespace CloudCmd.Commands
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "SQLite Adapter" : Name, typeof(SQLiteAdapter), new Dictionary<string, string>{
                 {SQLiteAdapter.KEY_PATH, TargetPath},
                 }, 1);
-            var iAdapter = SQLiteAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+            var iAdapter = SQLiteAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
             this.AddAdapter(iAdapter);
         }
     }

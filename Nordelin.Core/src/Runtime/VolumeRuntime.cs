@@ -135,15 +135,14 @@ namespace Nordelin.Core.Runtime
             StoragePool storagePool = new StoragePool();
             foreach (AdapterConfig adapterConfig in volumeConfig.Adapters)
             {
-                var adapter = Create(storagePool.AdapterConnectivtyEvent, adapterConfig);
+                var adapter = Create(storagePool.AdapterConnectivityEvent, adapterConfig);
                 if (adapter != null)
                 {
                     storagePool.AddAdapter(adapter);
                 }
             }
 
-            VolumeRuntime runtime = new VolumeRuntime(volumeConfig, storagePool);
-            return runtime;
+            return new VolumeRuntime(volumeConfig, storagePool);
         }
 
         /// <summary>
@@ -163,7 +162,7 @@ namespace Nordelin.Core.Runtime
                     // CreateInstance needs a public parameterless constructor. A type that does
                     // not implement INordelinAdapter yields null here.
                     adapter =
-                         Assembly.GetAssembly(Type.GetType(adapterConfig.TypeId)).CreateInstance(adapterConfig.TypeId) as INordelinAdapter;
+                         Assembly.GetAssembly(type).CreateInstance(adapterConfig.TypeId) as INordelinAdapter;
                 }
                 else
                 {

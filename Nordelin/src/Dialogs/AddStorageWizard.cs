@@ -371,7 +371,7 @@ namespace Nordelin.Dialogs {
             var config = new AdapterConfig("File System Adapter", 
                 typeof(FileSystemAdapter), new Dictionary<string, string> { { "path", textBoxStorageFolder.Text } }, StorageTier.Tier1);
             
-            FileSystemAdapter adapter = FileSystemAdapter.Create(_volumeRuntime.StoragePool.AdapterConnectivtyEvent, 
+            FileSystemAdapter adapter = FileSystemAdapter.Create(_volumeRuntime.StoragePool.AdapterConnectivityEvent, 
                 config);
 
             AdapterStatus status = adapter.Connect();
@@ -468,7 +468,7 @@ namespace Nordelin.Dialogs {
             var adapterConfig = new AdapterConfig("Amazon S3 Adapter", 
                 typeof(S3Adapter), config, StorageTier.Tier2);
 
-            INordelinAdapter adapter = S3Adapter.Create(_volumeRuntime.StoragePool.AdapterConnectivtyEvent,
+            INordelinAdapter adapter = S3Adapter.Create(_volumeRuntime.StoragePool.AdapterConnectivityEvent,
                 adapterConfig);
 
             return adapter;

@@ -267,7 +267,7 @@ namespace Nordelin.Dialogs
 				typeof(FileSystemAdapter),
 				new Dictionary<string, string> { { "path", NordelinAppSettings.Instance.DefaultLocalStorageFolder } },
 				1);
-			FileSystemAdapter adapter = FileSystemAdapter.Create(volumeRuntime.StoragePool.AdapterConnectivtyEvent, config);
+			FileSystemAdapter adapter = FileSystemAdapter.Create(volumeRuntime.StoragePool.AdapterConnectivityEvent, config);
 
 			if (adapter == null)
 			{

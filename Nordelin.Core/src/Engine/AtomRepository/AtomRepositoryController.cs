@@ -32,7 +32,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 		/// </summary>
 		public const string ZERO_LENGTH_ATOM_ID = "E3B0C44298FC1C149AFBF4C8996FB92427AE41E4649B934CA495991B7852B855"; 
         
-		public int MaxTier
+		public int MaxConnectedTier
         {
             get { return this._storagePool.MaxConnectedTier; }
         }
@@ -90,9 +90,8 @@ namespace Nordelin.Core.Engine.AtomRepository {
             foreach (KeyValuePair<int, HashSet<string>> kvp in adapterInventories) {
                 HeliumEventLog.Instance.Trace(string.Format("Analyzing Adapter: {0} ", kvp.Key));
                 AdapterHealth ah = new AdapterHealth ();
-                int ccount = kvp.Value.Count;
                 ah.ExpectedCount = expectedAtomSet.Count;
-                ah.PresentCount = ccount;
+                ah.PresentCount = kvp.Value.Count;
                 // Surplus is what the adapter holds that no revision refers to; Missing is what
                 // revisions refer to that the adapter lacks.
                 ah.Surplus = new HashSet<string> (kvp.Value);
@@ -176,9 +175,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 
                 atomSet.Add(commitNode.ObjectId);
 
-                string rootDirOid = commitNode.RootDirectoryOID;
-              
-                EnumerateObjectTree(rootDirOid, callback);
+                EnumerateObjectTree(commitNode.RootDirectoryOID, callback);
             }
 
             isComplete = !missingData;
@@ -222,11 +219,11 @@ namespace Nordelin.Core.Engine.AtomRepository {
                 if (this._isShutdown)
                     break;
                 AtomInfo atomInfo;
-                byte[] wrappedData;
+                byte[] data;
                 byte[] atomData;
-                bool loaded = LoadAtom(commitOID, out atomInfo, out wrappedData, out atomData);
+                bool loaded = LoadAtom(commitOID, out atomInfo, out data, out atomData);
                 if (loaded) {
-                    CommitNode cn = LoadCommitNode(commitOID, wrappedData);
+                    CommitNode cn = LoadCommitNode(commitOID, data);
                     versions.Add(new RevisionDescription(cn.Info.ParentCommitOID,cn.ObjectId, cn.Info.Description, cn.Info.CommitTime, cn.Info.VolumeId,
                                     cn.Info.VolumeName));
                 }
@@ -257,7 +254,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
             // The node's control block is wrapped with the configured envelope type before
             // distribution; the false argument is passed to the writer as given.
             writer.WriteAtom(originalData, atomInfo, false, out wrappedData);
-            return DistributeAtom(atomInfo, wrappedData, 0, maxTier);    
+            return DistributeAtom(atomInfo, wrappedData, StorageTier.Tier0, maxTier);    
         }
   
   		/// <summary>
@@ -620,7 +617,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 				{
 					// Any tier other than 1, tier 0 included, is counted as tier2.
 					int tier = GetTier (dr);
-					if (tier == 1)
+					if (tier == StorageTier.Tier1)
 						tier1++;
 					else
 						tier2++;
@@ -633,8 +630,8 @@ namespace Nordelin.Core.Engine.AtomRepository {
         // Extracts the various components of an atom. 
         private static void ExtractAtomComponents(byte[] atomData, out AtomInfo atomInfo, out byte[] buffer)
         {
-            using (MemoryStream msEncrypted = new MemoryStream(atomData)) {
-                using (BinaryReader br = new BinaryReader(msEncrypted)) {
+            using (MemoryStream atomStream = new MemoryStream(atomData)) {
+                using (BinaryReader br = new BinaryReader(atomStream)) {
                     // The reader is chosen from the atom bytes, so atoms written with different
                     // envelope types can be read.
                     IDataEnvelopeReader reader = DataEnvelopeReaderFactory.Create(atomData);
@@ -668,9 +665,9 @@ namespace Nordelin.Core.Engine.AtomRepository {
 		/// <returns><c>true</c>, if atom was loaded, <c>false</c> otherwise.</returns>
 		/// <param name="atomId">Atom identifier.</param>
 		/// <param name="atomInfo">Atom info.</param>
-		/// <param name="wrappedData">Wrapped data.</param>
+		/// <param name="data">Atom data, unpacked.</param>
 		/// <param name="atomData">Atom data.</param>
-		public bool LoadAtom(string atomId, out AtomInfo atomInfo, out byte[] wrappedData, out byte[] atomData)
+		public bool LoadAtom(string atomId, out AtomInfo atomInfo, out byte[] data, out byte[] atomData)
 		{
 			if (string.IsNullOrEmpty(atomId))
 				throw new ArgumentNullException ("atomId");
@@ -683,7 +680,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			// not in the local tier 0 table.
 			if (dt == null) {
 				// If tier 0 doesn't have the atom try to retrieve it the hard way.
-				bool retrieved = RetrieveAtom(atomId, out atomInfo, out wrappedData, out atomData);
+				bool retrieved = RetrieveAtom(atomId, out atomInfo, out data, out atomData);
 				if (!retrieved)
 					HeliumEventLog.Instance.Trace (string.Format("Failed to retrieve atom ID: {0}", atomId));
 			} 
@@ -691,15 +688,15 @@ namespace Nordelin.Core.Engine.AtomRepository {
 				// atom_id is treated as unique in the atoms table, so only the first row is used.
 				atomData = GetAtomData(dt.Rows[0]);
 				try {
-					ExtractAtomComponents(atomData, out atomInfo, out wrappedData);
+					ExtractAtomComponents(atomData, out atomInfo, out data);
 				}
 				catch {
 					atomInfo = null;
-					wrappedData = null;
+					data = null;
 					atomData = null;
 					// A tier 0 copy that cannot be unpacked falls back to the adapters' copies.
 					HeliumEventLog.Instance.Warning(string.Format("Exception while processing tier 0 atom: {0}", atomId));
-					RetrieveAtom(atomId, out atomInfo, out wrappedData, out atomData);
+					RetrieveAtom(atomId, out atomInfo, out data, out atomData);
 				}
 			}
 			// Success depends on atomData alone; every failure path leaves it null.
@@ -742,12 +739,12 @@ namespace Nordelin.Core.Engine.AtomRepository {
         private byte[] GetObject(string objectId)
         {
             AtomInfo ai;
-            byte[] encryptedBytes;
             byte[] data;
-            LoadAtom(objectId, out ai, out encryptedBytes, out data);
+            byte[] atomData;
+            LoadAtom(objectId, out ai, out data, out atomData);
             // The unpacked payload is returned, not the raw stored atom. A missing atom gives
             // null, which the Load*Node callers turn into a HeliumException.
-            return encryptedBytes;
+            return data;
         }
 
         /// <summary>
@@ -757,11 +754,11 @@ namespace Nordelin.Core.Engine.AtomRepository {
         private static int GetNodeType(GraphNode node)
         {
             if (node is FileNode)
-                return 2;
+                return NodeType.FileNode;
             if (node is DirectoryNode)
-                return 1;
+                return NodeType.DirectoryNode;
             if (node is CommitNode)
-		        return 0;
+		        return NodeType.CommitNode;
 			// Any other node type cannot be written.
 			throw new HeliumException("unknown graph node type!");
         }
@@ -784,14 +781,14 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			long asyncDone = 0;
             // Runs on a worker thread for each adapter. A failed Describe leaves that adapter's
             // map rows as they are.
-            Action<INordelinAdapter> actionFunc = delegate(INordelinAdapter __adapter) { 
+            Action<INordelinAdapter> actionFunc = delegate(INordelinAdapter adapter) { 
                 AtomDescription[] descriptions;
-                AdapterStatus status = __adapter.Describe(this._volumeConfig.VolumeId, out descriptions);
+                AdapterStatus status = adapter.Describe(this._volumeConfig.VolumeId, out descriptions);
    				if (status == AdapterStatus.Success)
 				{
 					if (this._isShutdown)
 						return;
-					ReloadAdapterAtomDescriptions(__adapter.GetConfig().Id, __adapter.GetTier(), descriptions);
+					ReloadAdapterAtomDescriptions(adapter.GetConfig().Id, adapter.GetTier(), descriptions);
 				}						
             };
 
@@ -895,7 +892,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			{
 				int adId = adapter.GetConfig().Id;
 				result[adId] = new HashSet<string>();
-				string s = String.Format("select atom_id from atom_map where adapter_id = ?");
+				string s = "select atom_id from atom_map where adapter_id = ?";
 				IntPtr prepStmt = db.PrepareStatement(s);
 				SQLiteBase.BindInteger(prepStmt, 1, adapter.GetConfig().Id);
 				DataTable dt = SQLiteBase.ExecuteQueryPreparedStatement(prepStmt);
@@ -916,12 +913,12 @@ namespace Nordelin.Core.Engine.AtomRepository {
         #endregion
         #region Atom Helpers (Load/Distribute)
         // Contacts the adapters tier by tier for a given atom and returns the first copy that can be read.
-        private bool RetrieveAtom(string atomId, out AtomInfo atomInfo, out byte[] wrappedData, out byte[] atomData)
+        private bool RetrieveAtom(string atomId, out AtomInfo atomInfo, out byte[] data, out byte[] atomData)
 		{
 			
 			bool found = false;
 			atomInfo = null;
-			wrappedData = null;
+			data = null;
 			atomData = null;
 
 			SQLiteBase db = GetReadOnlyDb();
@@ -934,7 +931,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			// Tiers are tried from 1 upward and the loop stops at the first tier that gives a
 			// readable copy, so lower tiers are preferred. Tier 0 is not read here; LoadAtom
 			// checks it first.
-			for (int tier = 1; tier <= tierMax; tier++)
+			for (int tier = StorageTier.Tier1; tier <= tierMax; tier++)
 			{
 				SQLiteBase.BindText (prepStmt, 1, atomId);
 				SQLiteBase.BindInteger (prepStmt, 2, tier);
@@ -945,7 +942,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
                     SQLiteBase.ResetPreparedStatement(prepStmt);
 					continue;
 				}
-				found = RetrieveAtomFromTier (dt, atomId, out atomInfo, out wrappedData, out atomData);
+				found = RetrieveAtomFromTier (dt, atomId, out atomInfo, out data, out atomData);
 				if (found)
 					break;
                 SQLiteBase.ResetPreparedStatement(prepStmt);
@@ -955,19 +952,19 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			if (!found)
 			{
 				atomInfo = null;
-				wrappedData = null;
+				data = null;
 				atomData = null;
 			}
 			return found; 
 			
 		}
 
-        private bool RetrieveAtomFromTier(DataTable dataTable, string atomId, out AtomInfo atomInfo, out byte[] wrappedData, out byte[] atomData)
+        private bool RetrieveAtomFromTier(DataTable dataTable, string atomId, out AtomInfo atomInfo, out byte[] data, out byte[] atomData)
 		{
 			
 			bool found = false;
 			atomInfo = null;
-			wrappedData = null;
+			data = null;
 			atomData = null;
 			foreach (DataRow dr in dataTable.Rows)
 			{
@@ -1003,7 +1000,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 				}
 				try
 				{
-					ExtractAtomComponents(atomData, out atomInfo, out wrappedData);
+					ExtractAtomComponents(atomData, out atomInfo, out data);
 				}
 				catch
 				{
@@ -1067,7 +1064,7 @@ namespace Nordelin.Core.Engine.AtomRepository {
 			{
                 // Tier 0 is the local atoms table, and it only takes part when minTier is zero or
                 // below. WriteNode passes 0, so graph nodes are always cached locally.
-                if (0 >= minTier)
+                if (StorageTier.Tier0 >= minTier)
 				{
 					bool existsInTier0 = IsAtomInTier0(atomInfo.AtomId);
 					if (existsInTier0)

@@ -22,12 +22,12 @@ namespace Nordelin.Core.Engine.DataEnvelopes
     public void LoadAtomInfo(BinaryReader reader, out AtomInfo atomInfo)
     {
       // Deserialize and verify until we get to the MagicCookie
-      int e = 0;
-      SerializerUtil.DeserializeAndVerifyMagicCookie(reader, ref e, MagicCookie);
+      int bytesRead = 0;
+      SerializerUtil.DeserializeAndVerifyMagicCookie(reader, ref bytesRead, MagicCookie);
 
       // Deserialize buffers
-      byte[] signedHeaderHash = SerializerUtil.DeserializeByteArray(reader, ref e);
-      byte[] header = SerializerUtil.DeserializeByteArray(reader, ref e);
+      byte[] signedHeaderHash = SerializerUtil.DeserializeByteArray(reader, ref bytesRead);
+      byte[] header = SerializerUtil.DeserializeByteArray(reader, ref bytesRead);
       bool isCompressed;
 
       // Verify header signature
@@ -42,12 +42,12 @@ namespace Nordelin.Core.Engine.DataEnvelopes
     public void LoadAtom(BinaryReader reader, out AtomInfo atomInfo, out byte[] data)
     {
       // Deserialize and verify until we get to the MagicCookie
-      int e = 0;
-      SerializerUtil.DeserializeAndVerifyMagicCookie(reader, ref e, MagicCookie);
+      int bytesRead = 0;
+      SerializerUtil.DeserializeAndVerifyMagicCookie(reader, ref bytesRead, MagicCookie);
 
       // Deserialize buffers
-      byte[] signedHeaderHash = SerializerUtil.DeserializeByteArray(reader, ref e);
-      byte[] header = SerializerUtil.DeserializeByteArray(reader, ref e);
+      byte[] signedHeaderHash = SerializerUtil.DeserializeByteArray(reader, ref bytesRead);
+      byte[] header = SerializerUtil.DeserializeByteArray(reader, ref bytesRead);
 
       // Verify header signature
       byte[] headerHash = CryptoUtil.ComputeHashAsByteArray(header);
@@ -56,7 +56,7 @@ namespace Nordelin.Core.Engine.DataEnvelopes
       string decryptedDataHash;
       bool isCompressed;
       // The data buffer follows the header in the stream, so it must be read before anything else.
-      byte[] dataBuffer = SerializerUtil.DeserializeByteArray(reader, ref e);
+      byte[] dataBuffer = SerializerUtil.DeserializeByteArray(reader, ref bytesRead);
       ReadHeader(header, out atomInfo, out decryptedDataHash, out isCompressed);
 
       if (isCompressed)
@@ -116,14 +116,14 @@ namespace Nordelin.Core.Engine.DataEnvelopes
     /// </summary>
     private static void ReadHeader(byte[] header, out AtomInfo atomInfo, out string dataHash, out bool isCompressed)
     {
-      int b = 0;
+      int bytesRead = 0;
       using (var ms = new MemoryStream(header))
       {
         using (var rdr = new BinaryReader(ms))
         {
-          isCompressed = SerializerUtil.DeserializeBoolean(rdr, ref b);
-          atomInfo = AtomInfo.Load(rdr, ref b);
-          dataHash = SerializerUtil.DeserializeString(rdr, ref b);
+          isCompressed = SerializerUtil.DeserializeBoolean(rdr, ref bytesRead);
+          atomInfo = AtomInfo.Load(rdr, ref bytesRead);
+          dataHash = SerializerUtil.DeserializeString(rdr, ref bytesRead);
         }
       }
     }

@@ -12,6 +12,6 @@ namespace Nordelin.Core.Engine.DataEnvelopes
 
     void LoadAtomInfo(BinaryReader reader, out AtomInfo atomInfo);
 
-    void UnpackAtomData(string atomId, string destFilePath);
+    void UnpackAtomData(string atomSrcPath, string destFilePath);
   }
 }

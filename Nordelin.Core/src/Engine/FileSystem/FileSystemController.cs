@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Nordelin.Core.Adapters;
 using Nordelin.Core.Engine.AtomRepository;
 using Nordelin.Core.Engine.FileSystem.Models;
 using Nordelin.Core.Engine.ObjectStore;
@@ -21,9 +22,9 @@ namespace Nordelin.Core.Engine.FileSystem
         private readonly FileSystemNodeSerializer _serializer;
         public readonly AsyncEvent NodeChangeEvents = new AsyncEvent();
 
-        public FileSystemController(IObjectStore osPrimary, AtomRepositoryController atomRepository, FileSystemNodeSerializer fileSystemNodeSerializer, CloudActionQueue<CommitRequest> commitQueue, CloudActionQueue<ExportRequest> exportQueue)
+        public FileSystemController(IObjectStore objectStore, AtomRepositoryController atomRepository, FileSystemNodeSerializer fileSystemNodeSerializer, CloudActionQueue<CommitRequest> commitQueue, CloudActionQueue<ExportRequest> exportQueue)
         {
-            _objectStore = osPrimary;
+            _objectStore = objectStore;
             _atomRepository = atomRepository;
             _serializer = fileSystemNodeSerializer;
             _commitQueue = commitQueue;
@@ -142,7 +143,7 @@ namespace Nordelin.Core.Engine.FileSystem
             // With two tiers a file is Available only when every atom has a replica; if all atoms
             // are persisted but some lack replicas it needs a sync, otherwise it is Unavailable.
             // Counts are summed, so one atom with two replicas can offset another with none.
-            if (_atomRepository.MaxTier == 2)
+            if (_atomRepository.MaxConnectedTier == StorageTier.Tier2)
             {
                 if (replicationInventory < fileNodeInfo.FileNode.Catalog.Atoms.Length)
                 {
@@ -164,7 +165,7 @@ namespace Nordelin.Core.Engine.FileSystem
 
             // Mirrors the file rule for a single object: any replica means Available; persisted
             // but unreplicated means a sync is required.
-            if (_atomRepository.MaxTier == 2)
+            if (_atomRepository.MaxConnectedTier == StorageTier.Tier2)
             {
                 if (replicaCount <= 0)
                     if (persistCount > 0) return FileNodeCloudHealth.SyncRequired;
@@ -281,8 +282,7 @@ namespace Nordelin.Core.Engine.FileSystem
             var pathInfo = GetDirectoryNodeInfoFromPath(rootPath, Path.GetDirectoryName(filePath));
             if(pathInfo==null) return null;
             var fileName = Path.GetFileName(filePath);
-            var retVal = GetFileNodeInfo(pathInfo.ObjectId, fileName);
-            return retVal;
+            return GetFileNodeInfo(pathInfo.ObjectId, fileName);
         }
 
         public DirectoryNodeInfo GetDirectoryNodeInfoFromPath(string rootPath, string path)
@@ -463,7 +463,7 @@ namespace Nordelin.Core.Engine.FileSystem
                 newFileNodeInfo.CloudHealth = DetermineNodeCloudHealth(newFileNodeInfo);
                 newFileNodeInfo.LocalState = FileNodeLocalState.Moved;
                 _serializer.UpdateNode(newFileNodeInfo);
-                _objectStore.WriteNode(fileNode, 1);
+                _objectStore.WriteNode(fileNode, StorageTier.Tier1);
                 OnNodeChangeEvent(newFileNodeInfo, Path.Combine(Path.GetDirectoryName(path), newName));
             }
             else if (info is DirectoryNodeInfo)
@@ -489,7 +489,7 @@ namespace Nordelin.Core.Engine.FileSystem
                 // Children are moved to the new directory id in the index before the old node is
                 // marked deleted.
                 _serializer.MoveChildren(info.ObjectId, newDirInfo.ObjectId);
-                _objectStore.WriteNode(dirNode, 1);
+                _objectStore.WriteNode(dirNode, StorageTier.Tier1);
                 OnNodeChangeEvent(newDirInfo, Path.Combine(Path.GetDirectoryName(path), newName));
             }
             // The old node is marked Deleted after the new one is written, so both coexist briefly

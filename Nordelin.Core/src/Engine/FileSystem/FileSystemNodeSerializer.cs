@@ -177,9 +177,7 @@ namespace Nordelin.Core.Engine.FileSystem
 
             //note: the connection pool returns an item in a non read-only mode so that writes by this process are immediately visible to 
             // subsequent reads from this connection
-            var db = DatabaseConnectionPool.GetConnection(_databaseName, true);
-
-            return db;
+            return DatabaseConnectionPool.GetConnection(_databaseName, true);
         }
         
         //releases the reader lock taken in GetReadOnlyDb
@@ -547,10 +545,10 @@ namespace Nordelin.Core.Engine.FileSystem
             try
             {
                 //reassign children to the new parent in db
-                var removeContentHandle = db.PrepareStatement("update fs_cache set parent_id = ? where parent_id = ?");
-                SQLiteBase.BindText(removeContentHandle, 1, newParentId);
-                SQLiteBase.BindText(removeContentHandle, 2, prevParentId);
-                db.ExecuteNonQueryPreparedStatement(removeContentHandle);
+                var moveChildrenHandle = db.PrepareStatement("update fs_cache set parent_id = ? where parent_id = ?");
+                SQLiteBase.BindText(moveChildrenHandle, 1, newParentId);
+                SQLiteBase.BindText(moveChildrenHandle, 2, prevParentId);
+                db.ExecuteNonQueryPreparedStatement(moveChildrenHandle);
 
                 EndTransaction(db);
             }

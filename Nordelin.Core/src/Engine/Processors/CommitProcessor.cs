@@ -24,7 +24,7 @@ namespace Nordelin.Core.Engine.Processors
         private readonly AtomRepositoryController _atomRepository;
         private readonly DataEnvelopeType _dataEnvelopeType;
         private readonly FileSystemController _fileSystemController;
-        private readonly IObjectStore _osPrimary;
+        private readonly IObjectStore _objectStore;
         public readonly AsyncEvent CommitEvent = new AsyncEvent();
         private readonly object _queueLock = new object();
         private readonly CommitQueue _queue;
@@ -34,11 +34,11 @@ namespace Nordelin.Core.Engine.Processors
         private volatile bool _isShutdown;
         private Thread[] _threads;
 
-        public CommitProcessor(FileSystemController fileSystemController, IObjectStore osPrimary,
+        public CommitProcessor(FileSystemController fileSystemController, IObjectStore objectStore,
             AtomRepositoryController atomRepository, DataEnvelopeType dataEnvelopeType, CommitQueue commitQueue)
         {
             _fileSystemController = fileSystemController;
-            _osPrimary = osPrimary;
+            _objectStore = objectStore;
             _atomRepository = atomRepository;
             _dataEnvelopeType = dataEnvelopeType;
             _queue = commitQueue;
@@ -187,15 +187,15 @@ namespace Nordelin.Core.Engine.Processors
                                     {
                                         throw new HeliumException("filenode should never be null");
                                     }
-                                    string srcPath = files[i].FileNode.ParentId;
-                                    request = new CommitRequest(srcPath, destPath, files[i].ParentId, files[i].ObjectId,
+                                    string fileNodeParentId = files[i].FileNode.ParentId;
+                                    request = new CommitRequest(fileNodeParentId, destPath, files[i].ParentId, files[i].ObjectId,
                                         false);
                                 }
                                 else
                                 {
-                                    // A new file with no FileNode gets an empty source path.
-                                    string srcPath = files[i].FileNode != null ? files[i].FileNode.ObjectId : string.Empty;
-                                    request = new CommitRequest(srcPath, destPath, files[i].ParentId, files[i].ObjectId,
+                                    // A new file with no FileNode gets an empty parent id.
+                                    string fileNodeParentId = files[i].FileNode != null ? files[i].FileNode.ObjectId : string.Empty;
+                                    request = new CommitRequest(fileNodeParentId, destPath, files[i].ParentId, files[i].ObjectId,
                                         false);
                                 }
                                 Produce(request);
@@ -260,7 +260,7 @@ namespace Nordelin.Core.Engine.Processors
 
                 if (workCount == 0)
                 {
-                    eventArgs = new CommitProcessor.CommitStopEventArgs(false, 0, null);
+                    eventArgs = new CommitStopEventArgs(false, 0, null);
                     return;
                 }
 
@@ -273,7 +273,7 @@ namespace Nordelin.Core.Engine.Processors
                 // draining the queue, so no partial tree is written.
                 if (IsStopping)
                 {
-                    eventArgs = new CommitProcessor.CommitStopEventArgs(false, workCount, null);
+                    eventArgs = new CommitStopEventArgs(false, workCount, null);
                     return;
                 }
 
@@ -283,18 +283,18 @@ namespace Nordelin.Core.Engine.Processors
 
                 if (string.IsNullOrEmpty(commitRootOID) || IsStopping)
                 {
-                    eventArgs = new CommitProcessor.CommitStopEventArgs(false, workCount, null);
+                    eventArgs = new CommitStopEventArgs(false, workCount, null);
                     return;
                 }
 
                 // create commit object
                 CommitNode commitNode = ObjectFactory.CreateCommitNode(commitRootOID, commitInfo);
-                _osPrimary.WriteNode(commitNode, 1);
+                _objectStore.WriteNode(commitNode, StorageTier.Tier1);
 
                 // sync file system cache to commit object
                 _fileSystemController.SyncToRevision(commitNode.ObjectId);
 
-                eventArgs = new CommitProcessor.CommitStopEventArgs(true, workCount, commitNode.ObjectId);
+                eventArgs = new CommitStopEventArgs(true, workCount, commitNode.ObjectId);
             }
             finally
             {
@@ -306,7 +306,7 @@ namespace Nordelin.Core.Engine.Processors
                 // Reached on exceptions too; listeners always get exactly one stop event.
                 if (eventArgs == null)
                 {
-                    eventArgs = new CommitProcessor.CommitStopEventArgs(false, 0, null);
+                    eventArgs = new CommitStopEventArgs(false, 0, null);
                 }
 
                 CommitEvent.OnEvent(eventArgs);
@@ -437,7 +437,7 @@ namespace Nordelin.Core.Engine.Processors
                         fileInfo.LastAccessTimeUtc, fileInfo.LastWriteTimeUtc,
                         fileInfo.CreationTimeUtc, atomCatalog);
 
-                    _osPrimary.WriteNode(fileNode, 1);
+                    _objectStore.WriteNode(fileNode, StorageTier.Tier1);
                     // CreateNewCommitTree later reads this id back from the queue through
                     // GetRequestByPath.
                     request.ObjectId = fileNode.ObjectId;
@@ -547,7 +547,7 @@ namespace Nordelin.Core.Engine.Processors
                 }
 
                 HeliumEventLog.Instance.Trace("commit: " + currentStackItem.Path);
-                _osPrimary.WriteNode(dirNode, 1);
+                _objectStore.WriteNode(dirNode, StorageTier.Tier1);
             }
 
             return rootDirOID;
@@ -555,7 +555,7 @@ namespace Nordelin.Core.Engine.Processors
 
         public class CommitStopEventArgs : EventArgs
         {
-            public readonly string CommmitOID;
+            public readonly string CommitOID;
             public readonly int Count;
             public readonly bool Success;
 
@@ -563,7 +563,7 @@ namespace Nordelin.Core.Engine.Processors
             {
                 Success = success;
                 Count = count;
-                CommmitOID = commitOID;
+                CommitOID = commitOID;
             }
         }
 
@@ -596,8 +596,8 @@ namespace Nordelin.Core.Engine.Processors
                 {
                     // A zero-length file gets a fixed single atom of size zero, and no file data
                     // is read or distributed.
-                    var atom = new AtomInfo("E3B0C44298FC1C149AFBF4C8996FB92427AE41E4649B934CA495991B7852B855", 0, 3);
-                    catalogInfo = new AtomCatalog("E3B0C44298FC1C149AFBF4C8996FB92427AE41E4649B934CA495991B7852B855", new AtomInfo[] { atom }, blockSize);
+                    var atom = new AtomInfo(AtomRepositoryController.ZERO_LENGTH_ATOM_ID, 0, NodeType.FileBlockData);
+                    catalogInfo = new AtomCatalog(AtomRepositoryController.ZERO_LENGTH_ATOM_ID, new AtomInfo[] { atom }, blockSize);
                 }
             }
             catch (HeliumException)
@@ -645,7 +645,7 @@ namespace Nordelin.Core.Engine.Processors
                     }
                     string atomHash = CryptoUtil.ComputeHashAsHexString(atomData, 0, realSize);
 
-                    AtomInfo atom = new AtomInfo(atomHash, realSize, 3);
+                    AtomInfo atom = new AtomInfo(atomHash, realSize, NodeType.FileBlockData);
 
                     if (hashMaker != null)
                     {
@@ -698,7 +698,7 @@ namespace Nordelin.Core.Engine.Processors
             string extension = Path.GetExtension(fileInfo.FullName);
 
             // if file is smaller than 64K, just use it's length as the block size
-            if (fileInfo.Length < 65536L)
+            if (fileInfo.Length < CoreSettings.MinBlockSize)
             {
                 return (int)fileInfo.Length;
             }
@@ -708,9 +708,9 @@ namespace Nordelin.Core.Engine.Processors
             {
                 // Media files of 64 KiB or more use blocks of up to 4 MiB; a 3 MiB media file is a
                 // single block.
-                return (int)(fileInfo.Length > 4194304L ? 4194304L : fileInfo.Length);
+                return (int)(fileInfo.Length > CoreSettings.MaxBlockSize ? CoreSettings.MaxBlockSize : fileInfo.Length);
             }
-            return 65536;
+            return CoreSettings.DefaultBlockSize;
         }
 
         private class CommitStackItem

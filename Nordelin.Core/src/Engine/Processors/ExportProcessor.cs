@@ -29,11 +29,11 @@ namespace Nordelin.Core.Engine.Processors
         private volatile bool _isShutdown;
         private Thread[] _threads;
 
-        public ExportProcessor(FileSystemController fileSystemController, IObjectStore osPrimary,
+        public ExportProcessor(FileSystemController fileSystemController, IObjectStore objectStore,
             AtomRepositoryController atomRepository, ExportQueue exportQueue)
         {
             _fileSystemController = fileSystemController;
-            _objectStore = osPrimary;
+            _objectStore = objectStore;
             _atomRepository = atomRepository;
             _queue = exportQueue;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Nordelin.Core.Adapters;
 using Nordelin.Core.Config;
 using Nordelin.Core.Engine.AtomRepository;
 using Nordelin.Core.Engine.AtomRepository.Models;
@@ -35,12 +36,12 @@ namespace Nordelin.Core.Engine.Processors {
 		/// </summary>
 		private long _syncEventReference;
 
-		public SyncProcessor(StoragePool storagePool, FileSystemController fileSystemController, IObjectStore osPrimary, AtomRepositoryController atomRepository, SyncQueue updateQueue, SyncHistoryCache historyCache) {
+		public SyncProcessor(StoragePool storagePool, FileSystemController fileSystemController, IObjectStore objectStore, AtomRepositoryController atomRepository, SyncQueue syncQueue, SyncHistoryCache historyCache) {
 			_storagePool = storagePool;
 			_fileSystemController = fileSystemController;
-			_objectStore = osPrimary;
+			_objectStore = objectStore;
 			_atomRepository = atomRepository;
-			_queue = updateQueue;
+			_queue = syncQueue;
 			_historyCache = historyCache;
 		}
 
@@ -139,18 +140,18 @@ namespace Nordelin.Core.Engine.Processors {
 		public bool SyncRevision(string rootPath, string commitOID) {
 			bool success = true;
 			var requests = new List<SyncRequest>();
-			var nodeCount = _storagePool.MaxConnectedTier;
+			var maxConnectedTier = _storagePool.MaxConnectedTier;
 			// A negative tier means no storage node is connected, so nothing can be synced.
-			if (nodeCount < 0) return false;
-			var maxConnectedTier = nodeCount;
-			// Graph nodes go to tiers 0 through maxConnectedTier; file data goes to tiers maxTier
-			// through maxConnectedTier, with maxTier capped by the configured minimum.
-			var maxTier = Math.Min(CoreSettings.Instance.UpdateStorageMinTier, maxConnectedTier);
-			var minDumpTier = maxConnectedTier;
+			if (maxConnectedTier < 0) return false;
+			// Graph nodes go to tiers 0 through maxConnectedTier; file data goes to tiers
+			// fileDataMinTier through maxConnectedTier, with fileDataMinTier capped by the configured
+			// minimum.
+			var fileDataMinTier = Math.Min(CoreSettings.Instance.UpdateStorageMinTier, maxConnectedTier);
+			var fileDataMaxTier = maxConnectedTier;
 
 			// The callback runs once per finished request in the tree, under the queue lock, so it
 			// must not block or call Produce.
-			Produce(new SyncRequest(rootPath, null, commitOID, false, 0, maxConnectedTier, maxTier, minDumpTier, true, request => {
+			Produce(new SyncRequest(rootPath, null, commitOID, false, StorageTier.Tier0, maxConnectedTier, fileDataMinTier, fileDataMaxTier, true, request => {
 				if (request.Status) {
 					lock (requests) requests.Add(request);
 				}
@@ -177,7 +178,7 @@ namespace Nordelin.Core.Engine.Processors {
 			bool success = true;
 			// Graph nodes go to tiers 0–1 and file data is excluded, so only the directory
 			// structure is assembled.
-			Produce(new SyncRequest(rootPath, null, commitOID, false, 0, 1, 0, 2, false, request => {
+			Produce(new SyncRequest(rootPath, null, commitOID, false, StorageTier.Tier0, StorageTier.Tier1, StorageTier.Tier0, StorageTier.Tier2, false, request => {
 				if (!request.Status) success = false;
 			}));
 			ReferenceSyncEvent();
@@ -191,7 +192,7 @@ namespace Nordelin.Core.Engine.Processors {
 			return success;
 		}
 
-		#region Production and Comsumption
+		#region Production and Consumption
 
 		private void Produce(SyncRequest request) {
 			lock (_queueLock) {
@@ -251,7 +252,7 @@ namespace Nordelin.Core.Engine.Processors {
 					if (!result) continue;
 
 					// If this is a revision commit...
-					if (atomInfo.AtomType == 0) {
+					if (atomInfo.AtomType == NodeType.CommitNode) {
 						CommitNode commitNode = _objectStore.LoadCommitNode(request.ObjectId, rawData);
 						// A node that fails to load fails the request, so the tree is not recorded as
 						// complete.
@@ -262,7 +263,7 @@ namespace Nordelin.Core.Engine.Processors {
 					}
 
 					// If this is a directory commit...
-					else if (atomInfo.AtomType == 1) {
+					else if (atomInfo.AtomType == NodeType.DirectoryNode) {
 						DirectoryNode dirNode = _objectStore.LoadDirectoryNode(request.ObjectId, rawData);
 						if (dirNode == null) { result = false; continue; }
 						// The root directory is named by the separator itself and adds nothing to
@@ -287,7 +288,7 @@ namespace Nordelin.Core.Engine.Processors {
 					}
 
 					// If this is a file commit...
-					else if (atomInfo.AtomType == 2 && request.IncludeFileData) {
+					else if (atomInfo.AtomType == NodeType.FileNode && request.IncludeFileData) {
 						FileNode fileNode = FileNode.Load(request.ObjectId, rawData);
 						// Empty files have no content atoms to distribute.
 						if (fileNode.FileSize == 0) continue;
@@ -297,11 +298,11 @@ namespace Nordelin.Core.Engine.Processors {
 						AtomInfo[] atoms = fileNode.Catalog.Atoms;
 						for (var j = 0; j < atoms.Length; j++) {
 							if (_isShutdown) break;
-							int directoryCount, fileCount;
-							_atomRepository.GetAtomInventory(atoms[j].AtomId, request.FileDataMinTier, request.FileDataMaxTier, out fileCount, out directoryCount);
+							int expectedCount, presentCount;
+							_atomRepository.GetAtomInventory(atoms[j].AtomId, request.FileDataMinTier, request.FileDataMaxTier, out expectedCount, out presentCount);
 							// The atom is reloaded and redistributed only when the two inventory
 							// counts for the file-data tier range differ.
-							if (fileCount != directoryCount) {
+							if (expectedCount != presentCount) {
 								bool atomResult = _atomRepository.LoadAtom(atoms[j].AtomId, out atomInfo, out rawData, out atomData);
 								// A failed content atom marks the request failed but the remaining
 								// atoms are still processed.
@@ -325,7 +326,7 @@ namespace Nordelin.Core.Engine.Processors {
 					}
 					// Commit nodes raise no file-system change event; atomInfo stays null if
 					// loading failed.
-					if (atomInfo != null && atomInfo.AtomType != 0) {
+					if (atomInfo != null && atomInfo.AtomType != NodeType.CommitNode) {
 						_fileSystemController.OnNodeChangeEvent(request);
 					}
 				}

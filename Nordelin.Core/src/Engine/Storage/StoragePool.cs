@@ -28,14 +28,14 @@ namespace Nordelin.Core.Engine.Storage
         /// </summary>
         private volatile bool _isOnline = false;
         public readonly AsyncEvent AdapterAddedEvent = new AsyncEvent();
-        public readonly AsyncEvent AdapterConnectivtyEvent = new AsyncEvent();
+        public readonly AsyncEvent AdapterConnectivityEvent = new AsyncEvent();
         public readonly AsyncEvent ConnectivityEvent = new AsyncEvent();
         private readonly IList<INordelinAdapter> _adapters = new List<INordelinAdapter>();
         private readonly Object _lock = new Object();
 
         public StoragePool()
         {
-            this.AdapterConnectivtyEvent.Event += AdapterConnectivtyEvent_Event;
+            this.AdapterConnectivityEvent.Event += AdapterConnectivityEvent_Event;
             this.RebuildConnectedStorageAdapters();
         }
 
@@ -67,7 +67,7 @@ namespace Nordelin.Core.Engine.Storage
         public Dictionary<int, INordelinAdapter> ConnectedAdapterMap { get; private set; }
         public String ConnectedAdapterQuerySet { get; private set; } 
 
-       private void AdapterConnectivtyEvent_Event(EventArgs obj)
+       private void AdapterConnectivityEvent_Event(EventArgs obj)
         {
             this.RebuildConnectedStorageAdapters();
         }
@@ -145,9 +145,9 @@ namespace Nordelin.Core.Engine.Storage
 
                 // Produces a comma-separated Id list, for example Ids 3 and 7 give "3,7"; it is empty
                 // when nothing is connected.
-                List<String> foo = new List<string>();
-                adapterIdSet.ForEach(x => foo.Add(x.ToString()));
-                this.ConnectedAdapterQuerySet = string.Join(",", foo.ToArray());
+                List<String> adapterIdStrings = new List<string>();
+                adapterIdSet.ForEach(x => adapterIdStrings.Add(x.ToString()));
+                this.ConnectedAdapterQuerySet = string.Join(",", adapterIdStrings.ToArray());
             }
 
             // Set last, from the published views, so ConnectivityEvent handlers see the maps
@@ -293,22 +293,22 @@ namespace Nordelin.Core.Engine.Storage
         public AdapterStatus DisconnectCloudAdapters()
         {
             // Tiers 2 and above count as cloud; tiers 0 and 1 count as local.
-            return this.DisconnectAdaptersByTier(2, Int32.MaxValue);
+            return this.DisconnectAdaptersByTier(StorageTier.Tier2, Int32.MaxValue);
         }
 
         public AdapterStatus DisconnectLocalAdapters()
         {
-            return this.DisconnectAdaptersByTier(0, 1);
+            return this.DisconnectAdaptersByTier(StorageTier.Tier0, StorageTier.Tier1);
         }
 
         public AdapterStatus ConnectCloudAdapters()
         {
-            return this.ConnectAdapter(2, Int32.MaxValue);
+            return this.ConnectAdaptersByTier(StorageTier.Tier2, Int32.MaxValue);
         }
 
         public AdapterStatus ConnectLocalAdapters()
         {
-            return this.ConnectAdapter(0, 1);
+            return this.ConnectAdaptersByTier(StorageTier.Tier0, StorageTier.Tier1);
         }
 
         /// <summary>
@@ -322,8 +322,8 @@ namespace Nordelin.Core.Engine.Storage
             foreach (var adapter in adapters)
             {
                 Int32 tier = adapter.GetTier();
-                if ((tier >= (Int32)minTier) &&
-                    (tier <= (Int32)maxTier))
+                if ((tier >= minTier) &&
+                    (tier <= maxTier))
                 {
                     status = adapter.Disconnect();
                     if (status != AdapterStatus.Success)
@@ -335,15 +335,15 @@ namespace Nordelin.Core.Engine.Storage
             return status;
         }
 
-        public AdapterStatus ConnectAdapter(Int32 minTier, Int32 maxTier)
+        public AdapterStatus ConnectAdaptersByTier(Int32 minTier, Int32 maxTier)
         {
             AdapterStatus status = AdapterStatus.Success;
             var adapters = this.GetAdapters();
             foreach (var adapter in adapters)
             {
                 Int32 tier = adapter.GetTier();
-                if ((tier >= (Int32)minTier) &&
-                    (tier <= (Int32)maxTier))
+                if ((tier >= minTier) &&
+                    (tier <= maxTier))
                 {
                     status = adapter.Connect();
                     if (status != AdapterStatus.Success)

@@ -7,8 +7,8 @@ namespace Nordelin.Core.Engine.ObjectStore.Models {
 		/// Written first in the control block and checked on load.
 		/// </summary>
 		public const uint MAGIC_COOKIE = 0xE5E6E365;
-		private CommitNode(string rootDirectoryNode, CommitInfo commitInfo) {
-			RootDirectoryOID = rootDirectoryNode;
+		private CommitNode(string rootDirectoryOID, CommitInfo commitInfo) {
+			RootDirectoryOID = rootDirectoryOID;
 			this.Info = commitInfo;
 		}
 
@@ -21,15 +21,15 @@ namespace Nordelin.Core.Engine.ObjectStore.Models {
 		/// </summary>
 		public static CommitNode Load(string objectId, byte[] data) {
 			CommitNode node;
-			using (var ms = new BinaryReader(new MemoryStream(data))) {
+			using (var reader = new BinaryReader(new MemoryStream(data))) {
 				int cursor = 0;
-				SerializerUtil.DeserializeAndVerifyMagicCookie(ms, ref cursor, MAGIC_COOKIE);
-				var rootDirOID = SerializerUtil.DeserializeString(ms, ref cursor);
-				var volumeId = SerializerUtil.DeserializeString(ms, ref cursor);
-				var volumeName = SerializerUtil.DeserializeString(ms, ref cursor);
-				var parentCommitOID = SerializerUtil.DeserializeString(ms, ref cursor);
-				var description = SerializerUtil.DeserializeString(ms, ref cursor);
-				var commitTime = SerializerUtil.DeserializeDateTime(ms, ref cursor);
+				SerializerUtil.DeserializeAndVerifyMagicCookie(reader, ref cursor, MAGIC_COOKIE);
+				var rootDirOID = SerializerUtil.DeserializeString(reader, ref cursor);
+				var volumeId = SerializerUtil.DeserializeString(reader, ref cursor);
+				var volumeName = SerializerUtil.DeserializeString(reader, ref cursor);
+				var parentCommitOID = SerializerUtil.DeserializeString(reader, ref cursor);
+				var description = SerializerUtil.DeserializeString(reader, ref cursor);
+				var commitTime = SerializerUtil.DeserializeDateTime(reader, ref cursor);
 				var commitInfo = new CommitInfo(volumeId, volumeName, parentCommitOID, description, commitTime);
 				node = new CommitNode(rootDirOID, commitInfo);
 				// The id is taken from the caller, not recomputed from the data.
@@ -40,14 +40,14 @@ namespace Nordelin.Core.Engine.ObjectStore.Models {
 
 		protected override byte[] CreateControlBlock() {
 			var ms = new MemoryStream();
-			using (var sw = new BinaryWriter(ms)) {
-				SerializerUtil.SerializeMagicCookie(sw, MAGIC_COOKIE);
-				SerializerUtil.SerializeString(sw, RootDirectoryOID);
-				SerializerUtil.SerializeString(sw, Info.VolumeId);
-				SerializerUtil.SerializeString(sw, Info.VolumeName);
-				SerializerUtil.SerializeString(sw, Info.ParentCommitOID);
-				SerializerUtil.SerializeString(sw, Info.Description);
-				SerializerUtil.SerializeDateTime(sw, Info.CommitTime);
+			using (var writer = new BinaryWriter(ms)) {
+				SerializerUtil.SerializeMagicCookie(writer, MAGIC_COOKIE);
+				SerializerUtil.SerializeString(writer, RootDirectoryOID);
+				SerializerUtil.SerializeString(writer, Info.VolumeId);
+				SerializerUtil.SerializeString(writer, Info.VolumeName);
+				SerializerUtil.SerializeString(writer, Info.ParentCommitOID);
+				SerializerUtil.SerializeString(writer, Info.Description);
+				SerializerUtil.SerializeDateTime(writer, Info.CommitTime);
 			}
 			// ToArray still works after the writer disposes the stream.
 			return ms.ToArray();

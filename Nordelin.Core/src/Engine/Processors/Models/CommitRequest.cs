@@ -20,10 +20,10 @@ namespace Nordelin.Core.Engine.Processors.Models
             SyncOnly = syncOnly;
         }
 
-        public CommitRequest(string srcPath, string destPath, string parentId, string objectId, bool isDirectory)
+        public CommitRequest(string fileNodeParentId, string destPath, string parentId, string objectId, bool isDirectory)
             : base(destPath, parentId, objectId, isDirectory)
         {
-            FileNodeParentId = srcPath;
+            FileNodeParentId = fileNodeParentId;
         }
     }
 }
