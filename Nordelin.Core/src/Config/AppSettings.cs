@@ -59,8 +59,7 @@ namespace Nordelin.Core.Config
         // Database helper functions
         protected SQLiteBase GetReadOnlyDb()
         {
-            var db = DatabaseConnectionPool.GetConnection(_databaseName, true);
-            return db;
+            return DatabaseConnectionPool.GetConnection(_databaseName, true);
         }
 
         protected SQLiteBase BeginTransaction()
@@ -227,8 +226,7 @@ namespace Nordelin.Core.Config
             var dataTable = SQLiteBase.ExecuteQueryPreparedStatement(st);
             // A result with no rows would throw on Rows[0]. Only a null table returns
             // String.Empty.
-            var settingValue = (dataTable != null) ? GetSettingValue(dataTable.Rows[0]) : String.Empty;
-            return settingValue;
+            return (dataTable != null) ? GetSettingValue(dataTable.Rows[0]) : String.Empty;
         }
         #endregion
     }

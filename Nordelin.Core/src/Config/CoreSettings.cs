@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using Nordelin.Core.Adapters;
 using Nordelin.Core.Engine;
 using Nordelin.Core.Util;
 
@@ -79,14 +80,14 @@ namespace Nordelin.Core.Config
 				// A stored null is never cached, so it is re-read on every get.
 				if( _defaultS3Endpoint == null )
 				{
-					_defaultS3Endpoint = GetValueOrDefault( "a", "DefaultS3Endpoint" );
+					_defaultS3Endpoint = GetValueOrDefault( DEFAULT_GROUP, "DefaultS3Endpoint" );
 				}
 				return _defaultS3Endpoint;
 			}
 			set
 			{
 				_defaultS3Endpoint = value;
-				SetValue( "a", "DefaultS3Endpoint", value );
+				SetValue( DEFAULT_GROUP, "DefaultS3Endpoint", value );
 			}
 		}
 
@@ -96,7 +97,7 @@ namespace Nordelin.Core.Config
 			{
 				if( _cacheFileDataOnRetrieval == null )
 				{
-					string value = GetValueOrDefault( "a", "CacheFileDataOnRetrieval" );
+					string value = GetValueOrDefault( DEFAULT_GROUP, "CacheFileDataOnRetrieval" );
 					bool result;
 					// A missing or unparsable value reads as false and is cached.
 					if( bool.TryParse( value, out result ) == false ) result = false;
@@ -107,7 +108,7 @@ namespace Nordelin.Core.Config
 			set
 			{
 				_cacheFileDataOnRetrieval = value;
-				SetValue( "a", "CacheFileDataOnRetrieval", value.ToString() );
+				SetValue( DEFAULT_GROUP, "CacheFileDataOnRetrieval", value.ToString() );
 			}
 		}
 
@@ -117,10 +118,10 @@ namespace Nordelin.Core.Config
 			{
 				if( _updateStorageMinTier == null )
 				{
-					string valueString = GetValueOrDefault( "a", "SyncMinTier" );
+					string valueString = GetValueOrDefault( DEFAULT_GROUP, "SyncMinTier" );
 					int value;
 					// A missing or unparsable value defaults to 2.
-					if( int.TryParse( valueString, out value ) == false ) value = 2;
+					if( int.TryParse( valueString, out value ) == false ) value = StorageTier.Tier2;
 					_updateStorageMinTier = value;
 				}
 				return _updateStorageMinTier.Value;
@@ -128,18 +129,18 @@ namespace Nordelin.Core.Config
 			set
 			{
 				_updateStorageMinTier = value;
-				SetValue( "a", "SyncMinTier", value.ToString() );
+				SetValue( DEFAULT_GROUP, "SyncMinTier", value.ToString() );
 			}
 		}
 
 		public string NordelinWebsiteURL
 		{
-			get { return GetValueOrDefault( "a", "NordelinWebsiteURL" ); }
+			get { return GetValueOrDefault( DEFAULT_GROUP, "NordelinWebsiteURL" ); }
 		}
 
 		public string NordelinServiceURI
 		{
-			get { return GetValueOrDefault( "a", "NordelinServiceURI" ); }
+			get { return GetValueOrDefault( DEFAULT_GROUP, "NordelinServiceURI" ); }
 		}
 
 		/// <summary>

@@ -44,15 +44,15 @@ namespace Nordelin.Core.Config
 			}
 
 			HeliumFile configDb = new HeliumFile( configFilePath );
-			string volumeId = configDb.GetValue( "a", "volumeId" );
-			string volumeName = configDb.GetValue( "a", "volumeName" );
-			string currentRevisionOID = configDb.GetValue( "a", "currentRevisionOID" );
-			bool compressionEnabled = GetBooleanValue( configDb, "a", "compressionEnabled" );
+			string volumeId = configDb.GetValue( DEFAULT_GROUP, "volumeId" );
+			string volumeName = configDb.GetValue( DEFAULT_GROUP, "volumeName" );
+			string currentRevisionOID = configDb.GetValue( DEFAULT_GROUP, "currentRevisionOID" );
+			bool compressionEnabled = GetBooleanValue( configDb, DEFAULT_GROUP, "compressionEnabled" );
 
 			// Load the adapters
 			List<AdapterConfig> adapters = new List<AdapterConfig>();
-			SQLiteBase configDbDb = configDb.GetReadOnlyDb();
-			System.IntPtr listAdaptersPTR = configDbDb.PrepareStatement( "select * from adapters" );
+			SQLiteBase db = configDb.GetReadOnlyDb();
+			System.IntPtr listAdaptersPTR = db.PrepareStatement( "select * from adapters" );
 			DataTable listAdapters = SQLiteBase.ExecuteQueryPreparedStatement( listAdaptersPTR );
 			if( listAdapters != null )
 			{
@@ -80,15 +80,13 @@ namespace Nordelin.Core.Config
 				}
 			}
 
-			VolumeConfig result = new VolumeConfig(
+			return new VolumeConfig(
 				configFilePath,
 				volumeId,
 				string.IsNullOrEmpty( volumeName ) ? string.Empty : volumeName,
 				string.IsNullOrEmpty( currentRevisionOID ) ? string.Empty : currentRevisionOID,
 				adapters,
 				compressionEnabled );
-
-			return result;
 		}
 
 		/// <summary>
@@ -196,19 +194,19 @@ namespace Nordelin.Core.Config
 			HeliumFile configDb = new HeliumFile( configFilePath );
 
 			// Write the basic configs
-			configDb.SetValue( "a", "volumeId", volumeConfig.VolumeId );
-			configDb.SetValue( "a", "volumeName", volumeConfig.VolumeName );
-			configDb.SetValue( "a", "currentRevisionOID", volumeConfig.CurrentRevisionOID );
-			configDb.SetValue( "a", "compressionEnabled", volumeConfig.CompressionEnabled.ToString() );
+			configDb.SetValue( DEFAULT_GROUP, "volumeId", volumeConfig.VolumeId );
+			configDb.SetValue( DEFAULT_GROUP, "volumeName", volumeConfig.VolumeName );
+			configDb.SetValue( DEFAULT_GROUP, "currentRevisionOID", volumeConfig.CurrentRevisionOID );
+			configDb.SetValue( DEFAULT_GROUP, "compressionEnabled", volumeConfig.CompressionEnabled.ToString() );
 
 			// Write the adapters
-			SQLiteBase configDbDb = configDb.BeginTransaction();
+			SQLiteBase db = configDb.BeginTransaction();
 			try
 			{
 				// Deleting and reinserting inside one transaction replaces the whole adapter list.
 				// Because adapter_id replaces on conflict, duplicate ids keep the last entry.
-				configDbDb.ExecuteNonQuery( "delete from adapters" );
-				System.IntPtr insertStatementPTR = configDbDb.PrepareStatement( "insert into adapters values (?,?,?,?,?)" );
+				db.ExecuteNonQuery( "delete from adapters" );
+				System.IntPtr insertStatementPTR = db.PrepareStatement( "insert into adapters values (?,?,?,?,?)" );
 				foreach( AdapterConfig adapter in volumeConfig.Adapters )
 				{
 					SQLiteBase.BindInteger( insertStatementPTR, 1, adapter.Id );
@@ -218,14 +216,14 @@ namespace Nordelin.Core.Config
 					// reverses these steps in the opposite order.
 					SQLiteBase.BindText( insertStatementPTR, 4, configDb.Encrypt( serializeDictionary( adapter.DeviceSettings ) ) );
 					SQLiteBase.BindInteger( insertStatementPTR, 5, adapter.Tier );
-					configDbDb.ExecuteNonQueryPreparedStatement( insertStatementPTR );
+					db.ExecuteNonQueryPreparedStatement( insertStatementPTR );
 					// Resetting lets the one prepared statement be rebound for the next adapter.
 					SQLiteBase.ResetPreparedStatement( insertStatementPTR );
 				}
-				configDb.EndTransaction( configDbDb );
+				configDb.EndTransaction( db );
 			} catch( System.Exception )
 			{
-				configDb.RollbackTransaction( configDbDb );
+				configDb.RollbackTransaction( db );
 				throw;
 			}
 		}

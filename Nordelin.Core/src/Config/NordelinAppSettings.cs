@@ -41,12 +41,12 @@ namespace Nordelin.Core.Config
         /// <summary>
         /// Loads without a key.
         /// </summary>
-        public new static void Load (string rootPath)
+        public static void Load (string rootPath)
         {
             Load (rootPath, null);
         }
 
-        public new static void Load (string rootPath, ProtectedMemoryWrapper keyBytes)
+        public static void Load (string rootPath, ProtectedMemoryWrapper keyBytes)
         {
             FileUtil.SafeDirectoryCreate (rootPath);
 
@@ -95,7 +95,7 @@ namespace Nordelin.Core.Config
                 // Read once and cached; a missing or unparsable value means false.
                 if (!_showStoragePanel.HasValue) {
 
-                    string val = GetValueOrDefault ("a", NordelinAppSettings.SHOW_STORAGE_PANEL);
+                    string val = GetValueOrDefault (DEFAULT_GROUP, NordelinAppSettings.SHOW_STORAGE_PANEL);
                     bool shouldShowStoragePanel;
 
                     if (!Boolean.TryParse (val, out shouldShowStoragePanel)) {
@@ -111,14 +111,14 @@ namespace Nordelin.Core.Config
             set {
                 // The cache is updated with the stored value so later reads skip the database.
                 _showStoragePanel = value;
-                SetValue ("a", NordelinAppSettings.SHOW_STORAGE_PANEL, value.ToString());
+                SetValue (DEFAULT_GROUP, NordelinAppSettings.SHOW_STORAGE_PANEL, value.ToString());
             }
         }
 
         public string VolumesFolderRootPath
         {
             get {
-				string folder = GetValue ("a", VOLUMES_FOLDER_PATH);
+				string folder = GetValue (DEFAULT_GROUP, VOLUMES_FOLDER_PATH);
 
 				// With no stored folder the default is used, and the folder is made on every read.
 				if (String.IsNullOrEmpty (folder)) {
@@ -131,7 +131,7 @@ namespace Nordelin.Core.Config
             }
 
             set {
-                SetValue ("a", VOLUMES_FOLDER_PATH, value);
+                SetValue (DEFAULT_GROUP, VOLUMES_FOLDER_PATH, value);
             }
         }
 
@@ -147,7 +147,7 @@ namespace Nordelin.Core.Config
 		{
 			get {
 
-				string folder = GetValue ("a", APP_FOLDER_PATH);
+				string folder = GetValue (DEFAULT_GROUP, APP_FOLDER_PATH);
 
 				if (String.IsNullOrEmpty (folder)) {
 					folder = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), APP_NAME);
@@ -159,7 +159,7 @@ namespace Nordelin.Core.Config
 			}
 
 			set {
-				SetValue ("a", APP_FOLDER_PATH, value);
+				SetValue (DEFAULT_GROUP, APP_FOLDER_PATH, value);
 			}
 		}
 

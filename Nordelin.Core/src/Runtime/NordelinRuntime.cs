@@ -42,9 +42,9 @@ namespace Nordelin.Core.Runtime
             public string VolumeId { get; private set; }
         }
 
-        public class VolumeUnloadLoadedEventArgs : EventArgs
+        public class VolumeUnloadedEventArgs : EventArgs
         {
-            public VolumeUnloadLoadedEventArgs(string volumeId)
+            public VolumeUnloadedEventArgs(string volumeId)
             {
                 VolumeId = volumeId;
             }
@@ -121,7 +121,7 @@ namespace Nordelin.Core.Runtime
             // Unloading raises the same VolumeLoadEvent with a different argument type, so
             // handlers tell load from unload by that type.
             if (triggerEvent)
-                VolumeLoadEvent.OnEvent(new VolumeUnloadLoadedEventArgs(volumeId));
+                VolumeLoadEvent.OnEvent(new VolumeUnloadedEventArgs(volumeId));
         }
 
         public static void CreateVolume(string heliumFile, VolumeConfig volumeConfig)

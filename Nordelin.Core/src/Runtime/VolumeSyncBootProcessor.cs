@@ -27,7 +27,7 @@ namespace Nordelin.Core.Runtime
         {
             this._bgwRebuildMap = new BackgroundWorker();
             this._bgwRebuildMap.DoWork += bgwRebuildMap_DoWork;
-            this._bgwRebuildMap.RunWorkerCompleted += bgwRebuildmap_RunWorkerCompleted;
+            this._bgwRebuildMap.RunWorkerCompleted += bgwRebuildMap_RunWorkerCompleted;
 
             this._volumeRuntime = volumeRuntime;
             this.SubscribeToEvents();
@@ -110,7 +110,7 @@ namespace Nordelin.Core.Runtime
         /// <summary>
         /// A rebuild that threw leaves boot incomplete, so the next online transition runs it again.
         /// </summary>
-        private void bgwRebuildmap_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void bgwRebuildMap_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (e.Error != null)
             {

@@ -72,9 +72,9 @@ namespace Nordelin.Core.SQLite
                     {
                         
                         // Closes the connections of every file and every thread, not only one.
-                        foreach (var j in _pool.Values)
+                        foreach (var connections in _pool.Values)
                         {
-                            foreach (var databaseBase in j)
+                            foreach (var databaseBase in connections)
                             {
                                 databaseBase.Dispose();
                             }

@@ -226,12 +226,11 @@ namespace Nordelin.Core.SQLite
         /// <param name="baseName">Database name to be open.</param>
         private void OpenDatabase(string baseName, bool readOnly, List<string> attachDatabases)
         {
-            byte[] baseNamePointer = null;
             ReadOnly = readOnly;
             // SQLite refuses CREATE together with READONLY, so only a read-write open may create.
             int flags = readOnly ? SQLITE_OPEN_READONLY : (SQLITE_OPEN_CREATE | SQLITE_OPEN_READWRITE);
-            baseNamePointer = StringToPointer(baseName);
-            if (sqlite3_open_v2(baseNamePointer, out _databasePtr, flags, IntPtr.Zero) != SQLITE_OK)
+            byte[] baseNameBytes = StringToBytes(baseName);
+            if (sqlite3_open_v2(baseNameBytes, out _databasePtr, flags, IntPtr.Zero) != SQLITE_OK)
             {
                 // SQLite allocates a handle even when the open fails, and it must still be closed.
                 sqlite3_close(_databasePtr);
@@ -257,9 +256,9 @@ namespace Nordelin.Core.SQLite
                     {
                         ExecuteNonQuery(string.Format("PRAGMA synchronous={0}", "Normal"));
                     }
-                    // The value passed is 0x4000, giving cache_size=16384; a positive value counts
-                    // pages, so with 4096-byte pages this is 64 MiB per connection.
-                    ExecuteNonQuery(string.Format("PRAGMA cache_size={0}", SQLITE_OPEN_MASTER_JOURNAL));
+                    // A positive cache_size counts pages, so with 4096-byte pages this is 64 MiB
+                    // per connection.
+                    ExecuteNonQuery(string.Format("PRAGMA cache_size={0}", 0x4000));
                 }
                 // A null list means nothing to attach.
                 if(attachDatabases != null)
@@ -385,14 +384,13 @@ namespace Nordelin.Core.SQLite
             }
 
             int result;
-            byte[] queryPointer = null;
-            queryPointer = StringToPointer(query);
+            byte[] queryBytes = StringToBytes(query);
             IntPtr tail;
             do
             {
                 // The length includes the trailing zero byte (for example, "abc" is passed as 4).
                 // Only the first SQL statement in the text is compiled; tail is not used.
-                result = sqlite3_prepare_v2(_databasePtr, queryPointer, queryPointer.Length, out stmt, out tail);
+                result = sqlite3_prepare_v2(_databasePtr, queryBytes, queryBytes.Length, out stmt, out tail);
                 // Only codes 1..26 are treated as errors; codes outside that range pass through.
                 if ((result != SQLITE_OK) && (result >= SQLITE_ERROR) && (result <= SQLITE_NOTADB))
                 {
@@ -437,9 +435,8 @@ namespace Nordelin.Core.SQLite
         /// </summary>
         public static void BindText(IntPtr statement, int paramIndex, string text)
         {
-            byte[] queryPointer = null;
-            queryPointer = StringToPointer(text);
-            int result = sqlite3_bind_text(statement, paramIndex, queryPointer, queryPointer.Length, (IntPtr)(SQLITE_TRANSIENT));
+            byte[] textBytes = StringToBytes(text);
+            int result = sqlite3_bind_text(statement, paramIndex, textBytes, textBytes.Length, (IntPtr)(SQLITE_TRANSIENT));
             if ((result != SQLITE_OK) && (result >= SQLITE_ERROR) && (result <= SQLITE_NOTADB))
             {
                 throw new Exception(String.Format("db access error {0}", result));
@@ -631,10 +628,9 @@ namespace Nordelin.Core.SQLite
                         // The blob pointer is fetched before its byte count, the order SQLite
                         // requires for the count to describe that pointer. A zero-length blob may
                         // come back as a zero pointer and becomes null.
-                        var bob = sqlite3_column_blob(statement, i);
+                        var blob = sqlite3_column_blob(statement, i);
                         var len = sqlite3_column_bytes(statement, i);
-                        IntPtr ptr = bob;
-                        values[i] = PointerToBytes(ptr, len);
+                        values[i] = PointerToBytes(blob, len);
                         break;
                     default:
                         // SQL NULL is stored as an empty string in a text column, so NULL and ''
@@ -651,7 +647,7 @@ namespace Nordelin.Core.SQLite
         /// Converts string to the format accepted by SQLite.
         /// </summary>
         /// <param name="sourceText">String to be converted</param>
-        public static byte[] StringToPointer(string sourceText)
+        public static byte[] StringToBytes(string sourceText)
         {
             if (sourceText == null)
             {

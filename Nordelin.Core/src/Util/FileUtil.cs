@@ -22,8 +22,7 @@ namespace Nordelin.Core.Util
 
         public static long GetFilesize(string filename)
         {
-            FileInfo fi = new FileInfo(filename);
-            return fi.Length;
+            return new FileInfo(filename).Length;
         }
 
         public static bool CreateEmptyFile(string filename)

@@ -25,8 +25,7 @@ namespace Nordelin.Core.Util
         public static bool IsConnectedToInternet()
         {
             InternetGetConnectedStateFlags flags;
-            bool connected = InternetGetConnectedState(out flags, 0);
-            return connected;
+            return InternetGetConnectedState(out flags, 0);
         }
     }
 }

@@ -43,8 +43,7 @@ namespace Nordelin.Core.Util
 
         public static Int64 DeserializeLong(BinaryReader reader, ref int bytesRead)
         {
-            var temp = DeserializeByteArray(reader, ref bytesRead);
-            return BitConverter.ToInt64(temp, 0);
+            return BitConverter.ToInt64(DeserializeByteArray(reader, ref bytesRead), 0);
         }
 
         public static void SerializeBoolean(BinaryWriter writer, bool value)
@@ -54,8 +53,7 @@ namespace Nordelin.Core.Util
 
         public static bool DeserializeBoolean(BinaryReader reader, ref int bytesRead)
         {
-            var temp = DeserializeByteArray(reader, ref bytesRead);
-            return BitConverter.ToBoolean(temp, 0);
+            return BitConverter.ToBoolean(DeserializeByteArray(reader, ref bytesRead), 0);
         }
 
         public static void SerializeInt32(BinaryWriter writer, int value)
@@ -65,8 +63,7 @@ namespace Nordelin.Core.Util
 
         public static int DeserializeInt32(BinaryReader reader, ref int bytesRead)
         {
-            var temp = DeserializeByteArray(reader, ref bytesRead);
-            return BitConverter.ToInt32(temp, 0);
+            return BitConverter.ToInt32(DeserializeByteArray(reader, ref bytesRead), 0);
         }
 
         public static void SerializeUInt32(BinaryWriter writer, uint value)
@@ -76,8 +73,7 @@ namespace Nordelin.Core.Util
 
         public static uint DeserializeUInt32(BinaryReader reader, ref int bytesRead)
         {
-            var temp = DeserializeByteArray(reader, ref bytesRead);
-            return BitConverter.ToUInt32(temp, 0);
+            return BitConverter.ToUInt32(DeserializeByteArray(reader, ref bytesRead), 0);
         }
 
         public static void SerializeString(BinaryWriter writer, string s)

@@ -18,7 +18,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 		/// </summary>
 		private const int MAX_ATTEMPTS = 50;
 
-		private string _heliumFilePath;
+		private string _rootPath;
 		private volatile bool _isConnected;
 		private readonly ManualResetEvent _disconnectedEvent = new ManualResetEvent(false);
 		private AsyncEvent _adapterConnectivityEvent;
@@ -27,7 +27,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 		public void Initialize(AsyncEvent connectivityEvent, AdapterConfig adapterConfig)
 		{
 			// Tiers start at 1; a lower tier is rejected before any state is stored.
-			if (adapterConfig.Tier < 1)
+			if (adapterConfig.Tier < StorageTier.Tier1)
 				throw new ArgumentException("tier cannot be less than 1");
 
 			_adapterConnectivityEvent = connectivityEvent;
@@ -42,7 +42,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 			if (!adapterConfig.DeviceSettings.ContainsKey(KEY_PATH))
 				throw new ArgumentException("missing KEY_PATH in device settings");
 
-			SetHeliumFilePath(adapterConfig.DeviceSettings[KEY_PATH]);
+			SetRootPath(adapterConfig.DeviceSettings[KEY_PATH]);
 		}
 
 		public int GetTier()
@@ -59,7 +59,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 		{
 			// The adapter counts as connected only if the root folder exists or could be created;
 			// every state change raises the connectivity event.
-			SetConnectedState(FileUtil.SafeDirectoryCreate(_heliumFilePath));
+			SetConnectedState(FileUtil.SafeDirectoryCreate(_rootPath));
 			return IsConnected() ? AdapterStatus.Success : AdapterStatus.Disconnected;
 		}
 
@@ -125,13 +125,13 @@ namespace Nordelin.Core.Adapters.LocalStorage
 			{
 				// A missing root gives a null volumeIds with NotFound, whereas a disconnected
 				// adapter gives an empty array.
-				if (!Directory.Exists(_heliumFilePath))
+				if (!Directory.Exists(_rootPath))
 				{
 					volumeIds = null;
 					return AdapterStatus.NotFound;
 				}
 
-				var volumeDirs = Directory.GetDirectories(_heliumFilePath, "*.*", SearchOption.TopDirectoryOnly);
+				var volumeDirs = Directory.GetDirectories(_rootPath, "*.*", SearchOption.TopDirectoryOnly);
 				volumeIds = new string[volumeDirs.Length];
 				var index = 0;
 
@@ -306,9 +306,9 @@ namespace Nordelin.Core.Adapters.LocalStorage
 			}
 		}
 
-		private void SetHeliumFilePath(string path)
+		private void SetRootPath(string path)
 		{
-			_heliumFilePath = path;
+			_rootPath = path;
 		}
 
 		private void SetConnectedState(bool isConnected)
@@ -343,7 +343,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
 
 		private string GetVolumeDir(string volumeId)
 		{
-			return Path.Combine(_heliumFilePath, volumeId);
+			return Path.Combine(_rootPath, volumeId);
 		}
 
 		private bool CreateAtomDir(string volumeId, string atomId)

@@ -37,7 +37,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
         /// </summary>
         public void Initialize(AsyncEvent connectivityEvent, AdapterConfig adapterConfig)
         {
-            if (adapterConfig.Tier < 1)
+            if (adapterConfig.Tier < StorageTier.Tier1)
             {
                 throw new ArgumentException("tier cannot be less than 1");
             }
@@ -286,7 +286,7 @@ namespace Nordelin.Core.Adapters.LocalStorage
                 SQLiteBase.BindText(stmt, 2, atomId);
 
                 DataTable table = SQLiteBase.ExecuteQueryPreparedStatement(stmt);
-                // A null table means no row matched and yields AtomNotFound; a table with rows is
+                // A null table means no row matched and yields NotFound; a table with rows is
                 // read from its first row only.
                 atomData = (table == null) ? null : GetData(table.Rows[0]);
                 result = (atomData == null) ? AdapterStatus.NotFound : AdapterStatus.Success;

@@ -40,7 +40,7 @@ namespace Amazon.S3
 
 		public void Initialize(AsyncEvent connectivityEvent, AdapterConfig adapterConfig)
 		{
-			if (adapterConfig.Tier < 1)
+			if (adapterConfig.Tier < StorageTier.Tier1)
 				throw new ArgumentException("tier cannot be less than 1");
 
 			var settings = adapterConfig.DeviceSettings;

@@ -9,17 +9,17 @@ namespace Nordelin.Core.Config.Models
         /// One generator is shared by all instances, so ids drawn in quick succession do not come
         /// from clock-seeded generators that could repeat.
         /// </summary>
-        private static readonly Random _r = new Random();
+        private static readonly Random _random = new Random();
 
         private static int GetRandomId()
         {
             // Random is not thread-safe; without the lock, concurrent construction could corrupt
             // its state and start returning zeros.
-            lock (_r)
+            lock (_random)
             {
                 // Ids fall in 0 to int.MaxValue - 1 and are not checked for uniqueness, so two
                 // adapters can receive the same id.
-                return _r.Next(int.MaxValue);
+                return _random.Next(int.MaxValue);
             }
         }
 

@@ -63,8 +63,7 @@ namespace Nordelin.Core.Web.RestClient
 
             // The hash objects here are not disposed.
             MD5 md5 = MD5.Create();
-            byte[] hashBytes = md5.ComputeHash(data);            
-            return Convert.ToBase64String(hashBytes);
+            return Convert.ToBase64String(md5.ComputeHash(data));
         }
 
         private static string ComputeHMACSHA1AsBase64String(string secret, string message)
@@ -270,16 +269,12 @@ namespace Nordelin.Core.Web.RestClient
             string escapedFormData = string.Join("&", formData.Split('&').Select(field =>
                 string.Join("=", field.Split(new[] { '=' }, 2).Select(Uri.EscapeDataString))));
             byte[] rawBytes = new System.Text.UTF8Encoding().GetBytes(escapedFormData);
-            Func<HttpWebRequest> request = () => CreateApplicationFormWebRequest(route, "POST", rawBytes);
-
-            return Invoke<T>(actionName, request, rawBytes);
+            return Invoke<T>(actionName, () => CreateApplicationFormWebRequest(route, "POST", rawBytes), rawBytes);
         }
 
         public T InvokePost<T>(string actionName, string route, byte[] requestData)
         {
-            Func<HttpWebRequest> request = () => CreateBinaryWebRequest(route, "POST", requestData);
-
-            return Invoke<T>(actionName, request, requestData);
+            return Invoke<T>(actionName, () => CreateBinaryWebRequest(route, "POST", requestData), requestData);
         }
 
         public T InvokeBinaryPost<T>(string actionName, string route, byte[] requestData)
