@@ -42,12 +42,11 @@ namespace CloudCmd
                         CommandTreeNode newNode = null;
                         foreach (var alias in att.Aliases)
                         {
-                            var lowerAlias = alias;
                             // A branch already made by a sibling class is reused, so several
                             // leaves can share one "pool" or "add" node.
-                            if (currentNode.Children.ContainsKey(lowerAlias))
+                            if (currentNode.Children.ContainsKey(alias))
                             {
-                                newNode = currentNode.Children[lowerAlias];
+                                newNode = currentNode.Children[alias];
                             }
                             else
                             {
@@ -69,7 +68,7 @@ namespace CloudCmd
                                         newNode.Attribute = att;
                                     }
                                 }
-                                currentNode.Children[lowerAlias] = newNode;
+                                currentNode.Children[alias] = newNode;
                             }
                         }
                         if (newNode == null)

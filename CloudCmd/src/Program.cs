@@ -20,7 +20,7 @@ namespace CloudCmd
         /// Sends Trace, Debug and the event log to the console, clearing listeners first so nothing
         /// is written twice.
         /// </summary>
-        static void IntializeSTDIODiagnostics()
+        static void InitializeSTDIODiagnostics()
         {
             Trace.Listeners.Clear();
             Trace.Listeners.Add(new TextWriterTraceListener(Console.Out));

@@ -32,7 +32,7 @@ namespace CloudCmd.Commands
                 {
                     // The hint about offline use is printed once, for the first Tier2 adapter
                     // found.
-                    if (adapter.GetTier() == (int)StorageTier.Tier2)
+                    if (adapter.GetTier() == StorageTier.Tier2)
                     {
                         Console.WriteLine();
                         Console.WriteLine("At least one of your adapters requires you to be online.  You may add local storage to store your data locally while offline.");
@@ -44,7 +44,7 @@ namespace CloudCmd.Commands
             }
 
             // Hook up an event handler to catch changes that will be committed.
-            Action<EventArgs> handler = (x) =>
+            Action<EventArgs> nodeChangeHandler = (x) =>
                 {
                     NodeInfoChangeEventArgs e = (NodeInfoChangeEventArgs)x;
                     // Zero-progress notifications are skipped to keep the output to files that
@@ -71,7 +71,7 @@ namespace CloudCmd.Commands
             using (var commitDoneEvent = new System.Threading.ManualResetEvent(false))
             {
                 int commitCount = 0;
-                Action<EventArgs> handler2 = (x) =>
+                Action<EventArgs> commitStopHandler = (x) =>
                 {
                     result = (CommitProcessor.CommitStopEventArgs) x;
                     commitCount = result.Count;
@@ -80,15 +80,15 @@ namespace CloudCmd.Commands
 
                 // Handlers are attached before Commit is called so no early event is missed, and
                 // removed after the wait.
-                VolumeRuntime.FileSystem.NodeChangeEvents.Event += handler;
-                VolumeRuntime.CommitProcessor.CommitEvent.Event += handler2;
+                VolumeRuntime.FileSystem.NodeChangeEvents.Event += nodeChangeHandler;
+                VolumeRuntime.CommitProcessor.CommitEvent.Event += commitStopHandler;
 
 
                 VolumeRuntime.CommitProcessor.Commit(VolumeRuntime.FileSystemRootPath, commit);
                 commitDoneEvent.WaitOne();
 
-                VolumeRuntime.CommitProcessor.CommitEvent.Event -= handler2;
-                VolumeRuntime.FileSystem.NodeChangeEvents.Event -= handler;
+                VolumeRuntime.CommitProcessor.CommitEvent.Event -= commitStopHandler;
+                VolumeRuntime.FileSystem.NodeChangeEvents.Event -= nodeChangeHandler;
 
                 Console.WriteLine("Commit file count: " + commitCount);
 

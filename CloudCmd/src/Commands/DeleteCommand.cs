@@ -13,25 +13,25 @@ namespace CloudCmd.Commands
 
         protected override void Execute()
         {
-            string relativePath = TargetPath;
+            string targetPath = TargetPath;
 
-            // relativePath is passed by ref, so the helper may rewrite it; later lines use the
+            // targetPath is passed by ref, so the helper may rewrite it; later lines use the
             // rewritten form.
-            var node = GetNodeInfoFromPath(ref relativePath);
+            var node = GetNodeInfoFromPath(ref targetPath);
             if (node == null)
             {
-                Console.WriteLine("{0} not found in volume.", relativePath);
+                Console.WriteLine("{0} not found in volume.", targetPath);
                 return;
             }
 
             // The path is shown relative to the volume root.
-            string volumePath = VolumeUtil.GetRelativeVolumePath(VolumeRuntime.FileSystemRootPath, relativePath);
+            string volumePath = VolumeUtil.GetRelativeVolumePath(VolumeRuntime.FileSystemRootPath, targetPath);
 
             Console.WriteLine("Deleting " + volumePath);
             Console.WriteLine();
 
             // Receives both the resolved node and the possibly rewritten path.
-            VolumeRuntime.FileSystem.DeleteNode(node, relativePath);
+            VolumeRuntime.FileSystem.DeleteNode(node, targetPath);
         }
     }
 }

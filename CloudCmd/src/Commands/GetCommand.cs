@@ -30,7 +30,7 @@ namespace CloudCmd.Commands
 
             // Prints one progress line per node change; zero-progress events are skipped so queued
             // items don't print "0 %" noise.
-            var classEventHandler = new Action<EventArgs>((x) =>
+            var progressHandler = new Action<EventArgs>((x) =>
             {
                 NodeInfoChangeEventArgs args = (NodeInfoChangeEventArgs)x;
                 if (args.NodeInfo.Progress == 0)
@@ -38,14 +38,14 @@ namespace CloudCmd.Commands
                     return;
                 }
                 string relativePath = VolumeUtil.GetRelativeVolumePath(VolumeRuntime.FileSystemRootPath, args.Path);
-                string progressPath = args.NodeInfo.Progress.ToString("P0");   
-                Console.WriteLine(String.Format("{0,-5} {1}", progressPath, relativePath));
+                string progress = args.NodeInfo.Progress.ToString("P0");   
+                Console.WriteLine(String.Format("{0,-5} {1}", progress, relativePath));
             });
             Console.WriteLine("Retrieving path: " + VolumeUtil.GetRelativeVolumePath(VolumeRuntime.FileSystemRootPath, path));
             Console.WriteLine();
             // Subscribed only for the export and removed after WaitForCompletion, so later
             // commands don't inherit this console output.
-            VolumeRuntime.FileSystem.NodeChangeEvents.Event += classEventHandler;
+            VolumeRuntime.FileSystem.NodeChangeEvents.Event += progressHandler;
             if (info is DirectoryNodeInfo)
             {
                 VolumeRuntime.ExportProcessor.PrepareExport((DirectoryNodeInfo)info, path);
@@ -62,7 +62,7 @@ namespace CloudCmd.Commands
             // Blocks until the export finishes; without it the handler would be detached while
             // progress events were still arriving.
             VolumeRuntime.ExportProcessor.WaitForCompletion();
-            VolumeRuntime.FileSystem.NodeChangeEvents.Event -= classEventHandler;
+            VolumeRuntime.FileSystem.NodeChangeEvents.Event -= progressHandler;
         }
     }
 }

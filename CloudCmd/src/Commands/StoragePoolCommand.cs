@@ -51,7 +51,7 @@ namespace CloudCmd.Commands
     /// itself.
     /// </summary>
     [Command("Add", "Add an adapter to the global storage pool", new[] { "add" })]
-    abstract class AddAdapterConfig : StoragePoolCommand
+    abstract class AddAdapterConfigCommand : StoragePoolCommand
     {
         // Connect, then Describe against this volume; either failure aborts before the pool or
         // config is touched. On success the adapter is added, the config saved, and its atom
@@ -87,7 +87,7 @@ namespace CloudCmd.Commands
         }
     }
     [Command("S3", "Add an Amazon S3 adapter to the global storage pool", new[] { "s3" }, VolumeRequired = true)]
-    class AddS3AdapterCommand : AddAdapterConfig
+    class AddS3AdapterCommand : AddAdapterConfigCommand
     {
         [CommandOption("AccessKey", "Amazon S3 Access Id", new[] { "access-id" }, Required=true)]
         public String AccessKey { get; set; }
@@ -101,15 +101,15 @@ namespace CloudCmd.Commands
             // Final argument is the tier: the S3 and Nebula adapters use 2, the file system
             // adapter uses 1. A missing or empty name falls back to a default label.
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Amazon AWS Adapter" : Name, typeof(Amazon.S3.S3Adapter), new Dictionary<string, string>{
-                {"access_id",  AccessKey},
-                {"access_secret", SecretKey}
-                }, 2);
-            var iAdapter = Amazon.S3.S3Adapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
-            this.AddAdapter(iAdapter);
+                {Amazon.S3.S3Adapter.KEY_ACCESS_ID,  AccessKey},
+                {Amazon.S3.S3Adapter.KEY_ACCESS_SECRET, SecretKey}
+                }, StorageTier.Tier2);
+            var adapter = Amazon.S3.S3Adapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
+            this.AddAdapter(adapter);
         }
     }
     [Command("Nebula", "Add a Nebula adapter to the global storage pool", new[] { "nebula" }, VolumeRequired = true)]
-    class AddNebulaAdapterCommand : AddAdapterConfig
+    class AddNebulaAdapterCommand : AddAdapterConfigCommand
     {
         [CommandOption("ServerUrl", "Server URL", new[] { "server-url", "url" }, Required = true)]
         public String ServerUrl { get; set; }
@@ -120,14 +120,14 @@ namespace CloudCmd.Commands
         protected override void Execute()
         {
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Nebula Adapter" : Name, typeof(NebulaAdapter), new Dictionary<string, string>{
-                {"server_url",  ServerUrl},
-                }, 2);
-            var iAdapter = NebulaAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
-            this.AddAdapter(iAdapter);
+                {NebulaAdapter.KEY_SERVER_URL,  ServerUrl},
+                }, StorageTier.Tier2);
+            var adapter = NebulaAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
+            this.AddAdapter(adapter);
         }
     }
     [Command("File System", "Add a file sysetm adapter to the global storage pool", new[] { "fs" }, VolumeRequired = true)]
-    class AddFileSystemAdapterCommand : AddAdapterConfig
+    class AddFileSystemAdapterCommand : AddAdapterConfigCommand
     {
         [CommandOption("Path", "Path to storage root directory", new[] { "path" }, Required = true)]
         public String TargetPath { get; set; }
@@ -138,15 +138,15 @@ namespace CloudCmd.Commands
         protected override void Execute()
         {
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "File System Adapter" : Name, typeof(Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter), new Dictionary<string, string>{
-                {"path",  TargetPath},
-                }, 1);
-            var iAdapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
-            this.AddAdapter(iAdapter);
+                {FileSystemAdapter.KEY_PATH,  TargetPath},
+                }, StorageTier.Tier1);
+            var adapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
+            this.AddAdapter(adapter);
         }
     }
 
     [Command("Nordelin", "Add a Nordelin storage service adapter to the global storage pool", new[] { "nordelin" }, VolumeRequired = true)]
-    class AddNordelinServerAdapterCommand : AddAdapterConfig
+    class AddNordelinServerAdapterCommand : AddAdapterConfigCommand
     {
         [CommandOption("AccessId", "Nordelin storage service access id", new[] { "access-id" }, Required = true)]
         public String AccessId { get; set; }
@@ -160,13 +160,13 @@ namespace CloudCmd.Commands
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "Nordelin Storage Adapter" : Name, typeof(NordelinServerAdapter), new Dictionary<string, string>{
                 {NordelinServerAdapter.KEY_ACCESS_ID, AccessId},
                 {NordelinServerAdapter.KEY_ACCESS_SECRET, AccessSecret}
-                }, 2);
-            var iAdapter = NordelinServerAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
-            this.AddAdapter(iAdapter);
+                }, StorageTier.Tier2);
+            var adapter = NordelinServerAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
+            this.AddAdapter(adapter);
         }
     }
     [Command("SQLite", "Add a SQLite database adapter to the global storage pool", new[] { "sqlite" }, VolumeRequired = true)]
-    class AddSQLiteAdapterCommand : AddAdapterConfig
+    class AddSQLiteAdapterCommand : AddAdapterConfigCommand
     {
         [CommandOption("Path", "Path to the database file", new[] { "path" }, Required = true)]
         public String TargetPath { get; set; }
@@ -178,9 +178,9 @@ namespace CloudCmd.Commands
         {
             AdapterConfig config = new AdapterConfig(String.IsNullOrEmpty(Name) ? "SQLite Adapter" : Name, typeof(SQLiteAdapter), new Dictionary<string, string>{
                 {SQLiteAdapter.KEY_PATH, TargetPath},
-                }, 1);
-            var iAdapter = SQLiteAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
-            this.AddAdapter(iAdapter);
+                }, StorageTier.Tier1);
+            var adapter = SQLiteAdapter.Create(VolumeRuntime.StoragePool.AdapterConnectivityEvent, config);
+            this.AddAdapter(adapter);
         }
     }
 

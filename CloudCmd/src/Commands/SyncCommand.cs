@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 
+using Nordelin.Core.Adapters;
 using Nordelin.Core.Runtime;
 using Nordelin.Core.Config;
 using Nordelin.Core.Engine.FileSystem.Models;
@@ -20,7 +21,7 @@ namespace CloudCmd.Commands
             Console.WriteLine();
 
             Console.WriteLine(string.Format("{0,-10}{1}", "MinTier:", CoreSettings.Instance.UpdateStorageMinTier));
-            Console.WriteLine(string.Format("{0,-10}{1}", "MaxTier:", 2));
+            Console.WriteLine(string.Format("{0,-10}{1}", "MaxTier:", StorageTier.Tier2));
 
             Console.WriteLine();
 
@@ -73,7 +74,7 @@ namespace CloudCmd.Commands
             // The atom map is rebuilt first so health is judged against the state after the sync.
             VolumeRuntime.AtomRepository.RebuildAtomMap();
 
-            bool SyncResult = true;
+            bool volHealthComplete = true;
 
             bool fullScan;
             var health = VolumeRuntime.AtomRepository.DetermineVolumeHealth(out fullScan);
@@ -94,7 +95,7 @@ namespace CloudCmd.Commands
                 }
                 else
                 {
-                    SyncResult = false;
+                    volHealthComplete = false;
 
                     // When an adapter has both surplus and missing atoms, only the surplus is
                     // reported.
@@ -125,7 +126,7 @@ namespace CloudCmd.Commands
                 }
             }
 
-            if (SyncResult == true)
+            if (volHealthComplete == true)
             {
                 Console.WriteLine("All online adapters are fully synced.");
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Nordelin.Core.Adapters;
+using Nordelin.Core.Adapters.LocalStorage;
 using Nordelin.Core.Adapters.Models;
 using Nordelin.Core.Config.Models;
 using Nordelin.Core.Engine.AtomRepository.Models;
@@ -59,17 +60,17 @@ namespace CloudCmd.Commands
             {
                 // Load atom commit information (history)
 
-                List<RevisionDescription> revisionIdList = LoadRevisionHistory(adapter, volumeId);
+                List<RevisionDescription> revisions = LoadRevisionHistory(adapter, volumeId);
 
                 // Check for bad head
-                if (revisionIdList.Count == 0)
+                if (revisions.Count == 0)
                 {
                     Console.WriteLine(string.Format("No revision history found for volume: {0}", volumeId));
                     continue;
                 }
 
                 // Display revision info
-                DescribeRevision(revisionIdList[revisionIdList.Count-1]);
+                DescribeRevision(revisions[revisions.Count-1]);
 
                 Console.WriteLine();
             }
@@ -112,7 +113,7 @@ namespace CloudCmd.Commands
 
         private List<RevisionDescription> LoadRevisionHistory(INordelinAdapter adapter, string volumeId)
         {
-            var revisionIdList = new List<RevisionDescription>();
+            var revisions = new List<RevisionDescription>();
 
             var oids = GetCommitOids(adapter, volumeId);
 
@@ -137,14 +138,14 @@ namespace CloudCmd.Commands
 
                 var commit = CommitNode.Load(oid, baseData);
 
-                revisionIdList.Add(new RevisionDescription(commit.Info.ParentCommitOID, commit.ObjectId, commit.Info.Description, commit.Info.CommitTime, commit.Info.VolumeId, commit.Info.VolumeName));
+                revisions.Add(new RevisionDescription(commit.Info.ParentCommitOID, commit.ObjectId, commit.Info.Description, commit.Info.CommitTime, commit.Info.VolumeId, commit.Info.VolumeName));
             }
 
             // Sort Revisions
 
-            revisionIdList.Sort();
+            revisions.Sort();
 
-            return revisionIdList;
+            return revisions;
         }
 
         private static void ExtractAtomComponents(byte[] atomData, out AtomInfo atomInfo, out byte[] buffer)
@@ -179,9 +180,9 @@ namespace CloudCmd.Commands
             var adapterConfig = new AdapterConfig(string.IsNullOrEmpty(Name) ? "Amazon S3 Adapter" : Name, typeof(Amazon.S3.S3Adapter),
                                                   new Dictionary<string, string>()
                                                       {
-                                                          {"access_id", AccessKey},
-                                                          {"access_secret", SecretKey}
-                                                      }, 2);
+                                                          {Amazon.S3.S3Adapter.KEY_ACCESS_ID, AccessKey},
+                                                          {Amazon.S3.S3Adapter.KEY_ACCESS_SECRET, SecretKey}
+                                                      }, StorageTier.Tier2);
 
             var adapter = Amazon.S3.S3Adapter.Create(new AsyncEvent(), adapterConfig);
 
@@ -206,8 +207,8 @@ namespace CloudCmd.Commands
             var adapterConfig = new AdapterConfig(string.IsNullOrEmpty(Name) ? "File System Adapter" : Name, typeof(Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter),
                                                   new Dictionary<string, string>()
                                                       {
-                                                          {"path", TargetPath}
-                                                      }, 1);
+                                                          {FileSystemAdapter.KEY_PATH, TargetPath}
+                                                      }, StorageTier.Tier1);
 
             var adapter = Nordelin.Core.Adapters.LocalStorage.FileSystemAdapter.Create(new AsyncEvent(), adapterConfig);
 
