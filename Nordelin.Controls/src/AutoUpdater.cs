@@ -102,16 +102,15 @@ namespace Nordelin.Controls
 
         private bool CheckForNewVersion(out AppVersionInfo newVersion)
         {
-            bool running = _appVersionProvider.CheckForNewVersion(out newVersion);
+            bool retrieved = _appVersionProvider.CheckForNewVersion(out newVersion);
 
             if (ShouldStop() ||
-                running == false)
+                retrieved == false)
             {
                 throw new ThreadInterruptedException("");
             }
 
-            bool newVersionFound = CompareVersions(newVersion.AppVersion);
-            return newVersionFound;
+            return CompareVersions(newVersion.AppVersion);
         }
 
         #region Version comparison
@@ -169,7 +168,7 @@ namespace Nordelin.Controls
             return localFilename;
         }
 
-        private static int DownloadFile(string remoteFilename, string localFilename)
+        private static int DownloadFile(string url, string localFilename)
         {
             // Function will return the number of bytes processed
             // to the caller. Initialize it to 0 now.
@@ -183,7 +182,7 @@ namespace Nordelin.Controls
             try
             {
                 // Setup and start the web request
-                WebRequest request = WebRequest.Create(remoteFilename);
+                WebRequest request = WebRequest.Create(url);
                 response = request.GetResponse();
                 if (response != null)
                 {

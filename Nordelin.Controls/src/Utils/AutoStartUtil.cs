@@ -25,53 +25,49 @@ namespace Nordelin.Controls.Utils
 
 		public static void SetAutoStart()
 		{
-			string execName = ProgramPath;
 			// Entry is named by the file name only, so copies with one name share an entry.
-			SetAutoStart( Path.GetFileName(execName), GetAutoStartValue());
+			SetAutoStart(Path.GetFileName(ProgramPath), GetAutoStartValue());
 		}
 
 		public static void UnSetAutoStart()
 		{
-			string execName = ProgramPath;
-			UnSetAutoStart(Path.GetFileName(execName));
+			UnSetAutoStart(Path.GetFileName(ProgramPath));
 		}
 
 		public static bool IsAutoStartEnabled()
 		{
-			string execName = ProgramPath;
-
-			return IsAutoStartEnabled(Path.GetFileName(execName), GetAutoStartValue());
+			return IsAutoStartEnabled(Path.GetFileName(ProgramPath), GetAutoStartValue());
 		}
 
-		public static void SetAutoStart(String keyName, String assemblyLocation)
+		public static void SetAutoStart(String valueName, String command)
 		{
 			using (RegistryKey key =
 				Registry.CurrentUser.CreateSubKey(RUN_LOCATION))
 			{
 				if (key == null)
 					throw new Exception("registry key not found: " + RUN_LOCATION);
-				key.SetValue(keyName, assemblyLocation);
+				key.SetValue(valueName, command);
 			}
 		}
 
-		public static bool IsAutoStartEnabled(String keyName, String assemblyLocation)
+		public static bool IsAutoStartEnabled(String valueName, String command)
 		{
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RUN_LOCATION))
 			{
 				if (key == null)
 					return false;
 
-				string value = (string)key.GetValue(keyName);
+				string value = (string)key.GetValue(valueName);
 				if (value == null)
 					return false;
 
 				// Enabled only if the stored command matches exactly, so an entry pointing at another
 				// path or lacking the flag reads as off.
-				return value == assemblyLocation;
+				return value == command;
 			}
 		}
 
-		public static void UnSetAutoStart(String keyName)
+		public static void UnSetAutoStart(String valueName)
 		{
 			using (RegistryKey key =
 				Registry.CurrentUser.CreateSubKey(RUN_LOCATION))
@@ -79,7 +75,7 @@ namespace Nordelin.Controls.Utils
 				if (key == null)
 					throw new Exception("registry key not found: " + RUN_LOCATION);
 				// An entry that is already absent is left so, and unsetting twice does nothing.
-				key.DeleteValue(keyName, false);
+				key.DeleteValue(valueName, false);
 			}
 		}
 	}
