@@ -27,8 +27,8 @@ namespace Nordelin
             Boolean isStartup = (args.Length > 0) && (args[0] == "/autostart");
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            var logFilePath = NordelinRuntime.Load("Nordelin");
-            NordelinAppSettings.Load(logFilePath);
+            var userAppDataPath = NordelinRuntime.Load("Nordelin");
+            NordelinAppSettings.Load(userAppDataPath);
             try
             {
                 if (isStartup)
@@ -89,7 +89,7 @@ namespace Nordelin
         {
             // This is the same name LaunchVolumeLibrary uses. Holding it here only tests whether a
             // library is already running.
-            var mutexName = String.Format("Local\\NordelinLibraryMutex");
+            var mutexName = "Local\\NordelinLibraryMutex";
             Boolean createdNew;
             using (var mutex = new Mutex(false, mutexName, out createdNew))
             {
@@ -105,7 +105,7 @@ namespace Nordelin
 
         private static void LaunchVolumeLibrary(Boolean isStartup)
         {
-            var mutexName = String.Format("Local\\NordelinLibraryMutex");
+            var mutexName = "Local\\NordelinLibraryMutex";
             Boolean createdNew;
             // The library holds this mutex for as long as the tray runs, which keeps it to one
             // instance per session.

@@ -66,9 +66,9 @@ namespace Nordelin
 		{
 			// The name must match the embedded resource. If it is missing, the icon stays unset
 			// and nothing throws.
-			var icon = typeof(SystemTray).Assembly.GetManifestResourceStream("Nordelin.Icons.Knob Blue.ico");
-			if (icon != null)
-				_notifyIcon.Icon = new System.Drawing.Icon(icon);
+			var iconStream = typeof(SystemTray).Assembly.GetManifestResourceStream("Nordelin.Icons.Knob Blue.ico");
+			if (iconStream != null)
+				_notifyIcon.Icon = new System.Drawing.Icon(iconStream);
 
 			_notifyIcon.Text = "Nordelin";
 			_notifyIcon.Visible = true;
@@ -85,7 +85,7 @@ namespace Nordelin
 			_notifyIcon.ContextMenu = contextMenu;
 		}
 
-		private void NotifyIcon_OpenLibrary(Object Sender, EventArgs e)
+		private void NotifyIcon_OpenLibrary(object sender, EventArgs e)
 		{
 			// A right click only shows the context menu.
 			var mouse = e as MouseEventArgs;

@@ -369,7 +369,7 @@ namespace Nordelin.Dialogs {
 
             // Local folders go in tier T1, while S3 accounts use T2.
             var config = new AdapterConfig("File System Adapter", 
-                typeof(FileSystemAdapter), new Dictionary<string, string> { { "path", textBoxStorageFolder.Text } }, StorageTier.Tier1);
+                typeof(FileSystemAdapter), new Dictionary<string, string> { { FileSystemAdapter.KEY_PATH, textBoxStorageFolder.Text } }, StorageTier.Tier1);
             
             FileSystemAdapter adapter = FileSystemAdapter.Create(_volumeRuntime.StoragePool.AdapterConnectivityEvent, 
                 config);
@@ -458,28 +458,24 @@ namespace Nordelin.Dialogs {
 
         private INordelinAdapter CreateS3Adapter() {
             var config = new Dictionary<string, string> {
-                { "access_id", textBoxS3AccessId.Text },
-                { "access_secret", textBoxS3Secret.Text },
-                { "endpoint_region", GetEndpointRegion() }
+                { S3Adapter.KEY_ACCESS_ID, textBoxS3AccessId.Text },
+                { S3Adapter.KEY_ACCESS_SECRET, textBoxS3Secret.Text },
+                { S3Adapter.KEY_ENDPOINT_REGION, GetEndpointRegion() }
             };
             // The data_reliability key is always present and holds null when RRS is unchecked.
-            config["data_reliability"] = checkBoxRRS.Checked ? "REDUCED_REDUNDANCY" : null;
+            config[S3Adapter.KEY_DATA_RELIABILITY] = checkBoxRRS.Checked ? "REDUCED_REDUNDANCY" : null;
 
             var adapterConfig = new AdapterConfig("Amazon S3 Adapter", 
                 typeof(S3Adapter), config, StorageTier.Tier2);
 
-            INordelinAdapter adapter = S3Adapter.Create(_volumeRuntime.StoragePool.AdapterConnectivityEvent,
+            return S3Adapter.Create(_volumeRuntime.StoragePool.AdapterConnectivityEvent,
                 adapterConfig);
-
-            return adapter;
         }
 
         private string GetEndpointRegion() {
             // The selected index is cast straight to LocationEnum, so the combo box items must
             // stay in the same order as that enum's values.
-            LocationEnum locationEnum = (LocationEnum) comboBoxEndpoint.SelectedIndex;
-
-            return locationEnum.ToString();
+            return ((LocationEnum) comboBoxEndpoint.SelectedIndex).ToString();
         }
 
         /// <summary>

@@ -23,8 +23,7 @@ namespace Nordelin.Dialogs
 		}
 
 		/// <summary>
-		/// Unsetting an entry that is not there throws, so the entry is only touched when the
-		/// switch differs from it.
+		/// The entry is only touched when the switch differs from it.
 		/// </summary>
 		private void buttonOk_Click(object sender, EventArgs e)
 		{

@@ -162,7 +162,7 @@ namespace Nordelin.Dialogs
             this.toolStripMenuItemCommitCancel.ShortcutKeys = ((System.Windows.Forms.Keys)((System.Windows.Forms.Keys.Control | System.Windows.Forms.Keys.X)));
             this.toolStripMenuItemCommitCancel.Size = new System.Drawing.Size(232, 22);
             this.toolStripMenuItemCommitCancel.Text = "Cancel saving changes";
-            this.toolStripMenuItemCommitCancel.Click += new System.EventHandler(this.kryptonButtonCommitCancel_Click);
+            this.toolStripMenuItemCommitCancel.Click += new System.EventHandler(this.toolStripMenuItemCommitCancel_Click);
             // 
             // toolStripSeparator1
             // 

@@ -54,7 +54,7 @@ namespace Nordelin.Dialogs
             UpdateStorage();
 
             UpdateMenuItems();
-            UpdateUpButtons();
+            UpdateCommitCancelMenuItem();
             UpdateStatusBarText();
             SubscribeToEvents();
 
@@ -210,7 +210,7 @@ namespace Nordelin.Dialogs
             ThreadUtil.InvokeControlAction(this, x =>
                                                      {
                                                          x.UpdateMenuItems();
-                                                         x.UpdateUpButtons();
+                                                         x.UpdateCommitCancelMenuItem();
                                                      });
         }
 
@@ -219,7 +219,7 @@ namespace Nordelin.Dialogs
             ThreadUtil.InvokeControlAction(this, x =>
                                                      {
                                                          UpdateStatusBar();
-                                                         UpdateUpButtons();
+                                                         UpdateCommitCancelMenuItem();
                                                          UpdateMenuItems();
                                                      });
         }
@@ -231,7 +231,7 @@ namespace Nordelin.Dialogs
         /// <summary>
         /// Cancel is enabled only while a commit is running.
         /// </summary>
-        private void UpdateUpButtons()
+        private void UpdateCommitCancelMenuItem()
         {
             bool isBusy = _volumeRuntime.CommitProcessor.IsBusy;
             toolStripMenuItemCommitCancel.Enabled = isBusy;
@@ -284,9 +284,9 @@ namespace Nordelin.Dialogs
                 return;
             }
 
-            CommitNode rd = _volumeRuntime.ObjectStore.LoadCommitNode(revOID);
+            CommitNode commitNode = _volumeRuntime.ObjectStore.LoadCommitNode(revOID);
 
-            if (rd == null)
+            if (commitNode == null)
             {
                 return;
             }
@@ -295,7 +295,7 @@ namespace Nordelin.Dialogs
 
             // The subtraction is against UtcNow, so CommitTime is treated as UTC here and is
             // converted only for the day-plus display below.
-            TimeSpan measurement = timeNow - rd.Info.CommitTime;
+            TimeSpan measurement = timeNow - commitNode.Info.CommitTime;
 
             string val;
             // Commits under 24 hours old get a relative text. Older ones show the commit's local
@@ -322,7 +322,7 @@ namespace Nordelin.Dialogs
             }
             else
             {
-                DateTime time = rd.Info.CommitTime;
+                DateTime time = commitNode.Info.CommitTime;
                 val = time.ToLocalTime().ToString();
             }
 
@@ -356,12 +356,12 @@ namespace Nordelin.Dialogs
             // for a CommitEvent.
             userControlCloudView1.CommitChanges();
 
-            UpdateUpButtons();
+            UpdateCommitCancelMenuItem();
             UpdateMenuItems();
             UpdateStatusBarIcons();
         }
 
-        private void kryptonButtonCommitCancel_Click(object sender, EventArgs e)
+        private void toolStripMenuItemCommitCancel_Click(object sender, EventArgs e)
         {
             // The cancel request runs off the UI thread. The busy state shows up through
             // CommitEvent.
@@ -502,7 +502,7 @@ namespace Nordelin.Dialogs
                                                       {
                                                           "Amazon S3", adapterConfig.Tier.ToString(),
                                                           string.Format("AccessId = {0}",
-                                                                        adapterConfig.DeviceSettings["access_id"])
+                                                                        adapterConfig.DeviceSettings[S3Adapter.KEY_ACCESS_ID])
                                                       });
             // The delete handler casts Tag back to INordelinAdapter, so every row must carry its
             // adapter here.
@@ -517,7 +517,7 @@ namespace Nordelin.Dialogs
 
             ListViewItem entry = new ListViewItem(new[]
                                                       {
-                                                          "Local Storage", adapterConfig.Tier.ToString(), adapterConfig.DeviceSettings["path"]
+                                                          "Local Storage", adapterConfig.Tier.ToString(), adapterConfig.DeviceSettings[FileSystemAdapter.KEY_PATH]
                                                       });
 
             entry.Tag = adapter;
@@ -596,9 +596,7 @@ namespace Nordelin.Dialogs
             {
                 // The comparison is culture-sensitive. col must be below three, the number of
                 // sub-items every entry is built with.
-                int c = string.Compare(((ListViewItem) x).SubItems[col].Text, ((ListViewItem) y).SubItems[col].Text);
-
-                return c;
+                return string.Compare(((ListViewItem) x).SubItems[col].Text, ((ListViewItem) y).SubItems[col].Text);
             }
         }
     }

@@ -9,6 +9,7 @@ using Nordelin.Core.Config.Models;
 using Nordelin.Core.Runtime;
 using Nordelin.Controls.Utils;
 using Nordelin.Controls;
+using Nordelin.Core.Adapters;
 using Nordelin.Core.Adapters.LocalStorage;
 
 namespace Nordelin.Dialogs
@@ -265,8 +266,8 @@ namespace Nordelin.Dialogs
 
 			AdapterConfig config = new AdapterConfig("Local Storage Adapter",
 				typeof(FileSystemAdapter),
-				new Dictionary<string, string> { { "path", NordelinAppSettings.Instance.DefaultLocalStorageFolder } },
-				1);
+				new Dictionary<string, string> { { FileSystemAdapter.KEY_PATH, NordelinAppSettings.Instance.DefaultLocalStorageFolder } },
+				StorageTier.Tier1);
 			FileSystemAdapter adapter = FileSystemAdapter.Create(volumeRuntime.StoragePool.AdapterConnectivityEvent, config);
 
 			if (adapter == null)
